@@ -1,0 +1,3 @@
+namespace LedPlayer.Infrastructure.Services;
+
+public sealed record MachineIdComponent(string Source, string? Fingerprint);
