@@ -139,6 +139,20 @@ public enum SystemLogCategory
     Playout = 6,
     Config = 7,
     Navigation = 8,
+    App = 9,
+    Action = 10,
+    General = 11,
+    Media = 12,
+    Campaign = 13,
+    Design = 14,
+    Player = 15,
+    Playlist = 16,
+    Scene = 17,
+    Schedule = 18,
+    Setup = 19,
+    Teams = 20,
+    Ticker = 21,
+    Updates = 22,
 }
 
 public enum SystemLogLevel
@@ -146,6 +160,8 @@ public enum SystemLogLevel
     Info = 0,
     Warning = 1,
     Error = 2,
+    Success = 3,
+    Debug = 4,
 }
 
 public enum TransitionType

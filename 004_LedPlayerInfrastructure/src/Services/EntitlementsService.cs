@@ -63,7 +63,7 @@ public sealed class EntitlementsService : IEntitlementsService
 
         // Group license: node operators have no personal payload, but the master's signed
         // plan (already past QuickCheck and delegation gates) is authoritative for their limits.
-        var masterPlan = token is null && state.Kind == LicenseKind.Master
+        var masterPlan = token is null && state.Kind == LicenseKind.MasterWithBackup
             ? _redundancy.MasterPlan : null;
 
         return new Entitlements(
@@ -73,7 +73,7 @@ public sealed class EntitlementsService : IEntitlementsService
             MaxVideos: token?.vids ?? masterPlan?.Vids,
             MaxMegapixels: token?.mp ?? masterPlan?.Mp,
             MaxSquareMeters: token?.m2 ?? masterPlan?.M2,
-            Mods: token?.mods ?? masterPlan?.Mods,
+            Modules: token?.mods ?? masterPlan?.Mods,
             ValidUntil: token?.exp is { } exp ? DateTimeOffset.FromUnixTimeSeconds(exp) : state.ValidUntil,
             Maintenance: maintenance);
     }
@@ -89,7 +89,7 @@ public sealed class EntitlementsService : IEntitlementsService
             int pitch = c.PixelPitchMm > 0 ? c.PixelPitchMm : 10;
             return Pixels(c) * pitch * pitch;
         }) / 1_000_000.0;
-        int videos = await _db.MediaAssets.CountAsync(m => m.Kind == AssetKind.Video, ct);
+        int videos = await _db.MediaAssets.CountAsync(m => m.Kind == MediaKind.Video, ct);
         return new CapacityUsage(usedMp, usedM2, videos, plan);
     }
 

@@ -5,7 +5,9 @@ public enum LicenseLimitKind
     /// <summary>The per-user license cap is exhausted.</summary>
     Licenses,
     /// <summary>The per-user concurrent-activation cap is exhausted.</summary>
-    Activations
+    Activations,
+    /// <summary>The plan's cap on stored videos is exhausted.</summary>
+    VideoSlots
 }
 
 /// <summary>Thrown when the user is already at a cap, telling which cap was

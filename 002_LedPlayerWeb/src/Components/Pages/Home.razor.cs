@@ -357,8 +357,8 @@ public partial class Home : ComponentBase, IDisposable
                 __builder.AddAttribute(199, "class", "lp-card p-md text-start flex flex-col gap-xs hover:border-primary/60 transition-all active:scale-[.99]");
                 __builder.AddAttribute(200, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (System.Func<Task>)(() => SelectRegion(pid))));
                 __builder.OpenElement(201, "span");
-                __builder.AddAttribute(202, "class", "lp-chip " + (d.Kind == PerimeterKind.PlayingField ? "lp-chip-cued" : "lp-chip-neutral") + " self-start");
-                __builder.AddContent(203, d.Kind == PerimeterKind.PlayingField ? L.T("setup.kind_field") : L.T("home.kind_section_short"));
+                __builder.AddAttribute(202, "class", "lp-chip " + (d.Kind == PerimeterKind.Field ? "lp-chip-cued" : "lp-chip-neutral") + " self-start");
+                __builder.AddContent(203, d.Kind == PerimeterKind.Field ? L.T("setup.kind_field") : L.T("home.kind_section_short"));
                 __builder.CloseElement();
                 __builder.AddMarkupContent(204, "\n                ");
                 __builder.OpenElement(205, "strong");
@@ -724,8 +724,8 @@ public partial class Home : ComponentBase, IDisposable
                 __builder.AddAttribute(447, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (Func<Task>)(ChangeRegion)));
                 __builder.AddAttribute(448, "title", L.T("home.region_change"));
                 __builder.OpenElement(449, "span");
-                __builder.AddAttribute(450, "class", "lp-chip " + (Region?.Kind == PerimeterKind.PlayingField ? "lp-chip-cued" : "lp-chip-neutral"));
-                __builder.AddContent(451, Region?.Kind == PerimeterKind.PlayingField ? L.T("setup.kind_field") : L.T("home.kind_section_short"));
+                __builder.AddAttribute(450, "class", "lp-chip " + (Region?.Kind == PerimeterKind.Field ? "lp-chip-cued" : "lp-chip-neutral"));
+                __builder.AddContent(451, Region?.Kind == PerimeterKind.Field ? L.T("setup.kind_field") : L.T("home.kind_section_short"));
                 __builder.CloseElement();
                 __builder.AddMarkupContent(452, "\n                                    ");
                 __builder.OpenElement(453, "strong");
@@ -1671,8 +1671,8 @@ public partial class Home : ComponentBase, IDisposable
             __builder.AddAttribute(1047, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, (Func<Task>)(ChangeRegion)));
             __builder.AddAttribute(1048, "title", L.T("home.region_change"));
             __builder.OpenElement(1049, "span");
-            __builder.AddAttribute(1050, "class", "lp-chip " + (Region?.Kind == PerimeterKind.PlayingField ? "lp-chip-cued" : "lp-chip-neutral"));
-            __builder.AddContent(1051, Region?.Kind == PerimeterKind.PlayingField ? L.T("setup.kind_field") : L.T("home.kind_section_short"));
+            __builder.AddAttribute(1050, "class", "lp-chip " + (Region?.Kind == PerimeterKind.Field ? "lp-chip-cued" : "lp-chip-neutral"));
+            __builder.AddContent(1051, Region?.Kind == PerimeterKind.Field ? L.T("setup.kind_field") : L.T("home.kind_section_short"));
             __builder.CloseElement();
             __builder.AddMarkupContent(1052, "\n                        ");
             __builder.OpenElement(1053, "strong");

@@ -61,7 +61,7 @@ public static partial class ControlApi
             .ToListAsync(ct);
 
         var matches = await db.PanelLocks.AsNoTracking()
-            .Where(l => l.Kind == PanelLockKind.Match)
+            .Where(l => l.Kind == PanelLockKind.MatchTimer)
             .OrderBy(l => l.PerimeterConfigId).ThenBy(l => l.StartCabinet)
             .ToListAsync(ct);
 
@@ -188,7 +188,7 @@ public static partial class ControlApi
 
         t.IsActive = req.Active;
         await db.SaveChangesAsync(ct);
-        syslog.Log(SystemLogCategory.Ticker, req.Active ? SystemLogLevel.Ok : SystemLogLevel.Warning,
+        syslog.Log(SystemLogCategory.Ticker, req.Active ? SystemLogLevel.Success : SystemLogLevel.Warning,
             req.Active ? "log.ticker_on" : "log.ticker_off",
             $"#{t.Id} \"{PlayoutCommands.Trim(t.Text, 60)}\" · kaynak: mobil kumanda");
         if (req.Active && ((display.HasValue && state.StateFor(display.Value) is not null)
@@ -220,7 +220,7 @@ public static partial class ControlApi
         PlayoutCommands cmd, SystemLogService syslog, CancellationToken ct)
     {
         var l = await db.PanelLocks.FindAsync([req.LockId], ct);
-        if (l is null || l.Kind != PanelLockKind.Match) return Results.NotFound();
+        if (l is null || l.Kind != PanelLockKind.MatchTimer) return Results.NotFound();
         switch ((req.Action ?? "").ToLowerInvariant())
         {
             case "start":
@@ -266,12 +266,12 @@ public static partial class ControlApi
             return await db.PerimeterConfigs.AnyAsync(c => c.Id == id, ct) ? id : null;
         var displays = await db.PerimeterConfigs.AsNoTracking()
             .Select(c => new { c.Id, c.Kind }).OrderBy(c => c.Id).ToListAsync(ct);
-        return displays.FirstOrDefault(c => c.Kind == PerimeterKind.MainLoop)?.Id
+        return displays.FirstOrDefault(c => c.Kind == PerimeterKind.Field)?.Id
                ?? displays.FirstOrDefault()?.Id;
     }
 
     private static int? PrimaryDisplayId(List<PerimeterConfig> displays)
-        => (displays.FirstOrDefault(c => c.Kind == PerimeterKind.MainLoop)
+        => (displays.FirstOrDefault(c => c.Kind == PerimeterKind.Field)
             ?? displays.FirstOrDefault())?.Id;
 
     /// <summary>The regional tickers relevant on a display: those bound to it plus

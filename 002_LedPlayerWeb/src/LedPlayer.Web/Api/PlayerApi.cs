@@ -80,7 +80,7 @@ public static class PlayerApi
         var q = db.PerimeterConfigs.AsNoTracking().Include(c => c.Segments);
         return display is { } id
             ? await q.FirstOrDefaultAsync(c => c.Id == id)
-            : await q.Where(c => c.Kind == PerimeterKind.Monitor).OrderBy(c => c.Id).FirstOrDefaultAsync()
+            : await q.Where(c => c.Kind == PerimeterKind.Field).OrderBy(c => c.Id).FirstOrDefaultAsync()
               ?? await q.OrderBy(c => c.Id).FirstOrDefaultAsync();
     }
 
@@ -133,7 +133,7 @@ public static class PlayerApi
             .Concat(locks.Where(l => l.MediaAssetId.HasValue).Select(l => l.MediaAssetId!.Value))
             .Distinct().ToList();
         var assetsList = await db.MediaAssets.AsNoTracking()
-            .Where(m => mediaIds.Contains(m.Id) && (m.NormalizationCompleted || m.Kind == MediaKind.Stream))
+            .Where(m => mediaIds.Contains(m.Id) && (m.NormalizationCompleted || m.Kind == MediaKind.LiveStream))
             .ToListAsync();
         var media = assetsList.ToDictionary(m => m.Id,
             m => new MediaDto(m.Id, PlayerKind(m.Kind), m.WidthPx, m.HeightPx, m.DurationSeconds,
@@ -196,7 +196,7 @@ public static class PlayerApi
         var mediaIds = locks.Where(l => l.MediaAssetId.HasValue)
             .Select(l => l.MediaAssetId!.Value).Distinct().ToList();
         var media = await db.MediaAssets.AsNoTracking()
-            .Where(m => mediaIds.Contains(m.Id) && (m.NormalizationCompleted || m.Kind == MediaKind.Stream))
+            .Where(m => mediaIds.Contains(m.Id) && (m.NormalizationCompleted || m.Kind == MediaKind.LiveStream))
             .ToDictionaryAsync(m => m.Id,
                 m => new MediaDto(m.Id, PlayerKind(m.Kind), m.WidthPx, m.HeightPx, m.DurationSeconds,
                     m.NormalizedFileName, m.StreamUrl));
@@ -204,7 +204,7 @@ public static class PlayerApi
     }
 
     /// <summary>Oynatıcıya giden medya türü numarası.</summary>
-    private static int PlayerKind(MediaKind k) => k == MediaKind.Gif ? 2 : (int)k;
+    private static int PlayerKind(MediaKind k) => k == MediaKind.Image ? 2 : (int)k;
 
     /// <summary>
     /// Normalize dosyası hâlâ kaydedilen SHA-256 ile uyuşuyor mu? Değilse

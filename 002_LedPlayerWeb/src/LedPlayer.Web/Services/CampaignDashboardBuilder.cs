@@ -24,7 +24,7 @@ public record CampaignDelivery(
     /// <summary>Kotanın birimine göre birikmiş teslim.</summary>
     public double DeliveredFor(QuotaKind kind) => kind switch
     {
-        QuotaKind.Airtime => AirtimeSec,
+        QuotaKind.AirtimeSeconds => AirtimeSec,
         QuotaKind.Plays => Plays,
         _ => 0,
     };

@@ -110,7 +110,7 @@ public sealed class DataSourceService
 
         return src.Kind switch
         {
-            DataSourceKind.Json => FromJson(body, src),
+            DataSourceKind.RestJson => FromJson(body, src),
             DataSourceKind.Csv => FromCsv(body, src),
             DataSourceKind.Rss => FromRss(body),
             _ => TemplateData.Empty
@@ -303,7 +303,7 @@ public sealed class DataSourceService
         if (l.MatchRunningSince is { } since)
             total += (int)(DateTimeOffset.UtcNow - since).TotalSeconds;
 
-        int displayed = l.MatchDirection == MatchTimerDirection.Down
+        int displayed = l.MatchDirection == MatchTimerDirection.CountDown
             ? Math.Max(0, l.MatchStartSeconds - total)
             : l.MatchStartSeconds + total;
         return $"{displayed / 60:00}:{displayed % 60:00}";

@@ -58,7 +58,7 @@ public sealed class HtmlRefreshHostedService : BackgroundService
 
         var config = await db.AppConfigs.AsNoTracking().FirstOrDefaultAsync(ct);
         // Yedek yayinci goruntuyu bastan cekmesin — aktifken tazelemeyi atla.
-        if (config is { RedundancyRole: Domain.RedundancyRole.HotBackup }) return;
+        if (config is { RedundancyRole: Domain.RedundancyRole.Slave }) return;
 
         var ent = await scope.ServiceProvider.GetRequiredService<IEntitlementsService>().GetAsync(ct);
         if (!ent.HasModule("html"))

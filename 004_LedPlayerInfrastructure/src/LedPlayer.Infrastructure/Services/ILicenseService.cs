@@ -25,12 +25,12 @@ public interface ILicenseService
     Task<LicenseState> GetStateAsync(CancellationToken ct = default);
 
     /// <summary>Activa una licencia. Devuelve (éxito, mensaje).</summary>
-    Task<(bool Ok, string Message)> ActivateAsync(string key, string holder, CancellationToken ct = default);
+    Task<(bool ok, string? error)> ActivateAsync(string key, string? holder, CancellationToken ct = default);
 
     /// <summary>
     /// Activa a partir del token firmado por el backend. Devuelve (éxito, mensaje, payload).
     /// </summary>
-    Task<(bool Ok, string Message, LicenseTokenPayload? Payload)> ActivateFromTokenAsync(string token, CancellationToken ct = default);
+    Task<(bool ok, string message, LicenseTokenPayload? token)> ActivateFromTokenAsync(string token, CancellationToken ct = default);
 
     /// <summary>
     /// Devuelve el último token que activó esta máquina, o null si no hay.
@@ -52,7 +52,7 @@ public interface ILicenseService
     /// <summary>
     /// Inicia el trial integrado. Devuelve (éxito, mensaje).
     /// </summary>
-    Task<(bool Ok, string Message)> StartTrialAsync(CancellationToken ct = default);
+    Task<(bool ok, string? error)> StartTrialAsync(CancellationToken ct = default);
 
     /// <summary>
     /// Rescata el <c>TrialStartedAt</c> desde el marcador por máquina cuando la BD no lo conoce.
@@ -85,5 +85,5 @@ public interface ILicenseService
     /// Indica si el binding de la licencia se ha desviado del hardware actual.
     /// <see langword="null"/> = no conocido.
     /// </summary>
-    Task<bool?> IsBindingDriftedAsync(CancellationToken ct = default);
+    Task<bool> IsBindingDriftedAsync(CancellationToken ct = default);
 }

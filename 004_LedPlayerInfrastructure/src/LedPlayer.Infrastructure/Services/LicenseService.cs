@@ -160,7 +160,7 @@ public class LicenseService : ILicenseService
 
     private static LicenseKind TierToKind(string tier) => tier switch
     {
-        "master" => LicenseKind.Master,
+        "master" => LicenseKind.MasterWithBackup,
         "backup" => LicenseKind.Backup,
         _ => LicenseKind.Standard
     };
@@ -364,11 +364,11 @@ public class LicenseService : ILicenseService
         if (!string.IsNullOrEmpty(state.LicenseKey) && state.LicenseKey.Contains('.'))
         {
             var r = LicenseToken.Verify(state.LicenseKey, _fingerprint.GetAcceptableFingerprints(), _keyRing.Keys, DateTimeOffset.UtcNow, null); // C4
-            return r.Ok && r.Payload is { } p && (p.trial || TierToKind(p.tier) == LicenseKind.Master);
+            return r.Ok && r.Payload is { } p && (p.trial || TierToKind(p.tier) == LicenseKind.MasterWithBackup);
         }
 
         // legacy key — Kind snapshot in LicenseState
-        return state.Kind == LicenseKind.Master;
+        return state.Kind == LicenseKind.MasterWithBackup;
     }
 
     public string MintBackupKey(string slaveFingerprint)
@@ -387,7 +387,7 @@ public class LicenseService : ILicenseService
     private static readonly Dictionary<string, LicenseKind> Prefixes = new(StringComparer.Ordinal)
     {
         ["LDPS"] = LicenseKind.Standard,
-        ["LDPM"] = LicenseKind.Master,
+        ["LDPM"] = LicenseKind.MasterWithBackup,
         ["LDPB"] = LicenseKind.Backup
     };
 
@@ -395,7 +395,7 @@ public class LicenseService : ILicenseService
 
     private static string PrefixFor(LicenseKind k) => k switch
     {
-        LicenseKind.Master => "LDPM",
+        LicenseKind.MasterWithBackup => "LDPM",
         LicenseKind.Backup => "LDPB",
         _ => "LDPS"
     };

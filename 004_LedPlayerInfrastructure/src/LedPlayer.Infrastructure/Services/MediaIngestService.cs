@@ -160,7 +160,7 @@ public class MediaIngestService
     private async Task<(int? w, int? h)> ComputeTargetSizeAsync(int origWidth, int origHeight, CancellationToken ct)
     {
         var perim = await _db.PerimeterConfigs.AsNoTracking()
-            .Where(c => c.Kind == PerimeterKind.Fill).OrderBy(c => c.Id).FirstOrDefaultAsync(ct);
+            .Where(c => c.Kind == PerimeterKind.Field).OrderBy(c => c.Id).FirstOrDefaultAsync(ct);
         if (perim is null) return (null, null);
         if (perim.CabinetWidthPx <= 0 || perim.CabinetHeightPx <= 0 || origHeight <= 0) return (null, null);
 
@@ -232,7 +232,7 @@ public class MediaIngestService
             normName = asset.Sha256 + "_fit" + Path.GetExtension(asset.StoredFileName);
             var normPath = _storage.NormalizedPath(normName);
             await _ffmpeg.NormalizeImageAsync(input, normPath,
-                asset.WidthPx, asset.HeightPx, watermark: true, ct);
+                asset.WidthPx, asset.HeightPx, addDemoWatermark: true, ct);
             asset.NormalizedFileName = normName;
             await _ffmpeg.GenerateThumbnailAsync(normPath, thumbPath, 0.0, 320, ct);
         }
@@ -306,7 +306,7 @@ public class MediaIngestService
             return 0;
         }
 
-        var cfg = await _db.PerimeterConfigs.AsNoTracking().Where(c => c.Kind == PerimeterKind.Fill).OrderBy(c => c.Id).FirstOrDefaultAsync(ct);
+        var cfg = await _db.PerimeterConfigs.AsNoTracking().Where(c => c.Kind == PerimeterKind.Field).OrderBy(c => c.Id).FirstOrDefaultAsync(ct);
         var fps = cfg?.TargetFps ?? 50;
 
         var staleIds = await _db.MediaAssets.AsNoTracking()

@@ -117,7 +117,7 @@ public partial class Campaigns : IDisposable
     {
         campFormAdvId = a.Id;
         editingCampId = null;
-        campDraft = new Campaign { AdvertiserId = a.Id, IsActive = true, QuotaKind = QuotaKind.Airtime };
+        campDraft = new Campaign { AdvertiserId = a.Id, IsActive = true, QuotaKind = QuotaKind.AirtimeSeconds };
         campStart = null; campEnd = null;
     }
 
@@ -236,7 +236,7 @@ public partial class Campaigns : IDisposable
 
     private string QuotaKindLabel(QuotaKind k) => k switch
     {
-        QuotaKind.Airtime => L.T("campaigns.quota_airtime"),
+        QuotaKind.AirtimeSeconds => L.T("campaigns.quota_airtime"),
         QuotaKind.Plays => L.T("campaigns.quota_plays"),
         _ => L.T("campaigns.quota_none"),
     };

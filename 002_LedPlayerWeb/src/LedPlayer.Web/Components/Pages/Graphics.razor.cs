@@ -58,7 +58,7 @@ public partial class Graphics : ComponentBase
         var ids = presets.Where(p => p.LastMediaAssetId != null).Select(p => p.LastMediaAssetId!.Value).ToList();
         assets = await Db.MediaAssets.AsNoTracking().Where(a => ids.Contains(a.Id)).ToDictionaryAsync(a => a.Id);
         backgroundImages = await Db.MediaAssets.AsNoTracking()
-            .Where(a => a.Kind == MediaKind.BackgroundImage)
+            .Where(a => a.Kind == MediaKind.Image)
             .OrderBy(a => a.OriginalFileName).ToListAsync();
 
         // B1 banner boyutu, varsayılan ön ayarla GraphicAssetService'ten çözülür

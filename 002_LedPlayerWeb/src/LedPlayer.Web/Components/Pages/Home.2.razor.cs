@@ -23,7 +23,7 @@ namespace LedPlayer.Web.Components.Pages
                 : playlists.Where(p => p.PerimeterConfigId == targetId).ToList();
         // Birincil bölge: ilk periferik bölge, yoksa ilk bölge.
         private int? PrimaryRegionId =>
-            (displays.FirstOrDefault(d => d.Kind == PerimeterKind.Peripheral)
+            (displays.FirstOrDefault(d => d.Kind == PerimeterKind.Field)
                  ?? displays.FirstOrDefault())?.Id;
         private List<Playlist> shortcuts  => RegionPlaylists.Where(p => p.IsShortcut).ToList();
         private List<Playlist> quickActions => RegionPlaylists.Where(p => p.IsQuickAction).ToList();
@@ -290,7 +290,7 @@ namespace LedPlayer.Web.Components.Pages
                 : displays.Where(d => PlayerState.PreloadFor(d.Id)?.Ready ?? false).ToList();
 
         private string DisplayLabel(PerimeterConfig d)
-            => d.Kind == PerimeterKind.Peripheral ? d.Name + " (" + L.T("setup.kind_field") + ")" : d.Name;
+            => d.Kind == PerimeterKind.Field ? d.Name + " (" + L.T("setup.kind_field") + ")" : d.Name;
 
         // Hedef bölgenin ticker segmentleri (Order sırasıyla) — hedef ticker'ın
         // hangi alanda aktığı buradan okunur.
@@ -305,10 +305,10 @@ namespace LedPlayer.Web.Components.Pages
         {
             var pos = s.Position switch
             {
-                SegmentPosition.Front => L.T("setup.pos_front"),
-                SegmentPosition.Back  => L.T("setup.pos_back"),
-                SegmentPosition.Left  => L.T("setup.pos_left"),
-                SegmentPosition.Right => L.T("setup.pos_right"),
+                SegmentPosition.FrontLong => L.T("setup.pos_front"),
+                SegmentPosition.BackLong  => L.T("setup.pos_back"),
+                SegmentPosition.LeftShort  => L.T("setup.pos_left"),
+                SegmentPosition.RightShort => L.T("setup.pos_right"),
                 _                     => (string?)null
             };
             if (!string.IsNullOrWhiteSpace(s.Label) && pos is not null)

@@ -230,7 +230,7 @@ public partial class Home : ComponentBase, IDisposable
             var live = (int)Math.Max(0, (DateTimeOffset.UtcNow - since).TotalSeconds);
             total += live;
         }
-        var show = l.MatchDirection == MatchTimerDirection.Down
+        var show = l.MatchDirection == MatchTimerDirection.CountDown
             ? Math.Max(0, l.MatchStartSeconds - total)
             : l.MatchStartSeconds + total;
         if (show < 0) { show = 0; }
@@ -261,7 +261,7 @@ public partial class Home : ComponentBase, IDisposable
         if (l is null) { lockSettingsId = null; return; }
 
         if (!string.IsNullOrWhiteSpace(lockFormName)) { l.Name = lockFormName.Trim(); }
-        if (l.Kind == PanelLockKind.MatchClock)
+        if (l.Kind == PanelLockKind.MatchTimer)
         {
             l.MatchStartSeconds = (int.TryParse(lockFormMin, out var mi) ? Math.Max(0, mi) : 0) * 60
                                   + (int.TryParse(lockFormSec, out var si) ? Math.Max(0, si) : 0);
@@ -270,7 +270,7 @@ public partial class Home : ComponentBase, IDisposable
         }
         await Db.SaveChangesAsync();
         SysLog.Info(SystemLogCategory.Playout, "log.lock_updated",
-            $"#{l.Id} \"{l.Name}\" ({l.Kind})" + (l.Kind == PanelLockKind.MatchClock ? $" · başlangıç {l.MatchStartSeconds / 60:00}:{l.MatchStartSeconds % 60:00}" : ""));
+            $"#{l.Id} \"{l.Name}\" ({l.Kind})" + (l.Kind == PanelLockKind.MatchTimer ? $" · başlangıç {l.MatchStartSeconds / 60:00}:{l.MatchStartSeconds % 60:00}" : ""));
         lockSettingsId = null;
         await ReloadLocks();
         await BroadcastAndFlash(id);
@@ -324,7 +324,7 @@ public partial class Home : ComponentBase, IDisposable
     async Task MatchStart(int id)
     {
         var l = await Db.PanelLocks.FindAsync(id);
-        if (l is null || l.Kind != PanelLockKind.MatchClock) { return; }
+        if (l is null || l.Kind != PanelLockKind.MatchTimer) { return; }
         if (l.MatchRunningSince is not null) { return; }
         l.MatchRunningSince = DateTimeOffset.UtcNow;
         await Db.SaveChangesAsync();
@@ -336,7 +336,7 @@ public partial class Home : ComponentBase, IDisposable
     async Task MatchPause(int id)
     {
         var l = await Db.PanelLocks.FindAsync(id);
-        if (l is null || l.Kind != PanelLockKind.MatchClock) { return; }
+        if (l is null || l.Kind != PanelLockKind.MatchTimer) { return; }
         if (l.MatchRunningSince is not { } since) { return; }
         var sec = (int)Math.Max(0, (DateTimeOffset.UtcNow - since).TotalSeconds);
         l.MatchAccumulatedSeconds += sec;
@@ -350,7 +350,7 @@ public partial class Home : ComponentBase, IDisposable
     async Task MatchReset(int id)
     {
         var l = await Db.PanelLocks.FindAsync(id);
-        if (l is null || l.Kind != PanelLockKind.MatchClock) { return; }
+        if (l is null || l.Kind != PanelLockKind.MatchTimer) { return; }
         l.MatchAccumulatedSeconds = 0;
         l.MatchRunningSince = null;
         await Db.SaveChangesAsync();
@@ -363,7 +363,7 @@ public partial class Home : ComponentBase, IDisposable
     {
         if (string.IsNullOrWhiteSpace(mmss)) { return; }
         var l = await Db.PanelLocks.FindAsync(id);
-        if (l is null || l.Kind != PanelLockKind.MatchClock) { return; }
+        if (l is null || l.Kind != PanelLockKind.MatchTimer) { return; }
         var parts = mmss.Trim().Split(':');
         int total = 0;
         if (parts.Length == 2 && int.TryParse(parts[0], out var m) && int.TryParse(parts[1], out var s))
@@ -376,7 +376,7 @@ public partial class Home : ComponentBase, IDisposable
         }
         else { return; }
 
-        if (l.MatchDirection == MatchTimerDirection.Down)
+        if (l.MatchDirection == MatchTimerDirection.CountDown)
         {
             l.MatchAccumulatedSeconds = Math.Max(0, l.MatchStartSeconds - total);
         }

@@ -36,7 +36,7 @@ public partial class License : ComponentBase, IDisposable
     private bool bindingDrifted;
     private string? rebindQr;
 
-    private LicenseKind licenseKind = LicenseKind.None;
+    private LicenseKind licenseKind = LicenseKind.Standard;
     private bool masterPlanKnown;
     private bool startingTrial;
     private string? trialError;
@@ -69,8 +69,8 @@ public partial class License : ComponentBase, IDisposable
     // Kaynağın gücü rozet renginde.
     private static string StrengthCss(string source) => MachineIdSource.StrengthOf(source) switch
     {
-        MachineIdStrength.Content => "bg-success",
-        MachineIdStrength.Firm => "bg-secondary",
+        MachineIdStrength.Hardware => "bg-success",
+        MachineIdStrength.Install => "bg-secondary",
         _ => "bg-warning text-dark",
     };
 

@@ -38,7 +38,7 @@ public class Playlists : ComponentBase, IAsyncDisposable
     {
         get
         {
-            var c = allConfigs.FirstOrDefault(c => c.Kind == PerimeterKind.Perimeter) ?? allConfigs.FirstOrDefault();
+            var c = allConfigs.FirstOrDefault(c => c.Kind == PerimeterKind.Field) ?? allConfigs.FirstOrDefault();
             return c?.Id;
         }
     }

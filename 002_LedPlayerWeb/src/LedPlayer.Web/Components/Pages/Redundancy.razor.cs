@@ -34,7 +34,7 @@ public class Redundancy : ComponentBase, IDisposable
     private Timer? _timer;
 
     private AppConfig _cfg = new() { Id = 1 };
-    private RedundancyRole _role = RedundancyRole.Alone;
+    private RedundancyRole _role = RedundancyRole.Standalone;
     private string? _masterAddress;
     private string? _secret;
     private string? _msg;
@@ -143,7 +143,7 @@ public class Redundancy : ComponentBase, IDisposable
 
         builder.OpenElement(42, "div");
         builder.AddAttribute(43, "class", "card-body");
-        BuildRoleOption(builder, 44, RedundancyRole.Alone, "role-standalone", "form-check", "red.role_standalone", "red.role_standalone_help");
+        BuildRoleOption(builder, 44, RedundancyRole.Standalone, "role-standalone", "form-check", "red.role_standalone", "red.role_standalone_help");
         BuildRoleOption(builder, 63, RedundancyRole.Master, "role-master", "form-check mt-2", "red.role_master", "red.role_master_help");
         BuildRoleOption(builder, 82, RedundancyRole.Slave, "role-slave", "form-check mt-2", "red.role_slave", "red.role_slave_help");
         builder.CloseElement();
@@ -829,7 +829,7 @@ public class Redundancy : ComponentBase, IDisposable
 
         if (role == RedundancyRole.Master && string.IsNullOrEmpty(_secret))
             _secret = RedundancyCrypto.NewSecret();
-        if (role == RedundancyRole.Alone) { _masterAddress = null; _secret = null; }
+        if (role == RedundancyRole.Standalone) { _masterAddress = null; _secret = null; }
 
         await Save();
     }

@@ -630,7 +630,7 @@ public class Scenes : ComponentBase, IAsyncDisposable
                 builder.AddContent(360, L.T("scenes.pinned_badge"));
                 builder.CloseElement();
             }
-            if (media is not null && media.Kind == MediaKind.Live)
+            if (media is not null && media.Kind == MediaKind.LiveStream)
             {
                 builder.OpenElement(361, "span");
                 builder.AddAttribute(362, "class", "lp-chip lp-chip-qa shrink-0");
@@ -1140,7 +1140,7 @@ public class Scenes : ComponentBase, IAsyncDisposable
 
     private string SegName(Segment s)
     {
-        var d = s.Position switch { SegmentPosition.Front => L.T("setup.pos_front"), SegmentPosition.Back => L.T("setup.pos_back"), SegmentPosition.Left => L.T("setup.pos_left"), SegmentPosition.Right => L.T("setup.pos_right"), _ => null };
+        var d = s.Position switch { SegmentPosition.FrontLong => L.T("setup.pos_front"), SegmentPosition.BackLong => L.T("setup.pos_back"), SegmentPosition.LeftShort => L.T("setup.pos_left"), SegmentPosition.RightShort => L.T("setup.pos_right"), _ => null };
         return string.IsNullOrWhiteSpace(s.Label) ? (d ?? "") : s.Label!;
     }
 
@@ -1694,7 +1694,7 @@ public class Scenes : ComponentBase, IAsyncDisposable
     private (string Css, string Label, string Tip)? FitBadge(MediaAsset? m)
     {
         if (m is null || config is null) return null;
-        if (m.Kind == MediaKind.Live) return null;
+        if (m.Kind == MediaKind.LiveStream) return null;
         if (config.CabinetWidthPx > 0 && m.WidthPx % config.CabinetWidthPx != 0)
             return ("lp-chip-qa", L.T("scenes.fit_width_bad"), L.T("scenes.fit_width_bad_tip"));
         if (m.HeightPx != config.CabinetHeightPx)

@@ -32,15 +32,15 @@ public partial class Schedule : ComponentBase, IDisposable
 
     private static readonly (ScheduleDays Flag, string Key)[] DayChips =
     {
-        (ScheduleDays.Monday, "schedule.d_mon"), (ScheduleDays.Tuesday, "schedule.d_tue"),
-        (ScheduleDays.Wednesday, "schedule.d_wed"), (ScheduleDays.Thursday, "schedule.d_thu"),
-        (ScheduleDays.Friday, "schedule.d_fri"), (ScheduleDays.Saturday, "schedule.d_sat"),
-        (ScheduleDays.Sunday, "schedule.d_sun"),
+        (ScheduleDays.Mon, "schedule.d_mon"), (ScheduleDays.Tue, "schedule.d_tue"),
+        (ScheduleDays.Wed, "schedule.d_wed"), (ScheduleDays.Thu, "schedule.d_thu"),
+        (ScheduleDays.Fri, "schedule.d_fri"), (ScheduleDays.Sat, "schedule.d_sat"),
+        (ScheduleDays.Sun, "schedule.d_sun"),
     };
 
     /// <summary>Main zone, else the first zone.</summary>
     private int? PrimaryZoneId =>
-        (zones.FirstOrDefault(z => z.Kind == PerimeterKind.Main) ?? zones.FirstOrDefault())?.Id;
+        (zones.FirstOrDefault(z => z.Kind == PerimeterKind.Field) ?? zones.FirstOrDefault())?.Id;
 
     /// <summary>Multi-zone off → only the primary zone. Multi-zone on → all zones.</summary>
     private IEnumerable<PerimeterConfig> DisplayZones =>
@@ -81,7 +81,7 @@ public partial class Schedule : ComponentBase, IDisposable
         draft = new ScheduleRule
         {
             PerimeterConfigId =
-                (zones.FirstOrDefault(z => z.Kind == PerimeterKind.Main) ?? zones.FirstOrDefault())?.Id ?? 0,
+                (zones.FirstOrDefault(z => z.Kind == PerimeterKind.Field) ?? zones.FirstOrDefault())?.Id ?? 0,
             PlaylistId = playlists.FirstOrDefault()?.Id ?? 0,
             Days = ScheduleDays.All,
             Priority = 0,

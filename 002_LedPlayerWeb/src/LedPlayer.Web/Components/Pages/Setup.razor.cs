@@ -74,9 +74,9 @@ public partial class Setup : ComponentBase, IDisposable
     private async Task RefreshTabs()
     {
         fieldConfigExists = await Db.PerimeterConfigs.AsNoTracking()
-            .AnyAsync(c => c.Kind == PerimeterKind.FieldPerimeter);
+            .AnyAsync(c => c.Kind == PerimeterKind.Field);
         sections = await Db.PerimeterConfigs.AsNoTracking()
-            .Where(c => c.Kind == PerimeterKind.SectionPerimeter)
+            .Where(c => c.Kind == PerimeterKind.Section)
             .OrderBy(c => c.Id).ToListAsync();
         allConfigs = await Db.PerimeterConfigs.AsNoTracking()
             .Include(c => c.Segments).OrderBy(c => c.Kind).ThenBy(c => c.Id).ToListAsync();
@@ -87,7 +87,7 @@ public partial class Setup : ComponentBase, IDisposable
     {
         PerimeterConfig? loaded = IsFieldActive
             ? await Db.PerimeterConfigs.Include(c => c.Segments)
-                .Where(c => c.Kind == PerimeterKind.FieldPerimeter).OrderBy(c => c.Id).FirstOrDefaultAsync()
+                .Where(c => c.Kind == PerimeterKind.Field).OrderBy(c => c.Id).FirstOrDefaultAsync()
             : await Db.PerimeterConfigs.Include(c => c.Segments)
                 .Where(c => c.Id == activeSectionId).FirstOrDefaultAsync();
         if (loaded is not null)
@@ -126,11 +126,11 @@ public partial class Setup : ComponentBase, IDisposable
     {
         model = new PerimeterConfig
         {
-            Name = L.T("setup.kind_field"), Kind = PerimeterKind.FieldPerimeter
+            Name = L.T("setup.kind_field"), Kind = PerimeterKind.Field
         };
         model.Segments.Add(new Segment
         {
-            Order = 0, Label = "Front", CabinetCount = 50, Position = SegmentPosition.Front
+            Order = 0, Label = "Front", CabinetCount = 50, Position = SegmentPosition.FrontLong
         });
         blindText = null;
         errorMessage = null;
@@ -161,7 +161,7 @@ public partial class Setup : ComponentBase, IDisposable
         string name = newSectionName.Trim();
         PerimeterConfig section = new()
         {
-            Name = name, Kind = PerimeterKind.SectionPerimeter,
+            Name = name, Kind = PerimeterKind.Section,
             CabinetWidthPx = 192, CabinetHeightPx = 96
         };
         section.Segments.Add(new Segment
@@ -263,7 +263,7 @@ public partial class Setup : ComponentBase, IDisposable
         }
         model.BlindCabinets = blindSet.Count == 0 ? null : CabinetGrid.FormatBlind(blindSet);
         blindText = model.BlindCabinets; // normalize (ör. "11,3,3" → "3,11")
-        model.Kind = IsFieldActive ? PerimeterKind.FieldPerimeter : PerimeterKind.SectionPerimeter;
+        model.Kind = IsFieldActive ? PerimeterKind.Field : PerimeterKind.Section;
         if (!IsFieldActive)
             foreach (Segment seg in model.Segments) seg.Position = SegmentPosition.Custom;
 

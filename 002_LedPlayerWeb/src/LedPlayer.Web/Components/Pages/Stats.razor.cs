@@ -374,7 +374,7 @@ public class Stats : ComponentBase, IDisposable
 
         totalEvents = events.Count;
         playlistStarts = events.Count(e => e.Type == PlaybackEventType.PlaylistStart);
-        qaStarts = events.Count(e => e.Type == PlaybackEventType.QAStart);
+        qaStarts = events.Count(e => e.Type == PlaybackEventType.QuickActionStart);
         sceneStarts = events.Count(e => e.Type == PlaybackEventType.SceneStart);
 
         var playlists = await Db.Playlists.AsNoTracking().ToDictionaryAsync(p => p.Id, p => p);
@@ -390,7 +390,7 @@ public class Stats : ComponentBase, IDisposable
             .ToList();
 
         topQAs = events
-            .Where(e => e.Type == PlaybackEventType.QAStart && e.PlaylistId.HasValue)
+            .Where(e => e.Type == PlaybackEventType.QuickActionStart && e.PlaylistId.HasValue)
             .GroupBy(e => e.PlaylistId!.Value)
             .Select(g => new TopQARow(
                 playlists.TryGetValue(g.Key, out var p) ? p.Name : $"#{g.Key} {L.T("stats.deleted")}",

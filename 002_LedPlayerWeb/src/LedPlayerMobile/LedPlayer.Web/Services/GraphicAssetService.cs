@@ -98,7 +98,7 @@ public sealed class GraphicAssetService
             var licensed = await _license.IsLicensedAsync(ct);
             var watermark = !licensed;
             if (watermark)
-                await _ffmpeg.NormalizeImageAsync(storedPath, _storage.NormalizedPath(storedName), w, h, watermark: true, ct: ct);
+                await _ffmpeg.NormalizeImageAsync(storedPath, _storage.NormalizedPath(storedName), w, h, addDemoWatermark: true, ct: ct);
 
             var thumbName = Path.ChangeExtension(storedName, null) + "_thumb.jpg";
             await _ffmpeg.GenerateThumbnailAsync(ResolveServedPath(storedName), _storage.ThumbnailPath(thumbName), 0, 320, ct);
@@ -148,7 +148,7 @@ public sealed class GraphicAssetService
         if (preset.WidthPx > 0 && preset.HeightPx > 0) return (preset.WidthPx, preset.HeightPx);
 
         var layout = await _db.PerimeterConfigs.AsNoTracking().Include(c => c.Segments)
-            .Where(c => c.Kind == PerimeterKind.LayoutSetup).OrderBy(c => c.Id).FirstOrDefaultAsync(ct);
+            .Where(c => c.Kind == PerimeterKind.Field).OrderBy(c => c.Id).FirstOrDefaultAsync(ct);
         var modW = layout?.CabinetWidthPx > 0 ? layout!.CabinetWidthPx : 256;
         var modH = layout?.CabinetHeightPx > 0 ? layout!.CabinetHeightPx : 128;
         var cols = layout is null ? 0 : layout.Segments.Sum(s => s.CabinetCount);

@@ -31,7 +31,7 @@ public partial class Media : IDisposable
         (mediaFilter == "all"
          || (mediaFilter == "video" && a.Kind == MediaKind.Video)
          || (mediaFilter == "image" && a.Kind == MediaKind.Image)
-         || (mediaFilter == "live" && a.Kind == MediaKind.Stream)
+         || (mediaFilter == "live" && a.Kind == MediaKind.LiveStream)
          || (mediaFilter == "html" && a.Kind == MediaKind.Html))
         && (string.IsNullOrWhiteSpace(mediaSearch)
             || a.OriginalFileName.Contains(mediaSearch.Trim(), StringComparison.OrdinalIgnoreCase)));
@@ -48,7 +48,7 @@ public partial class Media : IDisposable
     // (MP4/AVI/JPG/PNG/GIF/BMP), uzantı yoksa «VIDEO/IMG».
     private string FormatBadge(MediaAsset a)
     {
-        if (a.Kind == MediaKind.Stream) return "LIVE";
+        if (a.Kind == MediaKind.LiveStream) return "LIVE";
         if (a.Kind == MediaKind.Html) return "HTML";
         var extension = Path.GetExtension(a.OriginalFileName).TrimStart('.').ToUpperInvariant();
         if (!string.IsNullOrEmpty(extension)) return extension;
@@ -122,7 +122,7 @@ public partial class Media : IDisposable
             StoredFileName = "",
             NormalizedFileName = "",
             Sha256 = "",
-            Kind = MediaKind.Stream,
+            Kind = MediaKind.LiveStream,
             WidthPx = bandW,
             HeightPx = bandH,
             DurationSeconds = 0,
@@ -255,7 +255,7 @@ public partial class Media : IDisposable
     private void OpenPreview(MediaAsset a)
     {
         if (!a.NormalizationCompleted) return;
-        if (a.Kind == MediaKind.Stream) return;
+        if (a.Kind == MediaKind.LiveStream) return;
         previewAsset = a;
     }
 
@@ -265,7 +265,7 @@ public partial class Media : IDisposable
     {
         assets = await Db.MediaAssets.AsNoTracking().OrderByDescending(a => a.UploadedAt).ToListAsync();
         config = await Db.PerimeterConfigs.AsNoTracking()
-            .Where(c => c.Kind == InfoBarKind.ExternalLed).OrderBy(c => c.Id)
+            .Where(c => c.Kind == PerimeterKind.Field).OrderBy(c => c.Id)
             .FirstOrDefaultAsync();
         var pending = assets.Count(a => !a.NormalizationCompleted);
         if (pending > 0) prepFinished = false; // yeni hazırlık → «hazır» şeridini gizle
@@ -313,7 +313,7 @@ public partial class Media : IDisposable
                 {
                     await using var stream = file.OpenReadStream(500L * 1024 * 1024);
                     var (asset, outcome) = await Ingest.IngestAsync(stream, file.Name, fps, autoFitToPanel);
-                    if (outcome == IngestOutcome.DuplicateSameTemplate)
+                    if (outcome == IngestOutcome.DuplicateUnchanged)
                     { dupCount++; uploadInfos.Add(string.Format(L.T("media.dup_same"), file.Name, asset.OriginalFileName)); }
                     else if (outcome == IngestOutcome.DuplicateRenormalized)
                     { dupCount++; uploadInfos.Add(string.Format(L.T("media.dup_renorm"), file.Name, asset.OriginalFileName)); }

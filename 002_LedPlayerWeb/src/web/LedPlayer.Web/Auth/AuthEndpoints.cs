@@ -48,9 +48,9 @@ public static class AuthEndpoints
         {
             var err = result switch
             {
-                RegisterResult.BadEmail => "email",
-                RegisterResult.BadPassword => "password",
-                RegisterResult.Taken => "taken",
+                RegisterResult.InvalidEmail => "email",
+                RegisterResult.WeakPassword => "password",
+                RegisterResult.EmailTaken => "taken",
                 _ => "unknown"
             };
             return Results.Redirect("/welcome?err=" + err);
@@ -107,9 +107,9 @@ public static class AuthEndpoints
         {
             var err = result switch
             {
-                RegisterResult.BadEmail => "email",
-                RegisterResult.BadPassword => "password",
-                RegisterResult.Taken => "taken",
+                RegisterResult.InvalidEmail => "email",
+                RegisterResult.WeakPassword => "password",
+                RegisterResult.EmailTaken => "taken",
                 _ => "unknown"
             };
             return Results.Redirect("/security?err=" + err);
@@ -152,7 +152,7 @@ public static class AuthEndpoints
         {
             ChangePasswordResult.Ok         => Results.Redirect("/security?ok=changed"),
             ChangePasswordResult.BadCurrent => Results.Redirect("/security?err=current"),
-            ChangePasswordResult.BadPassword => Results.Redirect("/security?err=password"),
+            ChangePasswordResult.WeakPassword => Results.Redirect("/security?err=password"),
             _ => Results.Redirect("/security?err=unknown")
         };
     }
@@ -211,11 +211,11 @@ public static class AuthEndpoints
         return result switch
         {
             RegisterResult.Ok => Results.Redirect($"/login?info=registered&email={Uri.EscapeDataString(email)}"),
-            RegisterResult.MailFailed => Results.Redirect($"/login?info=registered_nomail&email={Uri.EscapeDataString(email)}"),
-            RegisterResult.Taken => Results.Redirect("/register?err=taken"),
-            RegisterResult.BadEmail => Results.Redirect("/register?err=email"),
-            RegisterResult.BadPassword => Results.Redirect("/register?err=password"),
-            RegisterResult.BadOrg => Results.Redirect("/register?err=org"),
+            RegisterResult.EmailNotSent => Results.Redirect($"/login?info=registered_nomail&email={Uri.EscapeDataString(email)}"),
+            RegisterResult.EmailTaken => Results.Redirect("/register?err=taken"),
+            RegisterResult.InvalidEmail => Results.Redirect("/register?err=email"),
+            RegisterResult.WeakPassword => Results.Redirect("/register?err=password"),
+            RegisterResult.MissingOrgName => Results.Redirect("/register?err=org"),
             _ => Results.Redirect("/register?err=unknown"),
         };
     }

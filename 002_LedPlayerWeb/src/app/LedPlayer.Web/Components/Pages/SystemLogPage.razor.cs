@@ -466,7 +466,7 @@ public class SystemLogPage : ComponentBase, IDisposable
 
     private static string LevelChip(SystemLogLevel l) => l switch
     {
-        SystemLogLevel.Warn => "lp-chip-paused",
+        SystemLogLevel.Warning => "lp-chip-paused",
         SystemLogLevel.Error => "lp-chip-qa",
         _ => "lp-chip-neutral",
     };

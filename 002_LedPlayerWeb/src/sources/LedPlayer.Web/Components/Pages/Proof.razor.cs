@@ -67,9 +67,9 @@ namespace LedPlayer.Web.Components.Pages
             {
                 if (proof is null || proof.QuotaKind == LedPlayer.Domain.QuotaKind.None || proof.QuotaTarget <= 0)
                     return L.T("campaigns.no_quota");
-                string delivered = proof.QuotaKind == LedPlayer.Domain.QuotaKind.Repetitions
+                string delivered = proof.QuotaKind == LedPlayer.Domain.QuotaKind.Plays
                     ? proof.DeliveredForQuota.ToString("0") : FormatDur(proof.DeliveredForQuota);
-                string target = proof.QuotaKind == LedPlayer.Domain.QuotaKind.Repetitions
+                string target = proof.QuotaKind == LedPlayer.Domain.QuotaKind.Plays
                     ? proof.QuotaTarget.ToString() : FormatDur(proof.QuotaTarget);
                 return $"{delivered} / {target} ({proof.ProgressPct:0}%)";
             }

@@ -838,7 +838,7 @@ __builder.AddContent(257, L.T("locks.match_direction"));
             __builder.AddAttribute(264, "value", 
 #nullable restore
 #line (100,54)-(100,78) 23158 "..\..\src\LedPlayer.Web\Components\Pages\PanelLocks.razor"
-MatchTimerDirection.Up
+MatchTimerDirection.CountUp
 
 #line default
 #line hidden
@@ -857,7 +857,7 @@ __builder.AddContent(265, L.T("locks.match_dir_up"));
             __builder.AddAttribute(268, "value", 
 #nullable restore
 #line (101,54)-(101,80) 23232 "..\..\src\LedPlayer.Web\Components\Pages\PanelLocks.razor"
-MatchTimerDirection.Down
+MatchTimerDirection.CountDown
 
 #line default
 #line hidden
@@ -1445,7 +1445,7 @@ __builder.AddContent(405, l.ClockFormat ?? "HH:mm");
             ) + ";padding:2px 6px;border-radius:3px;");
 #nullable restore
 #line (168,48)-(169,37) 28204 "..\..\src\LedPlayer.Web\Components\Pages\PanelLocks.razor"
-__builder.AddContent(408, l.MatchDirection == MatchTimerDirection.Down ? "↓" : "↑");
+__builder.AddContent(408, l.MatchDirection == MatchTimerDirection.CountDown ? "↓" : "↑");
 
 #line default
 #line hidden
@@ -1630,7 +1630,7 @@ confirm = (global::LedPlayer.Web.Components.Shared.ConfirmDialog)__value;
         TextColor = "#ffffff",
         BgColor = "#000000",
         ClockFormat = "HH:mm",
-        MatchDirection = MatchTimerDirection.Up,
+        MatchDirection = MatchTimerDirection.CountUp,
         MatchStartSeconds = 0
     };
     private string editingName = "";
@@ -1655,7 +1655,7 @@ confirm = (global::LedPlayer.Web.Components.Shared.ConfirmDialog)__value;
     private async Task Refresh()
     {
         config = await Db.PerimeterConfigs.AsNoTracking().Include(c => c.Segments)
-            .Where(c => c.Kind == PerimeterKind.Outer).OrderBy(c => c.Id).FirstOrDefaultAsync();
+            .Where(c => c.Kind == PerimeterKind.Field).OrderBy(c => c.Id).FirstOrDefaultAsync();
         if (config == null) return;
         totalCabinets = config.Segments.Sum(s => s.CabinetCount);
 
@@ -1707,7 +1707,7 @@ confirm = (global::LedPlayer.Web.Components.Shared.ConfirmDialog)__value;
             TextColor = "#ffffff",
             BgColor = "#000000",
             ClockFormat = "HH:mm",
-            MatchDirection = MatchTimerDirection.Up,
+            MatchDirection = MatchTimerDirection.CountUp,
             MatchStartSeconds = 0
         };
     }

@@ -1,0 +1,12 @@
+namespace LedPlayer.Shared;
+
+public enum ApiError
+{
+    None,
+    Network,
+    Server,
+    Unauthorized,
+    PlayerOffline,
+    NotFound,
+    BadRequest,
+}

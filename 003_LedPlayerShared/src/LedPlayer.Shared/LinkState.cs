@@ -1,0 +1,9 @@
+namespace LedPlayer.Shared;
+
+public enum LinkState
+{
+    Disconnected,
+    Connecting,
+    Live,
+    Polling,
+}

@@ -1,0 +1,8 @@
+namespace LedPlayer.Infrastructure.Services;
+
+public enum IngestOutcome
+{
+    Created,
+    DuplicateUnchanged,
+    DuplicateRenormalized,
+}
