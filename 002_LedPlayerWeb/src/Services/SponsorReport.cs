@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using LedPlayer.Infrastructure.Data;
-using LedPlayer.Infrastructure.Data.Entities;
 using Microsoft.EntityFrameworkCore;
 
 namespace LedPlayer.Web.Services;

@@ -176,7 +176,7 @@ public static class PlayerApi
             media,
             locks,
             demo,
-            licensed,
+            tampered,
             demoReason));
     }
 

@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using LedPlayer.Domain.Enums;
-using LedPlayer.Domain.Models;
 
 namespace LedPlayer.Web.Api;
 

@@ -59,7 +59,7 @@ public sealed class LicenseWatchdogService : BackgroundService
                 // DEĞİŞİMİ aşağıda ayrı bir olay olarak kaydedilir.
                 _syslog.Log(SystemLogCategory.License,
                     licensed && !cap.OverPanelCapacity ? SystemLogLevel.Info : SystemLogLevel.Warning,
-                    "log.license_checked", state, dedupe: TimeSpan.FromHours(6));
+                    "log.license_checked", state, throttle: TimeSpan.FromHours(6));
 
                 // Lisansın mühürlü olduğu makine bileşeni artık okunamıyorsa
                 // uyar: uygulama yeniden başlatılırsa lisans düşer.
@@ -71,7 +71,7 @@ public sealed class LicenseWatchdogService : BackgroundService
                     _syslog.Error(SystemLogCategory.License, "log.license_binding_drift",
                         $"lisans {binding.BoundSource} bileşenine mühürlü ({binding.BoundFingerprint}) ama o bileşen artık yok — " +
                         "UYGULAMA YENİDEN BAŞLATILIRSA LİSANS DÜŞER. Lisans sayfasından yenileyin.",
-                        dedupe: TimeSpan.FromHours(1));
+                        throttle: TimeSpan.FromHours(1));
                 }
 
                 if (_lastLicensed is { } previous && previous != licensed)

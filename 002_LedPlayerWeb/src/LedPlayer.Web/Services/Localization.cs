@@ -82,7 +82,8 @@ namespace LedPlayer.Web.Services
             ["home.cta.devices"] = "Cihazları Gör",
         };
 
-        private static readonly Dictionary<string, string> EnStrings = new()
+        // Sayfa metinleri Localization.En.cs'de; burada kalanlar onlara eklenir.
+        private static readonly Dictionary<string, string> EnStrings = new(EnPageStrings())
         {
             ["nav.home"] = "Home",
             ["nav.deploy"] = "Latest Deploy",

@@ -76,7 +76,7 @@ public static class SponsorReportBuilder
                         Playlist: playlistName,
                         Kind: m?.Kind.ToString() ?? "",
                         Repetitions: mediaRep,
-                        Timestamp: ev.Timestamp,
+                        TimestampUtc: ev.Timestamp,
                         DurationSec: dur));
                 }
                 continue;
@@ -91,7 +91,7 @@ public static class SponsorReportBuilder
                 Playlist: playlistName,
                 Kind: "",
                 Repetitions: 1,
-                Timestamp: ev.Timestamp,
+                TimestampUtc: ev.Timestamp,
                 DurationSec: dur));
         }
 
@@ -122,10 +122,10 @@ public static class SponsorReportBuilder
                 MediaId: g.Key.MediaId,
                 SceneId: g.Key.SceneId,
                 Scene: g.Key.Scene,
-                Repetitions: g.Max(r => r.Repetitions),
-                Apparizioni: g.Count(),
-                ExposureSec: g.Sum(r => r.DurationSec),
-                ExposureSecWithRepetitions: g.Sum(r => r.DurationSec * r.Repetitions)))
+                Reps: g.Max(r => r.Repetitions),
+                Plays: g.Count(),
+                TotalSec: g.Sum(r => r.DurationSec),
+                ExposureSec: g.Sum(r => r.DurationSec * r.Repetitions)))
             .OrderByDescending(r => r.ExposureSec)
             .ToList();
 

@@ -101,7 +101,7 @@ public partial class Campaigns : IDisposable
 
     private async Task DeleteAdvertiser(Advertiser a)
     {
-        var ok = await confirm.ShowAsync(string.Format(L.T("campaigns.del_adv_confirm"), a.Name), destructive: true);
+        var ok = await confirm.ShowAsync(string.Format(L.T("campaigns.del_adv_confirm"), a.Name), danger: true);
         if (!ok) return;
         var tracked = await Db.Advertisers.FindAsync(a.Id);
         if (tracked is null) return;
@@ -183,7 +183,7 @@ public partial class Campaigns : IDisposable
 
     private async Task DeleteCampaign(Campaign c)
     {
-        var ok = await confirm.ShowAsync(string.Format(L.T("campaigns.del_camp_confirm"), c.Name), destructive: true);
+        var ok = await confirm.ShowAsync(string.Format(L.T("campaigns.del_camp_confirm"), c.Name), danger: true);
         if (!ok) return;
         var tracked = await Db.Campaigns.FindAsync(c.Id);
         if (tracked is null) return;

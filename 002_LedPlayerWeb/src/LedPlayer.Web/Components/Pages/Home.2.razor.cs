@@ -63,7 +63,7 @@ namespace LedPlayer.Web.Components.Pages
         private List<int> LiveSceneDurations
             => LivePlaylist is { } lp
                ? lp.Items.OrderBy(i => i.Order)
-                         .Select(i => sceneInfo.GetValueOrDefault(i.SceneId).DurationSec).ToList()
+                         .Select(i => sceneInfo.GetValueOrDefault(i.SceneId).Secs).ToList()
                : new();
         // Sahne kalan süresi — player'ın SceneEndsAtMs değerinden, şu anki UTC zamanına göre.
         private double? SceneLeft

@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.JSInterop;
 
 namespace LedPlayer.Web.Components.Pages;
 
@@ -53,9 +54,9 @@ public partial class Home : ComponentBase, IDisposable
         {
             try
             {
-                var order = await Js.InvokeAsync<string?>("lpLayout.get", UiKeyOrder);
-                var size = await Js.InvokeAsync<string?>("lpLayout.get", UiKeySize);
-                var hidden = await Js.InvokeAsync<string?>("lpLayout.get", UiKeyHidden);
+                var order = await JS.InvokeAsync<string?>("lpLayout.get", UiKeyOrder);
+                var size = await JS.InvokeAsync<string?>("lpLayout.get", UiKeySize);
+                var hidden = await JS.InvokeAsync<string?>("lpLayout.get", UiKeyHidden);
                 ApplyLayoutStrings(order, size, hidden);
             }
             catch { }

@@ -8,7 +8,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace LedPlayer.Web.Components.Pages;
 
-[Route("/")]
 public partial class Home : ComponentBase, IDisposable
 {
     protected override async Task OnInitializedAsync()
@@ -26,7 +25,7 @@ public partial class Home : ComponentBase, IDisposable
             .OrderBy(c => c.Kind)
             .ThenBy(c => c.Id)
             .ToListAsync();
-        displayNames = displays.ToDictionary(c => c.Id, c => c.DisplayName);
+        displayNames = displays.ToDictionary(c => c.Id, c => c.Name);
         if (!FeatureFlags.MultiRegion)
         {
             targetId = PrimaryRegionId;

@@ -240,11 +240,11 @@ public partial class License : ComponentBase, IDisposable
         if (n == 0)
         {
             await confirm.ShowAsync(L.T("license.rerender_none"), title,
-                L.T("btn.close"), null, dangerous: false, cancellable: true);
+                L.T("btn.close"), null, danger: false, alert: true);
             return;
         }
         var msg = string.Format(L.T(licensed ? "license.rerender_msg" : "license.rerender_msg_demo"), n);
-        if (await confirm.ShowAsync(msg, title, L.T("license.rerender_goto_media"), L.T("btn.close"), dangerous: false, cancellable: false))
+        if (await confirm.ShowAsync(msg, title, L.T("license.rerender_goto_media"), L.T("btn.close"), danger: false, alert: false))
             Nav.NavigateTo("/media");
     }
 

@@ -301,7 +301,7 @@ public sealed class RedundancyHostedService : BackgroundService
         var withFiles = filesToo || _hotFilesToo;
         _hotFilesToo = false;
 
-        var r = await _sync.PullContentAsync(reason, overwrite: false, copyFiles: withFiles, ct: ct);
+        var r = await _sync.PullContentAsync(reason, waitForGate: false, checkFilesEvenIfUnchanged: withFiles, outerCt: ct);
         switch (r.Outcome)
         {
             case HotSyncOutcome.Applied:

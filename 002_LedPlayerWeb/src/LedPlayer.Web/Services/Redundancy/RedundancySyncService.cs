@@ -80,7 +80,7 @@ public sealed class RedundancySyncService
         p.ResultDetail = detail;
         p.Failed = failed;
         p.Cancelled = cancelled;
-        if (failed || cancelled) p.Step(resultKey, detail, err: true);
+        if (failed || cancelled) p.Step(resultKey, detail, error: true);
         else p.Step(resultKey, detail);
 
         Last = p;
@@ -828,7 +828,7 @@ finally
 
             p.FilesDone++;
             p.BytesDone += f.Size;
-            if (outcome is DownloadOutcome.HashMismatch or DownloadOutcome.Error) p.Step("red.st_hot_file_fail", f.Name, err: true);
+            if (outcome is DownloadOutcome.HashMismatch or DownloadOutcome.Error) p.Step("red.st_hot_file_fail", f.Name, error: true);
             switch (outcome)
             {
                 case DownloadOutcome.Ok:

@@ -54,7 +54,7 @@ namespace LedPlayer.Web.Components
             __builder.AddMarkupContent(31, "\n    ");
             __builder.OpenComponent<LedPlayer.Web.Components.Layout.ReconnectModal>(32);
             __builder.CloseComponent();
-            __builder.AddMarkupContent(33, "\n    <script src=\"lib/signalr/signalr.min.js\"></script>\n    ");
+            __builder.AddMarkupContent(33, "\n    <script src=\"lib/signalr/signalr.min.js\"></script>\n    <script src=\"js/app.js\"></script>\n    ");
             __builder.OpenElement(34, "script");
             __builder.AddAttribute(35, "src", Assets["_framework/blazor.web.js"]);
             __builder.CloseElement();

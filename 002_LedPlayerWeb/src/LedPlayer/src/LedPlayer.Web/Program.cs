@@ -25,6 +25,8 @@ if (args.Contains("--console"))
     NativeMethods.AllocConsole();
 
 var builder = WebApplication.CreateBuilder(args);
+// Static web assets (framework scripts, wwwroot) also when run from the build output, not only in Development.
+builder.WebHost.UseStaticWebAssets();
 
 if (!builder.Environment.IsDevelopment())
 {
@@ -117,7 +119,6 @@ builder.Services.AddScoped<DemoContentService>();
 builder.Services.AddSingleton<RedundancySyncService>();
 builder.Services.AddHostedService<RedundancyHostedService>();
 builder.Services.AddScoped<TakeoverService>();
-builder.Services.AddSingleton<SelfUrlService>();
 builder.Services.AddSingleton<ServerUrlService>();
 builder.Services.AddScoped<HtmlAssetService>();
 builder.Services.AddScoped<DataSourceService>();
@@ -256,7 +257,7 @@ _ = Task.Run(async () =>
     {
         using var scope = app.Services.CreateScope();
         var mediaIngest = scope.ServiceProvider.GetRequiredService<MediaIngestService>();
-        await mediaIngest.EnsureWatermarkConsistencyAsync();
+        await mediaIngest.EnsureWatermarkConsistencyAsync(force: false);
         await mediaIngest.RepairMissingThumbnailsAsync();
     }
     catch (Exception ex)

@@ -20,7 +20,7 @@ public sealed class GraphicAssetService
     private readonly FfmpegService _ffmpeg;
     private readonly ILicenseService _license;
     private readonly IEntitlementsService _entitlements;
-    private readonly SelfUrlService _self;
+    private readonly ServerUrlService _self;
     private readonly ILogger<GraphicAssetService> _log;
 
     public GraphicAssetService(
@@ -30,7 +30,7 @@ public sealed class GraphicAssetService
         FfmpegService ffmpeg,
         ILicenseService license,
         IEntitlementsService entitlements,
-        SelfUrlService self,
+        ServerUrlService self,
         ILogger<GraphicAssetService> log)
     {
         _db = db; _render = render; _storage = storage; _ffmpeg = ffmpeg;

@@ -207,7 +207,7 @@ public class PlayerHub : Hub
             .Select(m => new
             {
                 MediaId = m.MediaAssetId!.Value,
-                MediaName = m.MediaAsset!.Name ?? m.MediaAsset.OriginalFileName,
+                MediaName = m.MediaAsset!.OriginalFileName,
                 m.CampaignSchedule!.CampaignId,
                 CampaignName = m.CampaignSchedule.Campaign!.Name,
                 AdvertiserId = m.CampaignSchedule.Campaign!.AdvertiserId,

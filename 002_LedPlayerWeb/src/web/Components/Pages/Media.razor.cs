@@ -379,7 +379,7 @@ public partial class Media : IDisposable
         if (config == null) return;
         var ok = await confirm!.ShowAsync(
             string.Format(L.T("media.renorm_confirm_all"), assets.Count),
-            requireAck: true);
+            danger: true);
         if (!ok) return;
         renormError = null;
         bulkRenormRunning = true;
@@ -423,7 +423,7 @@ public partial class Media : IDisposable
         // Yanlış silmeyi engellemek için modal + onay kutusu — kullanıcı kasıtlı teyit vermeli.
         var ok = await confirm!.ShowAsync(
             string.Format(L.T("media.del_confirm"), a.OriginalFileName),
-            requireAck: true);
+            danger: true);
         if (!ok) return;
 
         deletingId = a.Id;

@@ -78,7 +78,7 @@ public partial class Home : ComponentBase, IDisposable
     private void OnContentSyncedHome(string reason) => InvokeAsync(async () =>
     {
         playlists = await Db.Playlists.AsNoTracking()
-            .OrderBy(p => p.SortOrder).ThenBy(p => p.Name).ToListAsync();
+            .OrderBy(p => p.PanelOrder).ThenBy(p => p.Name).ToListAsync();
         await SortOpenManager.RefreshIfSceneOpen(JS);
     });
 

@@ -45,7 +45,7 @@ public sealed class TakeoverService(
 
         try
         {
-            await sync.PullContentAsync("aynalamaya dönüş", force: true, reconcile: false, ct);
+            await sync.PullContentAsync("aynalamaya dönüş", waitForGate: true, checkFilesEvenIfUnchanged: false, outerCt: ct);
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex) { log.LogDebug(ex, "hot sync on resume failed"); }
