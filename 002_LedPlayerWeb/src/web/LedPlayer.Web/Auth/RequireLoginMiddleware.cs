@@ -15,7 +15,10 @@ public class RequireLoginMiddleware
         "/logout", "/auth/", "/help",
         "/api/player", "/api/redundancy", "/api/pair", "/api/control", "/api/app", "/hubs/player",
         "/media/", "/_blazor", "/_framework", "/_content", "/css/", "/js/", "/lib/",
-        "/bootstrap/", "/favicon", "/not-found", "/Error"
+        "/bootstrap/", "/favicon", "/not-found", "/Error",
+        // wwwroot files at the root (fingerprinted too), the LED output page and the pages headless Chromium renders
+        "/app.", "/tailwind.", "/LedPlayer.Web.styles.", "/Components/Layout/", "/player",
+        "/api/html/page/", "/api/graphic/page", "/api/fonts/"
     };
 
     public async Task Invoke(HttpContext ctx)
