@@ -1,0 +1,48 @@
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http.Connections;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace LedPlayer.Tests;
+
+/// <summary>
+/// The real program in a test host: environment "Development", its SQLite database and media
+/// folders in a temp directory of its own (deleted on dispose). Usable as an xunit class fixture.
+/// </summary>
+public class LedPlayerFactory : WebApplicationFactory<Program>
+{
+    /// <summary>Swaps services after the program has registered its own.</summary>
+    public Action<IServiceCollection>? TestServices { get; init; }
+
+    public string DataDir { get; } = Path.Combine(Path.GetTempPath(), "lpm-tests-" + Guid.NewGuid().ToString("N"));
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseEnvironment("Development");
+        builder.UseSetting("ConnectionStrings:Default", "Data Source=" + Path.Combine(DataDir, "ledplayer.db"));
+        foreach (var dir in new[] { "MediaDir", "NormalizedDir", "ThumbnailDir", "FontDir" })
+            builder.UseSetting("Storage:" + dir, Path.Combine(DataDir, dir));
+        if (TestServices is not null)
+            builder.ConfigureTestServices(TestServices);
+    }
+
+    /// <summary>A SignalR client on <c>/hubs/player</c> (long polling through the in-memory handler); not started.</summary>
+    public HubConnection PlayerHub() =>
+        new HubConnectionBuilder()
+            .WithUrl(new Uri(Server.BaseAddress, "hubs/player"), o =>
+            {
+                o.Transports = HttpTransportType.LongPolling;
+                o.HttpMessageHandlerFactory = _ => Server.CreateHandler();
+            })
+            .Build();
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        if (!disposing) return;
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(DataDir, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
