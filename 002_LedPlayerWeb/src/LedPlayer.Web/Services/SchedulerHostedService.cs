@@ -50,15 +50,24 @@ public sealed class SchedulerHostedService : BackgroundService
     {
         var minute = now.Hour * 60 + now.Minute;
         var today = DateOnly.FromDateTime(now);
-        var day = (ScheduleDays)(1 << (((int)now.DayOfWeek + 6) % 7));   // Mon = 1 … Sun = 64
+        // A window that ends at or before its start (22:00–02:00) runs past midnight: after
+        // midnight it is still yesterday's rule, so yesterday is checked with the minute + 24 h.
         return rules
             .Where(r => r.IsActive && r.PerimeterConfigId == displayId)
-            .Where(r => r.SpecificDate is { } d ? d == today : (r.Days & day) != ScheduleDays.None)
-            .Where(r => r.StartMinutes <= minute && minute < r.EndMinutes)
+            .Where(r => Covers(r, today, minute) || Covers(r, today.AddDays(-1), minute + 1440))
             .OrderByDescending(r => r.SpecificDate.HasValue)
             .ThenByDescending(r => r.Priority)
             .ThenByDescending(r => r.StartMinutes)
             .FirstOrDefault();
+    }
+
+    /// <summary>Whether a rule running on <paramref name="day"/> covers a minute counted from that day's midnight.</summary>
+    private static bool Covers(ScheduleRule r, DateOnly day, int minute)
+    {
+        var end = r.EndMinutes <= r.StartMinutes ? r.EndMinutes + 1440 : r.EndMinutes;
+        if (minute < r.StartMinutes || minute >= end) return false;
+        var flag = (ScheduleDays)(1 << (((int)day.DayOfWeek + 6) % 7));   // Mon = 1 … Sun = 64
+        return r.SpecificDate is { } d ? d == day : (r.Days & flag) != ScheduleDays.None;
     }
 
     /// <summary>One pass: reads the switch and the rules, starts or stops playlists, updates the state.</summary>

@@ -7,6 +7,8 @@ namespace LedPlayer.Web.Components
 {
     public class App : Microsoft.AspNetCore.Components.ComponentBase
     {
+        [Microsoft.AspNetCore.Components.CascadingParameter] private Microsoft.AspNetCore.Http.HttpContext HttpContext { get; set; } = default!;
+
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
             __builder.AddMarkupContent(0, "<!DOCTYPE html>\n");
@@ -48,7 +50,8 @@ namespace LedPlayer.Web.Components
             __builder.AddMarkupContent(28, "\n\n");
             __builder.OpenElement(29, "body");
             __builder.OpenComponent<LedPlayer.Web.Components.Routes>(30);
-            Microsoft.AspNetCore.Components.IComponentRenderMode __renderMode_0 = Microsoft.AspNetCore.Components.Web.RenderMode.InteractiveServer;
+            // Pages marked [ExcludeFromInteractiveRouting] (the /Error page) render as static SSR.
+            Microsoft.AspNetCore.Components.IComponentRenderMode? __renderMode_0 = HttpContext.AcceptsInteractiveRouting() ? Microsoft.AspNetCore.Components.Web.RenderMode.InteractiveServer : null;
             __builder.AddComponentRenderMode(__renderMode_0);
             __builder.CloseComponent();
             __builder.AddMarkupContent(31, "\n    ");
