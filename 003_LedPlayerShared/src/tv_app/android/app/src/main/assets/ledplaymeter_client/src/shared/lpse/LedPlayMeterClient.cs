@@ -123,7 +123,7 @@ public sealed class LedPlayMeterClient : IAsyncDisposable
         await StopStreamAsync();
         SetState(LinkState.Connecting);
 
-        _hub = new HubConnectionBuilder()
+        var hub = _hub = new HubConnectionBuilder()
             .WithUrl(_baseUrl + "/hubs/player")
             .WithAutomaticReconnect(new[] { TimeSpan.Zero, TimeSpan.FromSeconds(2),
                                             TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(10) })
@@ -131,7 +131,8 @@ public sealed class LedPlayMeterClient : IAsyncDisposable
 
         _hub.On<ControlStatusDto>("Status", s => { SetState(LinkState.Live); HandleStatus(s); });
         _hub.Reconnected += async _ => { try { await RegisterAsync(CancellationToken.None); } catch { } };
-        _hub.Closed += async _ => { SetState(LinkState.Polling); await Task.CompletedTask; };
+        // A hub closed by StopStreamAsync (or replaced on a switch) no longer speaks for the link.
+        _hub.Closed += async _ => { if (ReferenceEquals(_hub, hub)) SetState(LinkState.Polling); await Task.CompletedTask; };
 
         try
         {
@@ -148,10 +149,11 @@ public sealed class LedPlayMeterClient : IAsyncDisposable
     {
         _pollCts?.Cancel();
         _pollCts = null;
-        if (_hub is not null)
+        var hub = _hub;
+        _hub = null;
+        if (hub is not null)
         {
-            try { await _hub.DisposeAsync(); } catch { }
-            _hub = null;
+            try { await hub.DisposeAsync(); } catch { }
         }
         SetState(LinkState.Disconnected);
     }
