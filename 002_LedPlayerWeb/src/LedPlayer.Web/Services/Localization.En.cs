@@ -825,6 +825,7 @@ namespace LedPlayer.Web.Services
             ["login.err_notconfirmed"] = "Your e-mail address is not confirmed yet. Check your inbox or resend the confirmation e-mail.",
             ["login.err_unknown"] = "Sign-in failed. Please try again.",
             ["login.help_link"] = "Help",
+            ["login.info_confirmed"] = "Your e-mail address is confirmed. You can sign in now.",
             ["login.info_registered"] = "Registration complete. Check your inbox and confirm your e-mail address, then sign in.",
             ["login.info_registered_nomail"] = "Registration complete, but the confirmation e-mail could not be sent. Contact your administrator.",
             ["login.info_resent"] = "The confirmation e-mail was sent again.",

@@ -82,7 +82,7 @@ public class GoogleFontsService
 
         var faces = new List<AppFont>();
         long total = 0;
-        foreach (Match m in Regex.Matches(css, @"(?:/\*\s*(?<subset>[\w-]+)\s*\*/\s*)?@font-face\s*\{(?<body>[^}]*)\}"))
+        foreach (Match m in Regex.Matches(css, @"(?:/\*\s*(?<subset>[\w\[\]-]+)\s*\*/\s*)?@font-face\s*\{(?<body>[^}]*)\}"))
         {
             var body = m.Groups["body"].Value;
             var src = Regex.Match(body, @"url\((?<u>[^)]+)\)").Groups["u"].Value.Trim('\'', '"');
@@ -92,7 +92,7 @@ public class GoogleFontsService
             var range = Regex.Match(body, @"unicode-range:\s*([^;]+);").Groups[1].Value.Trim();
             var subset = m.Groups["subset"].Success ? m.Groups["subset"].Value : null;
             var ext = Path.GetExtension(new Uri(new Uri(url), src).AbsolutePath);
-            var name = $"{Slug(family)}-{weight}{(style == "italic" ? "i" : "")}{(subset is null ? "" : "-" + subset)}{(ext.Length > 0 ? ext : ".woff2")}";
+            var name = $"{Slug(family)}-{weight}{(style == "italic" ? "i" : "")}{(subset is null ? "" : "-" + Slug(subset))}{(ext.Length > 0 ? ext : ".woff2")}";
 
             var bytes = await http.GetByteArrayAsync(new Uri(new Uri(url), src));
             await File.WriteAllBytesAsync(_storage.FontPath(name), bytes);

@@ -39,6 +39,7 @@ public class Login : ComponentBase {
         "registered"       => L.T("login.info_registered"),
         "registered_nomail"=> L.T("login.info_registered_nomail"),
         "resent"           => L.T("login.info_resent"),
+        "confirmed"        => L.T("login.info_confirmed"),
         _                  => "",
     };
 

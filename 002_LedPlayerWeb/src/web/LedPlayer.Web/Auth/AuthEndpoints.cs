@@ -29,6 +29,7 @@ public static class AuthEndpoints
         g.MapPost("/security/enable-password", HandleEnablePasswordAsync);
         g.MapPost("/security/disable-password", HandleDisablePasswordAsync);
         g.MapPost("/security/change-password", HandleChangePasswordAsync);
+        app.MapGet("/confirm-email", HandleConfirmEmailAsync);   // the link in the registration mail
     }
 
     // First-run setup — create the org and/or enable a password login.
@@ -233,6 +234,14 @@ public static class AuthEndpoints
         string email = form["email"].ToString();
         await auth.ResendConfirmAsync(email, ct);
         return Results.Redirect($"/login?info=resent&email={Uri.EscapeDataString(email)}");
+    }
+
+    private static async Task<IResult> HandleConfirmEmailAsync(
+        string? token, DemoAuthService auth, CancellationToken ct)
+    {
+        return await auth.ConfirmEmailAsync(token ?? "", ct)
+            ? Results.Redirect("/login?info=confirmed")
+            : Results.Redirect("/login?err=notconfirmed");
     }
 
     private static async Task SignInAsync(HttpContext ctx, LedPlayer.Domain.DemoUser user)
