@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 need=()
-for p in ffmpeg chromium fonts-dejavu-core python3-aiosmtpd; do
+for p in ffmpeg chromium chromium-headless-shell fonts-dejavu-core python3-aiosmtpd; do
   dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
 done
 if [ ${#need[@]} -gt 0 ]; then

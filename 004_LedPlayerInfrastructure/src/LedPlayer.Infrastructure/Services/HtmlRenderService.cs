@@ -25,6 +25,8 @@ public class HtmlRenderService
         _opt = opt.Value;
         _log = log;
         _profileDir = paths.Resolve("%PROGRAMDATA%\\LedPlayer\\htmlrender");
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROGRAMDATA")))
+            _profileDir = Path.Combine(AppContext.BaseDirectory, "htmlrender");
     }
 
     /// <summary>Sistemde kullanılabilir bir tarayıcı bulunuyor mu (yapılandırma/keşif)?</summary>
@@ -95,6 +97,8 @@ public class HtmlRenderService
                 CreateNoWindow = true
             };
             foreach (var arg in argList) psi.ArgumentList.Add(arg);
+            // Chromium, root olarak (Linux servis/konteyner) sandbox'la açılmayı reddeder.
+            if (OperatingSystem.IsLinux() && Environment.UserName == "root") psi.ArgumentList.Add("--no-sandbox");
             _log.LogDebug("HTML render: {Exe} {Args}", exe, args);
 
             using var p = Process.Start(psi) ?? throw new InvalidOperationException("Tarayıcı başlatılamadı: " + exe);
