@@ -1,5 +1,8 @@
 using System.Text.RegularExpressions;
+using Bunit;
+using LedPlayer.Web.Components.Pages;
 using LedPlayer.Web.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace LedPlayer.Tests;
@@ -33,5 +36,17 @@ public class LocalizationTests
         }
 
         Assert.Empty(missing);
+    }
+
+    [Fact]
+    public void WelcomePageRendersItsEnglishHeading()
+    {
+        using var ctx = new BunitContext();
+        ctx.Services.AddScoped<ILocalization, Localization>();
+
+        var page = ctx.Render<Welcome>();
+
+        Assert.Equal("Welcome to LedPlayMeter", page.Find("h1").TextContent);
+        Assert.DoesNotContain("welcome.", page.Markup);
     }
 }

@@ -144,30 +144,30 @@ public static partial class RedundancyApi
 
             // Master'ın canlı oynatma durumu (ekran başına).
             var playing = players.States.Select(kv =>
-                new { display = kv.Key, playlistId = kv.Value.PlaylistId, epochMs = kv.Value.EpochMs, isPaused = kv.Value.IsPaused }).ToList();
+                new { displayId = kv.Key, playlistId = kv.Value.PlaylistId, epochMs = kv.Value.EpochMs, isPaused = kv.Value.IsPaused }).ToList();
 
             // Yetki alanları master'ın canlı snapshot'ından.
             var ent = await entitlements.GetAsync(ct);
             await SignedJson(ctx, rt.Secret, new
             {
-                licensed = masterLicensed,
-                version = AppVersion(),
-                entitlements = new
+                masterLicensed,
+                masterVersion = AppVersion(),
+                masterPlan = new
                 {
-                    maxVideos = ent.MaxVideos,
-                    maxMegapixels = ent.MaxMegapixels,
-                    maxSquareMeters = ent.MaxSquareMeters,
-                    modules = ent.Modules,
+                    vids = ent.MaxVideos,
+                    mp = ent.MaxMegapixels,
+                    m2 = ent.MaxSquareMeters,
+                    mods = ent.Modules,
                     trial = ent.Trial
                 },
-                epochMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                fingerprint = content,
+                serverTimeMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                contentFingerprint = content,
                 hotStateFingerprint = hot,
                 displays,
-                backupSeat,
+                backupSeatAvailable = backupSeat,
                 provisionedKey,
                 playing,
-                onlineCount = players.OnlineCount
+                playersOnline = players.OnlineCount
             }, ct);
         }
         catch (Exception ex) when (!ctx.Response.HasStarted)

@@ -206,7 +206,7 @@ public class Login : ComponentBase {
         builder.CloseElement();
         builder.AddContent(69, " = ?");
         builder.CloseElement();
-        builder.AddMarkupContent(70, "\n                    <input name=\"captchaAnswer\" type=\"text\" inputmode=\"numeric\" pattern=\"[0-9-]*\" class=\"form-control\" required autocomplete=\"off\">\n                    ");
+        builder.AddMarkupContent(70, "\n                    <input name=\"captchaAnswer\" type=\"text\" inputmode=\"numeric\" pattern=\"-?[0-9]*\" class=\"form-control\" required autocomplete=\"off\">\n                    ");
         builder.OpenElement(71, "input");
         builder.AddAttribute(72, "type", "hidden");
         builder.AddAttribute(73, "name", "captchaToken");

@@ -134,7 +134,7 @@ public class Register : ComponentBase
         builder.CloseElement();
         builder.AddContent(67, " = ?");
         builder.CloseElement();
-        builder.AddMarkupContent(68, "\n                    <input name=\"captchaAnswer\" type=\"text\" inputmode=\"numeric\" pattern=\"[0-9-]*\" class=\"form-control\" required autocomplete=\"off\">\n                    ");
+        builder.AddMarkupContent(68, "\n                    <input name=\"captchaAnswer\" type=\"text\" inputmode=\"numeric\" pattern=\"-?[0-9]*\" class=\"form-control\" required autocomplete=\"off\">\n                    ");
         builder.OpenElement(69, "input");
         builder.AddAttribute(70, "type", "hidden");
         builder.AddAttribute(71, "name", "captchaToken");

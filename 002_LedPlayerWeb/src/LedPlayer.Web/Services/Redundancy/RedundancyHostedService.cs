@@ -483,11 +483,10 @@ public sealed class RedundancyHostedService : BackgroundService
     private async Task HeartbeatOnceAsync(HttpClient http, CancellationToken ct)
     {
         var url = _rt.MasterAddress.TrimEnd('/') + "/api/redundancy/heartbeat";
-        var fingerprint = Environment.MachineName;
-        var registerId = Environment.MachineName;
+        var machineName = Environment.MachineName;
         var version = AppVersion();
-        var licensed = _players.States.Count > 0;
-        var playerCount = _players.OnlineCount;
+        var anyPlaying = _players.States.Count > 0;
+        var onlineCount = _players.OnlineCount;
         var ourAddress = _selfUrl.LanBaseUrl();
         // bind to the MACHINE: the master's backup-seat comparison must see a per-machine fingerprint
         var machineFp = _fingerprint.GetFingerprint();
@@ -496,9 +495,9 @@ public sealed class RedundancyHostedService : BackgroundService
 
         var body = JsonSerializer.SerializeToUtf8Bytes(new
         {
-            fingerprint, registerId, version, licensed, playerCount, address = ourAddress, machineFingerprint = machineFp,
-            contentFingerprint = ourFp,
-            lastSyncAtMs = _rt.LastSyncUtc?.ToUnixTimeMilliseconds(),
+            machineName, address = ourAddress, version, anyPlaying, onlineCount, fingerprint = machineFp,
+            syncFingerprint = ourFp, url = ourAddress,
+            lastSyncMs = _rt.LastSyncUtc?.ToUnixTimeMilliseconds(),
         });
 
         var uri = url;

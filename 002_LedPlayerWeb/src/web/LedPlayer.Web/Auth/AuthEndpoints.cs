@@ -22,7 +22,7 @@ public static class AuthEndpoints
         var g = app.MapGroup("/auth").DisableAntiforgery();
         g.MapPost("/login", HandleLoginAsync);
         g.MapPost("/register", HandleRegisterAsync);
-        g.MapPost("/logout", HandleLogoutAsync);
+        g.MapPost("/logout", (Delegate)HandleLogoutAsync); // as a RequestDelegate its redirect result would be dropped
         g.MapPost("/resend", HandleResendAsync);
         g.MapPost("/setup-pass", HandleSetupPasswordAsync);
         g.MapPost("/setup-nopass", HandleSetupNoPasswordAsync);
