@@ -56,8 +56,11 @@ public sealed class AppRestarter : IAppRestarter
                 {
                     UseShellExecute = true,
                     WorkingDirectory = Path.GetDirectoryName(exe),
-                    // --await-restart: yeni süreç bu PID çıkana kadar bekler.
-                    Arguments = $"--await-restart {pid} --no-browser",
+                    // --await-restart: yeni süreç bu PID çıkana kadar bekler. Açılış argümanları (adres, veri
+                    // klasörleri) aynen geçer; değersiz --no-browser sonraki argümanı yutmasın diye en sonda.
+                    Arguments = $"--await-restart {pid} "
+                        + string.Join(' ', Environment.GetCommandLineArgs().Skip(1).Select(a => a.Contains(' ') ? $"\"{a}\"" : a))
+                        + " --no-browser",
                 };
                 Process.Start(psi);
             }
