@@ -88,7 +88,7 @@ public static partial class ControlApi
     {
         var display = await ResolveDisplayAsync(db, req.DisplayId, ct);
         if (!PlayerOnline(state, display)) return PlayerOffline();
-        if (!await db.Playlists.AnyAsync(p => p.Id == req.PlaylistId, ct)) return Results.NotFound();
+        if (!await db.Playlists.AnyAsync(p => p.Id == req.PlaylistId, ct)) return Results.NotFound(new { error = "not_found" });
         var name = await db.Playlists.AsNoTracking().Where(p => p.Id == req.PlaylistId)
             .Select(p => p.Name).FirstOrDefaultAsync(ct);
         await cmd.LoadPlaylist(display, req.PlaylistId, name!, "mobil kumanda");
@@ -121,7 +121,7 @@ public static partial class ControlApi
     {
         var display = await ResolveDisplayAsync(db, req.DisplayId, ct);
         if (!PlayerOnline(state, display)) return PlayerOffline();
-        if (!await db.Playlists.AnyAsync(p => p.Id == req.PlaylistId, ct)) return Results.NotFound();
+        if (!await db.Playlists.AnyAsync(p => p.Id == req.PlaylistId, ct)) return Results.NotFound(new { error = "not_found" });
         var name = await db.Playlists.AsNoTracking().Where(p => p.Id == req.PlaylistId)
             .Select(p => p.Name).FirstOrDefaultAsync(ct);
         await cmd.TriggerQuickAction(display, req.PlaylistId, name!, "mobil kumanda");
@@ -168,7 +168,7 @@ public static partial class ControlApi
         PlayoutCommands cmd, CancellationToken ct)
     {
         var pc = await db.PerimeterConfigs.FindAsync([req.DisplayId], ct);
-        if (pc is null) return Results.NotFound();
+        if (pc is null) return Results.NotFound(new { error = "not_found" });
         var v = Math.Clamp(req.Percent / 100.0, 0.05, 1.0);
         pc.Brightness = v;
         await db.SaveChangesAsync(ct);
@@ -182,7 +182,7 @@ public static partial class ControlApi
         PlayoutCommands cmd, PlayerStateService state, SystemLogService syslog, CancellationToken ct)
     {
         var t = await db.TickerPresets.FindAsync([req.TickerId], ct);
-        if (t is null) return Results.NotFound();
+        if (t is null) return Results.NotFound(new { error = "not_found" });
         var display = await ResolveDisplayAsync(db, req.DisplayId, ct);
         if (req.Active && !PlayerOnline(state, display)) return PlayerOffline();
 
@@ -203,7 +203,7 @@ public static partial class ControlApi
         PlayoutCommands cmd, SystemLogService syslog, CancellationToken ct)
     {
         var t = await db.TickerPresets.FindAsync([req.TickerId], ct);
-        if (t is null) return Results.NotFound();
+        if (t is null) return Results.NotFound(new { error = "not_found" });
         t.Text = (req.Text ?? "").Trim();
         await db.SaveChangesAsync(ct);
         syslog.Info(SystemLogCategory.Ticker, "log.ticker_text",
@@ -220,7 +220,7 @@ public static partial class ControlApi
         PlayoutCommands cmd, SystemLogService syslog, CancellationToken ct)
     {
         var l = await db.PanelLocks.FindAsync([req.LockId], ct);
-        if (l is null || l.Kind != PanelLockKind.MatchTimer) return Results.NotFound();
+        if (l is null || l.Kind != PanelLockKind.MatchTimer) return Results.NotFound(new { error = "not_found" });
         switch ((req.Action ?? "").ToLowerInvariant())
         {
             case "start":

@@ -15,12 +15,12 @@ namespace LedPlayer.Web.Components.Pages
     public partial class Home
     {
         // === Çok-bölge hedefi ===
-        // FeatureFlags.MultiRegion = true: yalnız seçili bölgenin (targetId) akışları gösterilir.
+        // FeatureFlags.MultiRegion = true: seçili bölgenin (targetId) ve bölgeye atanmamış akışlar gösterilir.
         // MultiRegion = false: tüm akışlar gösterilir.
         private List<Playlist> RegionPlaylists =>
             !FeatureFlags.MultiRegion
                 ? playlists.ToList()
-                : playlists.Where(p => p.PerimeterConfigId == targetId).ToList();
+                : playlists.Where(p => p.PerimeterConfigId is not int id || id == targetId).ToList();
         // Birincil bölge: ilk periferik bölge, yoksa ilk bölge.
         private int? PrimaryRegionId =>
             (displays.FirstOrDefault(d => d.Kind == PerimeterKind.Field)

@@ -172,6 +172,8 @@ using (var scope = app.Services.CreateScope())
         app.Logger.LogInformation("{Note}", restoreNote);
 
     SchemaMigrator.Apply(db);
+    // WAL, as the backup (wal_checkpoint) and PendingRestore (-wal/-shm) expect: page saves and the system log writer overlap.
+    db.Database.ExecuteSqlRaw("PRAGMA journal_mode=WAL;");
 
     dbIntegrityIssue = CheckDatabaseIntegrity(db);
     if (dbIntegrityIssue is not null)

@@ -187,32 +187,23 @@ public class PlayerHub : Hub
     }
 
     /// <summary>
-    /// Copy the active campaign's media items to MediaPlayback rows.
-    /// Skipped silently when the scene is not part of any campaign.
+    /// Copy the scene's clips that are in a campaign's content pool (MediaAsset.CampaignId, set on
+    /// the Sponsors page) to MediaPlayback rows. Skipped silently when none is.
     /// </summary>
     private static async Task SnapshotCampaignPlaybackAsync(LedPlayerDbContext db, PlaybackEvent ev, int? playlistId, int sceneId, double durationSec, int displayId)
     {
-        var scene = await db.Scenes
-            .IgnoreQueryFilters()
-            .Select(s => new { s.Id, s.CampaignId })
-            .FirstOrDefaultAsync(s => s.Id == sceneId);
-        if (scene?.CampaignId is not { } cid) return;
-
-        var rows = await db.CampaignScheduleMedia
-            .IgnoreQueryFilters()
+        var rows = await db.SceneItems
             .AsNoTracking()
-            .Include(m => m.CampaignSchedule)
-            .Include(m => m.MediaAsset)
-            .Where(m => m.CampaignSchedule!.CampaignId == cid && m.MediaAsset != null)
-            .Select(m => new
+            .Where(i => i.SceneId == sceneId && i.MediaAsset!.CampaignId != null)
+            .Select(i => new
             {
-                MediaId = m.MediaAssetId!.Value,
-                MediaName = m.MediaAsset!.OriginalFileName,
-                m.CampaignSchedule!.CampaignId,
-                CampaignName = m.CampaignSchedule.Campaign!.Name,
-                AdvertiserId = m.CampaignSchedule.Campaign!.AdvertiserId,
-                AdvertiserName = m.CampaignSchedule.Campaign.Advertiser!.Name,
-                Repetitions = m.Repetitions
+                MediaId = i.MediaAssetId,
+                MediaName = i.MediaAsset!.OriginalFileName,
+                CampaignId = i.MediaAsset.CampaignId!.Value,
+                CampaignName = i.MediaAsset.Campaign!.Name,
+                AdvertiserId = i.MediaAsset.Campaign.AdvertiserId,
+                AdvertiserName = i.MediaAsset.Campaign.Advertiser!.Name,
+                i.Repetitions
             })
             .ToListAsync();
 

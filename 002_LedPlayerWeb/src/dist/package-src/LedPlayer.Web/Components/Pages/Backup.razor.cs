@@ -23,6 +23,7 @@ public class Backup : ComponentBase, IDisposable
     [Inject] private ILogger<Backup> Logger { get; set; } = default!;
     [Inject] private NavigationManager Nav { get; set; } = default!;
     [Inject] private IJSRuntime JS { get; set; } = default!;
+    [Inject] private IHttpContextAccessor HttpContextAccessor { get; set; } = default!;
 
     private IBrowserFile? restoreFile;
     private ConfirmDialog confirm = default!;
@@ -341,6 +342,8 @@ public class Backup : ComponentBase, IDisposable
                 BaseAddress = new Uri(Nav.BaseUri),
                 Timeout = TimeSpan.FromMinutes(30)
             };
+            // The restore endpoint sits behind the login: send the user's session cookie along.
+            http.DefaultRequestHeaders.Add("Cookie", HttpContextAccessor.HttpContext?.Request.Headers.Cookie.ToString() ?? "");
 
             using var content = new MultipartFormDataContent();
             await using var uploadStream = File.OpenRead(tempZip);
