@@ -188,7 +188,7 @@ class DisplayPlayer {
         c.on('Stop', () => this.stop());
         c.on('SetBrightness', v => { this.brightness = clamp01(v); });
         c.on('ShowTicker', (id, text, speed, segmentIndex, pauseUnder) => this.showTicker(id, text, speed, segmentIndex, pauseUnder));
-        c.on('HideTicker', id => this.tickers.delete(id));
+        c.on('HideTicker', id => { this.tickers.delete(id); });
         c.on('HideAllTickers', () => this.tickers.clear());
         c.on('ShowCabinetTest', () => { this.cabinetTest = true; });
         c.on('HideCabinetTest', () => { this.cabinetTest = false; });

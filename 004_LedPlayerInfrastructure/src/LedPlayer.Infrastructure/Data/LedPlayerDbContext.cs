@@ -15,8 +15,6 @@ public class LedPlayerDbContext : DbContext
     public DbSet<AppConfig> AppConfigs => Set<AppConfig>();
     public DbSet<AppFont> AppFonts => Set<AppFont>();
     public DbSet<Campaign> Campaigns => Set<Campaign>();
-    public DbSet<CampaignSchedule> CampaignSchedules => Set<CampaignSchedule>();
-    public DbSet<CampaignScheduleMedia> CampaignScheduleMedia => Set<CampaignScheduleMedia>();
     public DbSet<DataSource> DataSources => Set<DataSource>();
     public DbSet<DemoUser> DemoUsers => Set<DemoUser>();
     public DbSet<DeviceController> DeviceControllers => Set<DeviceController>();
