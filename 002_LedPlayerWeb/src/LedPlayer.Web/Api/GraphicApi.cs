@@ -312,14 +312,13 @@ public static class GraphicApi
         '\u202A' or '\u202B' or '\u202C' or '\u202D' or '\u202E'
         or '\u2066' or '\u2067' or '\u2068' or '\u2069';
 
-    private static string Note(string message)
+    internal static string Note(string message)
         => "<div style=\"padding:12px;font:600 20px Inter,sans-serif;color:#f87171\">" + WebUtility.HtmlEncode(message) + "</div>";
 
-    // Şablon wwwroot/graphic-templates altındaki dosya.
-    private static async Task<string?> ReadTemplateAsync(IWebHostEnvironment env, string fileName)
+    // Şablon wwwroot/graphic-templates (HTML alanlarında html-templates) altındaki dosya.
+    internal static async Task<string?> ReadTemplateAsync(IWebHostEnvironment env, string fileName, string folder = "graphic-templates")
     {
-        const string dir = "graphic-templates/";
-        string relative = dir + fileName;
+        string relative = folder + "/" + fileName;
 
         if (env.WebRootFileProvider?.GetFileInfo(relative) is { Exists: true } f)
         {
@@ -331,7 +330,7 @@ public static class GraphicApi
         foreach (string root in new[] { env.WebRootPath, Path.Combine(env.ContentRootPath, "wwwroot"), Path.Combine(AppContext.BaseDirectory, "wwwroot") })
         {
             if (string.IsNullOrEmpty(root)) continue;
-            string p = Path.Combine(root, "graphic-templates", fileName);
+            string p = Path.Combine(root, folder, fileName);
             if (File.Exists(p)) return await File.ReadAllTextAsync(p, Encoding.UTF8);
         }
         return null;

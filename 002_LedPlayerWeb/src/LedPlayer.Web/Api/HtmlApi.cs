@@ -42,9 +42,9 @@ public static class HtmlApi
             if (s.Mode == HtmlSourceMode.Template)
             {
                 var tpl = HtmlTemplateCatalog.Find(s.TemplateKey ?? "");
-                if (tpl is null) return Page(s, Note("Şablon yok: " + s.TemplateKey));
-                string? template = await ReadTemplateAsync(env, tpl.File);
-                if (template is null) return Page(s, Note("Şablon dosyası yok: " + tpl.File));
+                if (tpl is null) return Page(s, GraphicApi.Note("Şablon yok: " + s.TemplateKey));
+                string? template = await GraphicApi.ReadTemplateAsync(env, tpl.File, "html-templates");
+                if (template is null) return Page(s, GraphicApi.Note("Şablon dosyası yok: " + tpl.File));
 
                 // A template field the user changed wins over a same-named data field; a field left
                 // empty or at its default gives way to the data source (weather: sicaklik…), else the default.
@@ -66,7 +66,7 @@ public static class HtmlApi
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            body = Note("HTML çizilemedi: " + ex.Message);
+            body = GraphicApi.Note("HTML çizilemedi: " + ex.Message);
         }
         return Page(s, body);
     }
@@ -78,26 +78,5 @@ public static class HtmlApi
             : PageComposer.Compose(s.Name.Length > 0 ? s.Name : "html", body,
                 s.WidthPx > 0 ? s.WidthPx : 1920, s.HeightPx > 0 ? s.HeightPx : 96);
         return Results.Content(html, "text/html", Encoding.UTF8);
-    }
-
-    private static string Note(string message)
-        => "<div style=\"padding:12px;font:600 20px Inter,sans-serif;color:#f87171\">" + WebUtility.HtmlEncode(message) + "</div>";
-
-    // Template file under wwwroot/html-templates (read like GraphicApi reads graphic-templates).
-    private static async Task<string?> ReadTemplateAsync(IWebHostEnvironment env, string fileName)
-    {
-        if (env.WebRootFileProvider?.GetFileInfo("html-templates/" + fileName) is { Exists: true } f)
-        {
-            await using var st = f.CreateReadStream();
-            using var sr = new StreamReader(st, Encoding.UTF8);
-            return await sr.ReadToEndAsync();
-        }
-        foreach (string root in new[] { env.WebRootPath, Path.Combine(env.ContentRootPath, "wwwroot"), Path.Combine(AppContext.BaseDirectory, "wwwroot") })
-        {
-            if (string.IsNullOrEmpty(root)) continue;
-            string p = Path.Combine(root, "html-templates", fileName);
-            if (File.Exists(p)) return await File.ReadAllTextAsync(p, Encoding.UTF8);
-        }
-        return null;
     }
 }

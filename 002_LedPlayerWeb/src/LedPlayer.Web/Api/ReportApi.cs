@@ -332,7 +332,7 @@ public static class ReportApi
         return ts.TotalHours < 1 ? $"{ts.Minutes}m {ts.Seconds}s" : $"{(int)ts.TotalHours}h {ts.Minutes}m";
     }
 
-    private static string Csv(string? v)
+    internal static string Csv(string? v)
     {
         if (string.IsNullOrEmpty(v)) return "";
         return v.Contains(',') || v.Contains('"') || v.Contains('\n') || v.Contains('\r')

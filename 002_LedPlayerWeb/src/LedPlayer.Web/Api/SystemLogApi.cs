@@ -99,8 +99,8 @@ public static class SystemLogApi
     {
         var sb = new StringBuilder();
         sb.Append('\uFEFF'); // BOM so Excel recognises UTF-8
-        sb.AppendLine(string.Join(",", header.Select(Csv)));
-        foreach (var l in lines) sb.AppendLine(string.Join(",", l.Select(Csv)));
+        sb.AppendLine(string.Join(",", header.Select(ReportApi.Csv)));
+        foreach (var l in lines) sb.AppendLine(string.Join(",", l.Select(ReportApi.Csv)));
         return sb.ToString();
     }
 
@@ -128,14 +128,6 @@ public static class SystemLogApi
         => DateTimeOffset.TryParse(iso, CultureInfo.InvariantCulture,
             DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var d)
             ? d : null;
-
-    private static string Csv(string? v)
-    {
-        if (string.IsNullOrEmpty(v)) return "";
-        return v.Contains(',') || v.Contains('"') || v.Contains('\n') || v.Contains('\r')
-            ? "\"" + v.Replace("\"", "\"\"") + "\""
-            : v;
-    }
 
     private static string Html(string? v) => WebUtility.HtmlEncode(v ?? "");
 }

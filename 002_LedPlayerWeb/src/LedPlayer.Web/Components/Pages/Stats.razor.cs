@@ -360,6 +360,16 @@ public class Stats : ComponentBase, IDisposable
     {
         loading = true;
         StateHasChanged();
+        var s = await ComputeAsync(Db, range, L);
+        (totalEvents, playlistStarts, qaStarts, sceneStarts) = (s.TotalEvents, s.PlaylistStarts, s.QaStarts, s.SceneStarts);
+        (topPlaylists, topQAs, hourly) = (s.TopPlaylists, s.TopQAs, s.Hourly);
+        loading = false;
+        StateHasChanged();
+    }
+
+    /// <summary>What the page shows for a range; the CSV export (StatsApi) writes the same figures.</summary>
+    public static async Task<Summary> ComputeAsync(LedPlayerDbContext db, string? range, ILocalization L, CancellationToken ct = default)
+    {
         var now = DateTimeOffset.UtcNow;
         DateTimeOffset? from = range switch
         {
@@ -368,17 +378,12 @@ public class Stats : ComponentBase, IDisposable
             _ => null
         };
 
-        var q = Db.PlaybackEvents.AsNoTracking().AsQueryable();
+        var q = db.PlaybackEvents.AsNoTracking().AsQueryable();
         if (from.HasValue) q = q.Where(e => e.Timestamp >= from.Value);
-        var events = await q.ToListAsync();
+        var events = await q.ToListAsync(ct);
 
-        totalEvents = events.Count;
-        playlistStarts = events.Count(e => e.Type == PlaybackEventType.PlaylistStart);
-        qaStarts = events.Count(e => e.Type == PlaybackEventType.QuickActionStart);
-        sceneStarts = events.Count(e => e.Type == PlaybackEventType.SceneStart);
-
-        var playlists = await Db.Playlists.AsNoTracking().ToDictionaryAsync(p => p.Id, p => p);
-        topPlaylists = events
+        var playlists = await db.Playlists.AsNoTracking().ToDictionaryAsync(p => p.Id, p => p, ct);
+        var topPlaylists = events
             .Where(e => e.Type == PlaybackEventType.PlaylistStart && e.PlaylistId.HasValue)
             .GroupBy(e => e.PlaylistId!.Value)
             .Select(g => new TopPlaylistRow(
@@ -389,7 +394,7 @@ public class Stats : ComponentBase, IDisposable
             .Take(10)
             .ToList();
 
-        topQAs = events
+        var topQAs = events
             .Where(e => e.Type == PlaybackEventType.QuickActionStart && e.PlaylistId.HasValue)
             .GroupBy(e => e.PlaylistId!.Value)
             .Select(g => new TopQARow(
@@ -399,19 +404,25 @@ public class Stats : ComponentBase, IDisposable
             .Take(10)
             .ToList();
 
-        hourly = new int[24];
+        var hourly = new int[24];
         foreach (var e in events)
         {
             var hr = e.Timestamp.ToLocalTime().Hour;
             hourly[hr]++;
         }
 
-        loading = false;
-        StateHasChanged();
+        return new Summary(events.Count,
+            events.Count(e => e.Type == PlaybackEventType.PlaylistStart),
+            events.Count(e => e.Type == PlaybackEventType.QuickActionStart),
+            events.Count(e => e.Type == PlaybackEventType.SceneStart),
+            topPlaylists, topQAs, hourly);
     }
+
+    public sealed record Summary(int TotalEvents, int PlaylistStarts, int QaStarts, int SceneStarts,
+        List<TopPlaylistRow> TopPlaylists, List<TopQARow> TopQAs, int[] Hourly);
 
     private string FormatDuration(double sec) => DurationText.Format(sec, L);
 
-    private record TopPlaylistRow(string Name, int Count, double TotalSec);
-    private record TopQARow(string Name, int Count);
+    public record TopPlaylistRow(string Name, int Count, double TotalSec);
+    public record TopQARow(string Name, int Count);
 }

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace LedPlayer.Web.Services;
 
 /// <summary>
@@ -29,19 +27,8 @@ public static class GraphicTemplateCatalog
     public static GraphicTemplate? Find(string? key) =>
         string.IsNullOrWhiteSpace(key) ? null : All.FirstOrDefault(t => t.Key == key);
 
-    /// <summary>Stored ParamsJson over the template's defaults; broken JSON falls back to the defaults.</summary>
-    public static Dictionary<string, string> ReadParams(GraphicTemplate t, string? json)
-    {
-        var values = t.Params.ToDictionary(p => p.Key, p => p.Default, StringComparer.OrdinalIgnoreCase);
-        if (string.IsNullOrWhiteSpace(json)) return values;
-        try
-        {
-            using var doc = JsonDocument.Parse(json);
-            if (doc.RootElement.ValueKind != JsonValueKind.Object) return values;
-            foreach (var p in doc.RootElement.EnumerateObject())
-                values[p.Name] = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString() ?? "" : p.Value.ToString();
-        }
-        catch (JsonException) { }
-        return values;
-    }
+    /// <summary>Stored ParamsJson over the template's defaults, read as <see cref="HtmlTemplateCatalog.ReadParams"/> reads them.</summary>
+    public static Dictionary<string, string> ReadParams(GraphicTemplate t, string? json) =>
+        HtmlTemplateCatalog.ReadParams(
+            new HtmlTemplate(t.Key, t.File, false, t.Params.Select(p => new TemplateParam(p.Key, p.Default)).ToList()), json);
 }
