@@ -96,6 +96,26 @@ public class ControlPanelTests : IDisposable
         }
     }
 
+    [Fact]
+    public async Task OpenPlayerStartsTheKioskScriptFromTheAppFolder()
+    {
+        using (var scope = _app.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<LedPlayerDbContext>();
+            db.PerimeterConfigs.Add(new PerimeterConfig { Name = "Field", Kind = PerimeterKind.Field, Segments = { new Segment { Label = "Front", CabinetCount = 20 } } });
+            await db.SaveChangesAsync();
+        }
+        using (var scope = _app.Services.CreateScope())
+        using (var ctx = Context(scope))
+        {
+            var page = ctx.Render<Home>();
+            page.WaitForAssertion(() => Button(page, "Open Player").Click());
+            // run-player.ps1 is found beside the program; powershell.exe itself is not on this machine.
+            page.WaitForAssertion(() => Assert.Contains("Player açılamadı", page.Markup));
+            Assert.DoesNotContain("run-player.ps1", page.Markup);
+        }
+    }
+
     /// <summary>A field display, a scene, a shortcut playlist for every region, a plain one for the display and a
     /// match clock; a player registered on the display.</summary>
     private async Task<TestPlayer> SeedAndConnectAsync()

@@ -16,6 +16,9 @@ public class LedPlayerFactory : WebApplicationFactory<Program>
     /// <summary>Swaps services after the program has registered its own.</summary>
     public Action<IServiceCollection>? TestServices { get; init; }
 
+    /// <summary>Settings given as on the command line (<c>--Auth:AutoConfirmEmail=false</c>).</summary>
+    public Dictionary<string, string> Settings { get; init; } = [];
+
     public string DataDir { get; } = Path.Combine(Path.GetTempPath(), "lpm-tests-" + Guid.NewGuid().ToString("N"));
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
@@ -24,6 +27,8 @@ public class LedPlayerFactory : WebApplicationFactory<Program>
         builder.UseSetting("ConnectionStrings:Default", "Data Source=" + Path.Combine(DataDir, "ledplayer.db"));
         foreach (var dir in new[] { "MediaDir", "NormalizedDir", "ThumbnailDir", "FontDir" })
             builder.UseSetting("Storage:" + dir, Path.Combine(DataDir, dir));
+        foreach (var (key, value) in Settings)
+            builder.UseSetting(key, value);
         if (TestServices is not null)
             builder.ConfigureTestServices(TestServices);
     }

@@ -70,10 +70,16 @@ public class MediaRenderTests
         db.HtmlSources.Add(src);
         await db.SaveChangesAsync();
 
-        await scope.ServiceProvider.GetRequiredService<HtmlAssetService>().RefreshAsync(src);
+        using (var refresher = app.Services.CreateScope())   // the refresh service renders a never-rendered source first…
+        {
+            var own = await refresher.ServiceProvider.GetRequiredService<LedPlayerDbContext>().HtmlSources.SingleAsync();
+            await refresher.ServiceProvider.GetRequiredService<HtmlAssetService>().RefreshAsync(own);
+        }
+        await scope.ServiceProvider.GetRequiredService<HtmlAssetService>().RefreshAsync(src);   // …then the page's "render now"
 
         Assert.Null(src.LastError);
-        var asset = await db.MediaAssets.AsNoTracking().SingleAsync(a => a.Id == src.MediaAssetId);
+        var asset = await db.MediaAssets.AsNoTracking().SingleAsync();   // both renders went to the source's one asset
+        Assert.Equal(asset.Id, src.MediaAssetId);
         Assert.Equal((MediaKind.Html, 384, 96, true), (asset.Kind, asset.WidthPx, asset.HeightPx, asset.WatermarkApplied));
         var storage = app.Services.GetRequiredService<MediaStorageService>();
         var png = await File.ReadAllBytesAsync(storage.NormalizedPath(asset.NormalizedFileName));

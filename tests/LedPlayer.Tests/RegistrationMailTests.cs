@@ -17,7 +17,7 @@ public class RegistrationMailTests
         using var sink = new SmtpSink();
         using var app = new LedPlayerFactory
         {
-            TestServices = s => s.PostConfigure<SmtpOptions>(o => { o.Host = "127.0.0.1"; o.Port = sink.Port; })
+            Settings = { ["Auth:AutoConfirmEmail"] = "false", ["Smtp:Port"] = sink.Port.ToString() }   // as the README tries it
         };
         var client = app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 

@@ -48,8 +48,8 @@ public class SchedulerTests : IDisposable
         {
             ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
             var page = ctx.Render<Schedule>();
-            page.FindAll("input[type=time]")[0].Change("20:00");
-            page.FindAll("input[type=time]")[1].Change("21:00");
+            page.FindAll("input[type=time]")[0].Change("20:00:00");   // as the browser sends it
+            page.FindAll("input[type=time]")[1].Change("21:00:00");
             page.Find("input[type=date]").Change(Evening.ToString("yyyy-MM-dd"));
             page.FindAll("button").Single(b => b.TextContent.Contains("Save")).Click();
             page.WaitForAssertion(() => Assert.Contains("20:00–21:00", page.Markup));

@@ -23,7 +23,7 @@ public class SecurityBackupTests
     {
         using var app = new LedPlayerFactory
         {
-            TestServices = s => s.PostConfigure<AuthOptions>(o => { o.AutoConfirmEmail = true; o.Admins = [Owner]; })
+            TestServices = s => s.PostConfigure<AuthOptions>(o => o.Admins = [Owner])   // no mail server: the shipped settings confirm the owner
         };
         var options = new WebApplicationFactoryClientOptions { AllowAutoRedirect = false };
         var owner = app.CreateClient(options);
@@ -41,6 +41,7 @@ public class SecurityBackupTests
         var notABackup = new MemoryStream();
         using (var z = new ZipArchive(notABackup, ZipArchiveMode.Create, leaveOpen: true)) z.CreateEntry("notes.txt");
         Assert.Equal(HttpStatusCode.BadRequest, (await Restore(owner, notABackup.ToArray())).StatusCode);   // no ledplayer.db
+        Assert.Equal(HttpStatusCode.BadRequest, (await Restore(owner, "not a zip"u8.ToArray())).StatusCode);   // shorter than a zip's end record
 
         using (var scope = app.Services.CreateScope())
         using (var ctx = new BunitContext())

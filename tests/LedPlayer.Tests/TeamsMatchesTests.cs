@@ -2,6 +2,7 @@ using Bunit;
 using LedPlayer.Domain;
 using LedPlayer.Infrastructure.Data;
 using LedPlayer.Web.Components.Pages;
+using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -33,7 +34,13 @@ public class TeamsMatchesTests(LedPlayerFactory app) : IClassFixture<LedPlayerFa
             page.FindAll("input[dir=auto]").Last().Input("Ricardo Quaresma");
             page.FindAll("button").Single(b => b.TextContent.Contains("Add player")).Click();
             page.WaitForAssertion(() => Assert.Contains("1 players", page.Markup));
+
+            // Bulk badges: each image becomes a team named after it; a file of another type makes none.
+            page.FindComponents<InputFile>()[0].UploadFiles(
+                InputFileContent.CreateFromBinary([1, 2, 3], "Away_United.png"), InputFileContent.CreateFromText("x", "readme.txt"));
+            page.WaitForAssertion(() => Assert.Contains("Badges: 1 teams added, 0 updated, 1 failed.", page.Markup));
         }
+        Assert.Equal(new[] { "Away United", "Besiktas" }, await Read(db => db.Teams.OrderBy(t => t.Name).Select(t => t.Name).ToListAsync()));
         var player = await Read(db => db.TeamPlayers.Include(p => p.Team).SingleAsync());
         Assert.Equal(("Besiktas", "Ricardo Quaresma", 10), (player.Team!.Name, player.Name, player.Number));
     }

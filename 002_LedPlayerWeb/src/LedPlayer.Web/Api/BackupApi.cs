@@ -64,6 +64,10 @@ public static class BackupApi
         {
             return Results.Text(ex.Message, statusCode: StatusCodes.Status400BadRequest);
         }
+        catch (ArgumentOutOfRangeException)   // a file too short to be a zip: the upload stream refuses ZipArchive's seek
+        {
+            return Results.Text("not a backup .zip file", statusCode: StatusCodes.Status400BadRequest);
+        }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return Results.Text("restore failed: " + ex.Message, statusCode: StatusCodes.Status500InternalServerError);

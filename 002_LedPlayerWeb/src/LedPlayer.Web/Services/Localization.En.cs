@@ -122,7 +122,7 @@ namespace LedPlayer.Web.Services
             ["data.kind_rest"] = "JSON API",
             ["data.kind_rss"] = "RSS feed",
             ["data.mapping"] = "Field mapping",
-            ["data.mapping_help"] = "One mapping per line as field=path; the template uses each field as {{field}}.",
+            ["data.mapping_help"] = "A JSON object of field → path, e.g. {\"title\":\"items[0].title\"}; the template uses each field as {{field}}.",
             ["data.name_ph"] = "e.g. League table",
             ["data.poll"] = "Refresh every (s)",
             ["data.rows_path"] = "Rows path",

@@ -15,8 +15,8 @@ namespace LedPlayer.Web.Components.Pages
 
         [Parameter] public int? PlaylistId { get; set; }
 
-        [SupplyParameterFromQuery] public bool Fit { get; set; } = true;
-        [SupplyParameterFromQuery] public bool Status { get; set; } = true;
+        [SupplyParameterFromQuery] public bool? Fit { get; set; }
+        [SupplyParameterFromQuery] public bool? Status { get; set; }
         /// <summary>Optional ?display=N override passed to the player script.</summary>
         [SupplyParameterFromQuery] public int? Display { get; set; }
         /// <summary>Optional ?displays=1,2,3 list of displays passed to the player script.</summary>
@@ -41,8 +41,8 @@ namespace LedPlayer.Web.Components.Pages
                         rootId = "led-player-root",
                         stageId = "led-player-stage",
                         statusId = "led-player-status",
-                        fit = Fit,
-                        status = Status,
+                        fit = Fit ?? true,
+                        status = Status ?? true,
                         playlistId = PlaylistId,
                         display = Display,
                         displays = Displays,

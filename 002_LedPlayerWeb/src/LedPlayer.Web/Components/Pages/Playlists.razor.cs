@@ -1017,7 +1017,7 @@ public class Playlists : ComponentBase, IAsyncDisposable
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        if (selected == null)
+        if (selected == null || selected.Items.Count == 0)   // the rows and range elements exist only with items
         {
             attachedFor = -1;
             return;

@@ -322,8 +322,8 @@ public class Stats : ComponentBase, IDisposable
             {
                 var pct = (int)Math.Round(hourly[hour] * 100.0 / max);
                 builder.OpenElement(193, "div");
-                builder.AddAttribute(194, "class", "d-flex flex-column align-items-center");
-                builder.AddAttribute(195, "style", "flex:1");
+                builder.AddAttribute(194, "class", "d-flex flex-column align-items-center justify-content-end");
+                builder.AddAttribute(195, "style", "flex:1;height:100%");
                 builder.OpenElement(196, "div");
                 builder.AddAttribute(197, "title", $"{hourly[hour]} {L.T("stats.event_word")}");
                 builder.AddAttribute(198, "style", $"width:100%;background:#0d6efd;height:{pct}%;min-height:1px");

@@ -660,7 +660,7 @@ public class Teams : ComponentBase
                 try
                 {
                     var name = CleanTeamName(Path.GetFileNameWithoutExtension(file.Name));
-                    if (name.Length == 0) { failed++; continue; }
+                    if (name.Length == 0 || !IsLogoFile(file.Name)) { failed++; continue; }
 
                     var team = await Db.Teams.FirstOrDefaultAsync(t => t.Name == name);
                     if (team is null)
@@ -689,10 +689,13 @@ public class Teams : ComponentBase
         finally { busy = false; }
     }
 
+    private static bool IsLogoFile(string fileName) =>
+        Path.GetExtension(fileName).ToLowerInvariant() is ".png" or ".jpg" or ".jpeg" or ".webp" or ".gif";
+
     private async Task StoreLogoAsync(Team team, IBrowserFile file)
     {
         var ext = Path.GetExtension(file.Name).ToLowerInvariant();
-        if (ext is not (".png" or ".jpg" or ".jpeg" or ".webp" or ".gif"))
+        if (!IsLogoFile(file.Name))
             throw new InvalidOperationException(L.T("teams.logo_bad_type"));
 
         var stored = $"team_{team.Id}{ext}";

@@ -38,7 +38,19 @@ public class HtmlAssetService
     /// <summary>Renders the source now and stores the PNG as its media asset; errors land in <c>LastError</c>.</summary>
     public async Task RefreshAsync(HtmlSource s, CancellationToken ct = default)
     {
+        // One render at a time, so the page's "render now" and the refresh service don't both create the asset.
+        await Gate.WaitAsync(ct);
+        try { await RefreshCoreAsync(s, ct); }
+        finally { Gate.Release(); }
+    }
+
+    private static readonly SemaphoreSlim Gate = new(1, 1);
+
+    private async Task RefreshCoreAsync(HtmlSource s, CancellationToken ct)
+    {
         var src = await _db.HtmlSources.FirstOrDefaultAsync(x => x.Id == s.Id, ct) ?? s;
+        if (src != s || _db.Entry(src).State != EntityState.Detached)
+            await _db.Entry(src).ReloadAsync(ct);   // a long-lived context may hold a stale MediaAssetId
         var tempPath = Path.Combine(Path.GetTempPath(), $"lpm-html-{Guid.NewGuid():N}.png");
         try
         {

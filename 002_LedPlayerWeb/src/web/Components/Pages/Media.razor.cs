@@ -430,7 +430,7 @@ public partial class Media : IDisposable
         try
         {
             TryDeleteFile(Storage.MediaPath(a.StoredFileName));
-            if (!string.IsNullOrEmpty(a.NormalizedFileName) && a.NormalizedFileName != a.StoredFileName)
+            if (!string.IsNullOrEmpty(a.NormalizedFileName))
                 TryDeleteFile(Storage.NormalizedPath(a.NormalizedFileName));
             if (!string.IsNullOrEmpty(a.ThumbnailFileName))
                 TryDeleteFile(Storage.ThumbnailPath(a.ThumbnailFileName));
