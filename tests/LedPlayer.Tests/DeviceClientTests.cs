@@ -1,17 +1,21 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using LedPlayer.Domain;
-using LedPlayer.Infrastructure.Devices;
+using Bunit;
+using LedPlayer.Web.Components.Pages;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using static LedPlayer.Tests.FieldTemplateTests;
 
 namespace LedPlayer.Tests;
 
 public class DeviceClientTests
 {
+    /// <summary>An Aoto controller added on /devices: the brightness applied there reaches it in nits; its
+    /// rejection is shown as an error.</summary>
     [Fact]
-    public async Task AotoBrightnessReachesTheControllerAndARejectionIsAnError()
+    public async Task AotoBrightnessSetOnTheDevicesPageReachesTheControllerAndARejectionIsShown()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -22,16 +26,28 @@ public class DeviceClientTests
         listener.Start();
 
         using var app = new LedPlayerFactory();
-        var device = app.Services.GetRequiredService<ILedDeviceClientFactory>()
-            .Create(new DeviceController { Vendor = DeviceVendor.Aoto, Host = "127.0.0.1", Port = port, MaxBrightnessNits = 1200 });
+        using var scope = app.Services.CreateScope();
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        var page = ctx.Render<Devices>();
+        page.Find("input[placeholder='e.g. Main stand processor']").Change("Main stand");   // vendor: Aoto, the default
+        page.Find("input[placeholder='192.168.1.2']").Change("127.0.0.1");
+        page.Find("input[max='65535']").Change(port.ToString());
+        page.Find("input[max='20000']").Change("1200");
+        Button(page, "Add").Click();
 
-        var set = device.SetBrightnessAsync(40);
+        page.Find("input[type=range]").Change("40");
+        var set = Button(page, "Apply").ClickAsync(new MouseEventArgs());
         Assert.Equal("/ng_ctrl_sys/aoto/webservice/setScreenBright?nBright=480", await Answer(listener, "{\"result\":1}"));
         await set;
+        Assert.Equal("Done", page.Find("span.text-success").TextContent);
 
-        var refused = device.SetBrightnessAsync(100);
-        await Answer(listener, "{\"result\":\"0\"}");
-        await Assert.ThrowsAsync<DeviceControlException>(() => refused);
+        page.Find("input[type=range]").Change("100");
+        var refused = Button(page, "Apply").ClickAsync(new MouseEventArgs());
+        Assert.EndsWith("nBright=1200", await Answer(listener, "{\"result\":\"0\"}"));
+        await refused;
+        Assert.Contains("rejected 'setScreenBright'", page.Find("span.text-danger").TextContent);
     }
 
     private static async Task<string> Answer(HttpListener listener, string json)

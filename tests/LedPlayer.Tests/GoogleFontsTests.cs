@@ -1,45 +1,54 @@
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
+using Bunit;
 using LedPlayer.Infrastructure.Data;
 using LedPlayer.Infrastructure.Services;
+using LedPlayer.Web.Components.Pages;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using static LedPlayer.Tests.FieldTemplateTests;
 
 namespace LedPlayer.Tests;
 
 public class GoogleFontsTests
 {
+    /// <summary>On /fonts: the catalog refreshed and searched, a family installed; its faces are in fonts.css and served.</summary>
     [Fact]
-    public async Task CatalogIsParsedAndEachDownloadedFaceIsStoredAndServed()
+    public async Task CatalogSearchedAndAFamilyInstalledOnTheFontsPageAreServed()
     {
         var handler = new FakeGoogle();
         using var app = new LedPlayerFactory
         {
             TestServices = s => s.AddHttpClient(nameof(GoogleFontsService)).ConfigurePrimaryHttpMessageHandler(() => handler)
         };
-        using var scope = app.Services.CreateScope();
-        var fonts = scope.ServiceProvider.GetRequiredService<GoogleFontsService>();
+        using (var scope = app.Services.CreateScope())
+        using (var ctx = new BunitContext())
+        {
+            ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+            ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+            var page = ctx.Render<Fonts>();
+            page.WaitForAssertion(() => Assert.DoesNotContain("No font matches", page.Markup));   // the catalog has loaded
+            await Button(page, "Refresh catalog").ClickAsync(new());
+            page.Find("input[placeholder='Font name...']").Input("test s");
+            page.WaitForAssertion(() => Assert.Contains("1 families found", page.Markup));
+            Assert.Contains("Sans Serif · 400 700", page.Markup);
 
-        var catalog = await fonts.GetCatalogAsync(force: true);
-        var fam = Assert.Single(catalog);
-        Assert.Equal(("Test Sans", "Sans Serif"), (fam.Family, fam.Category));
-        Assert.Equal(new[] { 400, 700 }, fam.Weights);
-
-        var (faces, summary) = await fonts.DownloadAsync("Test Sans", new List<int> { 700, 400 });
-        Assert.Equal("/css2?family=Test%20Sans:wght@400;700&display=block", handler.CssQuery);
-        Assert.Equal(new[] { "test-sans-400-0.ttf", "test-sans-400-1.ttf", "test-sans-700-latin.ttf" }, faces.Select(f => f.FileName));
-        Assert.Equal(new[] { "[0]", "[1]", "latin" }, faces.Select(f => f.Subset));
-        Assert.Equal("U+0400-04FF", faces[1].UnicodeRange);
-        Assert.Equal((3, 3L * "font /s/a.ttf".Length), (summary.FaceCount, summary.TotalBytes));
-        var storage = app.Services.GetRequiredService<MediaStorageService>();
-        Assert.Equal("font /s/b.ttf", File.ReadAllText(storage.FontPath("test-sans-400-1.ttf")));
-
-        var db = scope.ServiceProvider.GetRequiredService<LedPlayerDbContext>();
-        db.AppFonts.AddRange(faces);
-        await db.SaveChangesAsync();
+            Button(page, "Install").Click();                    // of the default weights 400, 500, 700, those it offers
+            page.WaitForAssertion(() => Assert.Contains("\"Test Sans\" installed: 3 files", page.Markup));
+            Assert.Equal("/css2?family=Test%20Sans:wght@400;700&display=block", handler.CssQuery);
+        }
+        using (var scope = app.Services.CreateScope())
+        {
+            var faces = scope.ServiceProvider.GetRequiredService<LedPlayerDbContext>().AppFonts.OrderBy(f => f.FileName).ToList();
+            Assert.Equal(new[] { "test-sans-400-0.ttf [0]", "test-sans-400-1.ttf [1]", "test-sans-700-latin.ttf latin" }, faces.Select(f => $"{f.FileName} {f.Subset}"));
+        }
         var client = app.CreateClient();
-        Assert.Contains($"src: url(/api/fonts/file/{faces[2].Id}) format('truetype')", await client.GetStringAsync("/api/fonts/fonts.css"));
-        Assert.Equal("font /s/c.ttf", await client.GetStringAsync($"/api/fonts/file/{faces[2].Id}"));
+        var css = await client.GetStringAsync("/api/fonts/fonts.css");
+        Assert.Contains("unicode-range: U+0400-04FF", css);
+        var urls = Regex.Matches(css, @"src: url\((/api/fonts/file/\d+)\) format\('truetype'\)").Select(m => m.Groups[1].Value);
+        Assert.Equal(new[] { "font /s/a.ttf", "font /s/b.ttf", "font /s/c.ttf" }, (await Task.WhenAll(urls.Select(client.GetStringAsync))).Order());
     }
 
     /// <summary>Answers as fonts.google.com / the css2 API / the font host do.</summary>
