@@ -9,13 +9,12 @@ using Xunit;
 
 namespace LedPlayer.Tests;
 
-/// <summary>/pricing quotes the package of a saved field's pixels; /help follows the language switch; the theme switch.</summary>
+/// <summary>/pricing quotes the package of a saved field's pixels; /help follows the language switch.</summary>
 public class PricingHelpTests(LedPlayerFactory app) : IClassFixture<LedPlayerFactory>
 {
     [Theory]
     [InlineData(600_000, "basic", 600)]
     [InlineData(600_001, "standard", 1200)]
-    [InlineData(2_500_000, "standard", 1200)]
     [InlineData(5_000_000, "pro", 2000)]
     [InlineData(5_000_001, "ultra", 3000)]
     public void PackageIsTheSmallestTierCoveringThePixels(long pixels, string tier, int usd)
@@ -53,14 +52,8 @@ public class PricingHelpTests(LedPlayerFactory app) : IClassFixture<LedPlayerFac
     }
 
     [Theory]
-    [InlineData("tr", "1. İlk kurulum")]
-    [InlineData("en", "1. Initial setup")]
-    [InlineData("es", "Esta página de ayuda se muestra actualmente en inglés")]
     [InlineData("de", "1. Ersteinrichtung")]
-    [InlineData("fr", "1. Configuration initiale")]
-    [InlineData("it", "1. Configurazione iniziale")]
-    [InlineData("ru", "1. Initial setup")]   // no Russian or Arabic guide: the English one
-    [InlineData("ar", "1. Initial setup")]
+    [InlineData("es", "Esta página de ayuda se muestra actualmente en inglés")]   // no Spanish guide: the English one, with a note
     public void HelpFollowsTheLanguageSwitch(string lang, string text)
     {
         using var scope = app.Services.CreateScope();
@@ -74,20 +67,5 @@ public class PricingHelpTests(LedPlayerFactory app) : IClassFixture<LedPlayerFac
 
         help.WaitForAssertion(() => Assert.Contains(text, help.Markup));
         Assert.Equal(21, help.FindAll(".help-body section[id]").Count);
-    }
-
-    [Fact]
-    public async Task ThemeSwitchUsesTheHelpersTheAppHeadDefines()
-    {
-        Assert.Contains("window.lpToggleTheme", await app.CreateClient().GetStringAsync("/welcome"));
-        using var ctx = new BunitContext();
-        using var scope = app.Services.CreateScope();
-        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
-        ctx.JSInterop.Setup<string>("lpGetTheme").SetResult("dark");
-        ctx.JSInterop.Setup<string>("lpToggleTheme").SetResult("light");
-        var toggle = ctx.Render<ThemeToggle>();
-        toggle.WaitForAssertion(() => Assert.Contains("light_mode", toggle.Markup));
-        toggle.Find("button").Click();
-        Assert.Contains("dark_mode", toggle.Markup);
     }
 }

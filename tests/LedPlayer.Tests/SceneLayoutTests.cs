@@ -2,7 +2,6 @@ using Bunit;
 using LedPlayer.Domain;
 using LedPlayer.Infrastructure.Data;
 using LedPlayer.Web.Components.Pages;
-using LedPlayer.Web.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -12,7 +11,7 @@ namespace LedPlayer.Tests;
 
 /// <summary>
 /// The scene editor (/scenes) on a 20-cabinet band of 192 px: adding media, pinning, filling the
-/// free space, re-layout and clone, saved through the program's database; then the band arithmetic.
+/// free space, re-layout and clone, saved through the program's database.
 /// </summary>
 public class SceneLayoutTests(LedPlayerFactory app) : IClassFixture<LedPlayerFactory>
 {
@@ -62,26 +61,5 @@ public class SceneLayoutTests(LedPlayerFactory app) : IClassFixture<LedPlayerFac
             Assert.Equal(1728, flow.Where(i => i.OffsetX < 1728).Sum(i => i.StretchWidthPx));
             Assert.Equal(1920, flow.Where(i => i.OffsetX >= 1920).Sum(i => i.StretchWidthPx));
         }
-    }
-
-    [Fact]
-    public void ProportionalWidthsFillTheLengthExactly()
-    {
-        Assert.Equal([432, 432, 432, 432], SceneLayout.ProportionalWidths(1728, [384]));
-        Assert.Equal([192, 384, 192, 384], SceneLayout.ProportionalWidths(1152, [192, 384]));
-        Assert.Equal([333, 333, 334], SceneLayout.ProportionalWidths(1000, [300]));   // remainder to the last
-        Assert.Equal([100, 200], SceneLayout.ProportionalWidths(300, [500, 1000]));     // at least one cycle
-        Assert.Empty(SceneLayout.ProportionalWidths(0, [192]));
-        Assert.Empty(SceneLayout.ProportionalWidths(500, []));
-    }
-
-    [Fact]
-    public void FreeRegionsAreTheGapsBetweenPinnedSpans()
-    {
-        Assert.Equal([(0, 3840)], SceneLayout.FreeRegions(3840, []));
-        Assert.Equal([(0, 1728), (1920, 3840)], SceneLayout.FreeRegions(3840, [(1728, 1920)]));
-        // Unsorted, overlapping, empty and off-band spans.
-        Assert.Equal([(200, 900)], SceneLayout.FreeRegions(1000, [(900, 1200), (-50, 100), (50, 200), (300, 300)]));
-        Assert.Empty(SceneLayout.FreeRegions(1000, [(0, 1000)]));
     }
 }

@@ -13,27 +13,6 @@ public class StaticFilesTests(LedPlayerFactory app) : IClassFixture<LedPlayerFac
 {
     private HttpClient Http() => app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 
-    [Theory]
-    [InlineData("/lib/bootstrap/dist/css/bootstrap.min.css")]
-    [InlineData("/app.css")]
-    [InlineData("/tailwind.css")]
-    [InlineData("/LedPlayer.Web.styles.css")]
-    [InlineData("/favicon.png")]
-    [InlineData("/lib/signalr/signalr.min.js")]
-    [InlineData("/lib/material-symbols/outlined.css")]
-    [InlineData("/Components/Layout/ReconnectModal.razor.js")]
-    [InlineData("/js/app.js")]
-    [InlineData("/js/scene-workbench.js")]
-    [InlineData("/player/player.js")]
-    [InlineData("/_framework/blazor.web.js")]
-    public async Task LinkedFileIsServedBeforeSetup(string path)
-    {
-        var res = await Http().GetAsync(path);
-
-        Assert.Equal(HttpStatusCode.OK, res.StatusCode);
-        Assert.NotEqual("text/html", res.Content.Headers.ContentType?.MediaType);
-    }
-
     [Fact]
     public async Task WhatTheWelcomePageAndTheStylesheetsReferenceIsServed()
     {

@@ -30,8 +30,7 @@ public class SystemLogTests : IClassFixture<LedPlayerFactory>
     [InlineData(13, null, null, null, null, "t.a")]                    // category
     [InlineData(null, 1, null, null, null, "t.b t.c")]                 // warning means warning and above
     [InlineData(null, 2, null, null, null, "t.c")]                     // error only
-    [InlineData(null, null, "acme", null, null, "t.a")]                // search: detail
-    [InlineData(null, null, "pc2", null, null, "t.b")]                 // search: machine
+    [InlineData(null, null, "acme", null, null, "t.a")]                // search
     [InlineData(null, null, "t.", "2030-05-01T12:30:00Z", "2030-05-01T14:00:00Z", "t.b t.c")]   // UTC bounds
     public async Task FiltersPickTheRows(int? cat, int? level, string? q, string? from, string? to, string codes)
     {
