@@ -33,6 +33,10 @@ public class LedPlayerFactory : WebApplicationFactory<Program>
             builder.ConfigureTestServices(TestServices);
     }
 
+    /// <summary>The pages load from the database asynchronously: on a busy 2-core machine bunit's 1 s wait is too short.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void WaitLonger() => Bunit.BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
+
     /// <summary>A SignalR client on <c>/hubs/player</c> (long polling through the in-memory handler); not started.</summary>
     public HubConnection PlayerHub() =>
         new HubConnectionBuilder()
