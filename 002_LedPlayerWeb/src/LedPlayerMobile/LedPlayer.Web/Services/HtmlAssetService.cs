@@ -49,7 +49,7 @@ public class HtmlAssetService
     private async Task RefreshCoreAsync(HtmlSource s, CancellationToken ct)
     {
         var src = await _db.HtmlSources.FirstOrDefaultAsync(x => x.Id == s.Id, ct) ?? s;
-        if (src != s || _db.Entry(src).State != EntityState.Detached)
+        if (_db.Entry(src).State != EntityState.Detached)
             await _db.Entry(src).ReloadAsync(ct);   // a long-lived context may hold a stale MediaAssetId
         var tempPath = Path.Combine(Path.GetTempPath(), $"lpm-html-{Guid.NewGuid():N}.png");
         try
