@@ -59,7 +59,7 @@ public class ControlPanelTests : IDisposable
         page.Find("button[title=Stop]").Click();
         Button(page, "Confirm").Click();
         await player.WaitForAsync("Stop");
-        Assert.Equal(0.4, await ReadAsync(db => db.PerimeterConfigs.Where(c => c.Id == _displayId).Select(c => c.Brightness).SingleAsync()));
+        Assert.Equal(0.4, await _app.ReadAsync(db => db.PerimeterConfigs.Where(c => c.Id == _displayId).Select(c => c.Brightness).SingleAsync()));
     }
 
     [Fact]
@@ -80,13 +80,13 @@ public class ControlPanelTests : IDisposable
             Button(page, "Dashboard").Click();
             page.Find("button[title='Start the match timer']").Click();
             await player.WaitForAsync("LocksChanged");
-            Assert.NotNull(await ReadAsync(db => db.PanelLocks.Select(l => l.MatchRunningSince).SingleAsync()));
+            Assert.NotNull(await _app.ReadAsync(db => db.PanelLocks.Select(l => l.MatchRunningSince).SingleAsync()));
 
             Button(page, "Window layout").Click();
             page.FindAll("button[title='Double the width']")[0].Click();   // the quick actions card
             Button(page, "Done").Click();
         }
-        Assert.Contains("qa:2x1", await ReadAsync(db => db.UiSettings.Where(u => u.Key == "dash.size").Select(u => u.Value).SingleAsync()));
+        Assert.Contains("qa:2x1", await _app.ReadAsync(db => db.UiSettings.Where(u => u.Key == "dash.size").Select(u => u.Value).SingleAsync()));
         using (var scope = _app.Services.CreateScope())
         using (var ctx = Context(scope))
         {
@@ -140,18 +140,4 @@ public class ControlPanelTests : IDisposable
     }
 
     private Task ReportAsync(TestPlayer player, PlayerState state) => player.Hub.InvokeAsync("ReportState", _displayId, state);
-
-    private async Task<T> ReadAsync<T>(Func<LedPlayerDbContext, Task<T>> read)
-    {
-        using var scope = _app.Services.CreateScope();
-        return await read(scope.ServiceProvider.GetRequiredService<LedPlayerDbContext>());
-    }
-
-    private static BunitContext Context(IServiceScope scope)
-    {
-        var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
-        return ctx;
-    }
 }

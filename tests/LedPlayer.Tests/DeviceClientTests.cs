@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Bunit;
 using LedPlayer.Web.Components.Pages;
@@ -17,13 +16,7 @@ public class DeviceClientTests
     [Fact]
     public async Task AotoBrightnessSetOnTheDevicesPageReachesTheControllerAndARejectionIsShown()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
+        using var listener = LedPlayerFactory.ListenOnLoopback(out var port);
 
         using var app = new LedPlayerFactory();
         using var scope = app.Services.CreateScope();

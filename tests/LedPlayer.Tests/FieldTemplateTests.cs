@@ -109,6 +109,15 @@ public class FieldTemplateTests : IDisposable
     private record PanelLockView(string Name, int StartCabinet, int CabinetCount, string? Text);
     private record LocksView(List<PanelLockView> Locks);
 
+    /// <summary>A bunit context on the program's services of <paramref name="scope"/>; JS calls answered loosely.</summary>
+    internal static BunitContext Context(IServiceScope scope)
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        return ctx;
+    }
+
     /// <summary>The first button whose text ends with <paramref name="text"/> (icon names come first).</summary>
     internal static AngleSharp.Dom.IElement Button<T>(IRenderedComponent<T> page, string text) where T : Microsoft.AspNetCore.Components.IComponent
         => page.FindAll("button").First(b => b.TextContent.Trim().EndsWith(text));

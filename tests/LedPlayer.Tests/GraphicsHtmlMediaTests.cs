@@ -1,7 +1,4 @@
-using System.Buffers.Binary;
-using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using AngleSharp.Dom;
 using Bunit;
@@ -13,9 +10,9 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Options;
 using Xunit;
 using static LedPlayer.Tests.FieldTemplateTests;
+using static LedPlayer.Tests.MediaRenderTests;
 
 namespace LedPlayer.Tests;
 
@@ -56,7 +53,7 @@ public class GraphicsHtmlMediaTests : IDisposable
         await Button(page, "Generate & save to library").ClickAsync(new());
         Assert.Contains("Generated: Captain — Hero.png (512 × 64 px)", page.Markup);
 
-        var asset = await ReadAsync(db => db.MediaAssets.AsNoTracking().SingleAsync());
+        var asset = await _app.ReadAsync(db => db.MediaAssets.AsNoTracking().SingleAsync());
         Assert.Equal((MediaKind.Image, 512, 64, true), (asset.Kind, asset.WidthPx, asset.HeightPx, asset.WatermarkApplied));
         Assert.Equal((512, 64), PngSize(await _app.CreateClient().GetByteArrayAsync("/media/" + asset.NormalizedFileName)));
     }
@@ -90,8 +87,8 @@ public class GraphicsHtmlMediaTests : IDisposable
         await Button(page, "Save").ClickAsync(new());
         Assert.Contains("<img src=\"/media/html_", page.Markup);
 
-        var html = await ReadAsync(db => db.HtmlSources.AsNoTracking().SingleAsync());
-        var asset = await ReadAsync(db => db.MediaAssets.AsNoTracking().SingleAsync(a => a.Id == html.MediaAssetId));
+        var html = await _app.ReadAsync(db => db.HtmlSources.AsNoTracking().SingleAsync());
+        var asset = await _app.ReadAsync(db => db.MediaAssets.AsNoTracking().SingleAsync(a => a.Id == html.MediaAssetId));
         Assert.Equal((null, MediaKind.Html, 512, 64), (html.LastError, asset.Kind, asset.WidthPx, asset.HeightPx));
         Assert.Contains("Derby moved to Sunday", await _app.CreateClient().GetStringAsync($"/api/html/page/{html.Id}"));
     }
@@ -102,7 +99,7 @@ public class GraphicsHtmlMediaTests : IDisposable
     public async Task UploadLiveStreamAndDeleteOnTheMediaPage()
     {
         var clip = Path.Combine(_app.DataDir, "clip.mp4");
-        await FfmpegAsync($"-v error -y -f lavfi -i testsrc=size=320x180:rate=25 -t 1 -pix_fmt yuv420p \"{clip}\"");
+        await FfmpegAsync(_app, $"-v error -y -f lavfi -i testsrc=size=320x180:rate=25 -t 1 -pix_fmt yuv420p \"{clip}\"");
         using var scope = _app.Services.CreateScope();
         using var ctx = Context(scope);
         var page = ctx.Render<Media>();
@@ -111,7 +108,7 @@ public class GraphicsHtmlMediaTests : IDisposable
         page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(await File.ReadAllBytesAsync(clip), "clip.mp4"));
         page.WaitForAssertion(() => Assert.Contains("1 added", page.Markup), Slow);
         page.WaitForAssertion(() => Assert.Contains("_thumb.jpg", page.Markup), Slow);   // normalized; the page's list refreshed
-        var video = await ReadAsync(db => db.MediaAssets.AsNoTracking().SingleAsync());
+        var video = await _app.ReadAsync(db => db.MediaAssets.AsNoTracking().SingleAsync());
         Assert.Equal((MediaKind.Video, 128, 64), (video.Kind, video.WidthPx, video.HeightPx));   // fitted to one cabinet
         Assert.True((await _app.CreateClient().GetAsync("/media/" + video.NormalizedFileName)).IsSuccessStatusCode);
 
@@ -120,33 +117,24 @@ public class GraphicsHtmlMediaTests : IDisposable
         await page.Find("input[placeholder='http://localhost:8889/canli/whep']").ChangeAsync("http://127.0.0.1:8889/canli/whep");
         await page.Find("button.lp-btn-tertiary").ClickAsync(new());
         Assert.Contains("title=\"Control room\"", page.Markup);
-        var live = await ReadAsync(db => db.MediaAssets.AsNoTracking().SingleAsync(a => a.Kind == MediaKind.LiveStream));
+        var live = await _app.ReadAsync(db => db.MediaAssets.AsNoTracking().SingleAsync(a => a.Kind == MediaKind.LiveStream));
         Assert.Equal(("http://127.0.0.1:8889/canli/whep", 114, 64), (live.StreamUrl, live.WidthPx, live.HeightPx));   // 16:9 one cabinet high
 
         page.FindAll(".lp-card").Single(c => c.QuerySelector("[title='clip.mp4']") is not null)
             .QuerySelectorAll("button").Single(b => b.TextContent.Trim() == "Delete").Click();
         page.WaitForAssertion(() => Button(page, "Confirm").Click());
         page.WaitForAssertion(() => Assert.DoesNotContain("clip.mp4", page.Markup));
-        Assert.False(await ReadAsync(db => db.MediaAssets.AnyAsync(a => a.Id == video.Id)));
+        Assert.False(await _app.ReadAsync(db => db.MediaAssets.AnyAsync(a => a.Id == video.Id)));
         Assert.Equal(HttpStatusCode.NotFound, (await _app.CreateClient().GetAsync("/media/" + video.NormalizedFileName)).StatusCode);
     }
 
     private static IElement Field<T>(IRenderedComponent<T> page, string label) where T : IComponent
         => page.FindAll("label").First(l => l.TextContent.Trim() == label).NextElementSibling!;
 
-    private static (int, int) PngSize(byte[] png) =>
-        (BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20)));
-
     /// <summary>Answers every request on 127.0.0.1 with <paramref name="body"/> until disposed.</summary>
     private static HttpListener Serve(string body, out string url)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
+        var listener = LedPlayerFactory.ListenOnLoopback(out var port);
         _ = Task.Run(async () =>
         {
             try
@@ -162,28 +150,5 @@ public class GraphicsHtmlMediaTests : IDisposable
         });
         url = $"http://127.0.0.1:{port}/feed.xml";
         return listener;
-    }
-
-    private async Task FfmpegAsync(string args)
-    {
-        var exe = _app.Services.GetRequiredService<IOptions<FfmpegOptions>>().Value.FfmpegPath;
-        using var p = Process.Start(new ProcessStartInfo(exe, args) { RedirectStandardError = true })!;
-        var err = await p.StandardError.ReadToEndAsync();
-        await p.WaitForExitAsync();
-        Assert.True(p.ExitCode == 0, err);
-    }
-
-    private async Task<T> ReadAsync<T>(Func<LedPlayerDbContext, Task<T>> read)
-    {
-        using var scope = _app.Services.CreateScope();
-        return await read(scope.ServiceProvider.GetRequiredService<LedPlayerDbContext>());
-    }
-
-    private static BunitContext Context(IServiceScope scope)
-    {
-        var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
-        return ctx;
     }
 }

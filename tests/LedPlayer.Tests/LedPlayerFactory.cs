@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using LedPlayer.Infrastructure.Data;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -36,6 +39,26 @@ public class LedPlayerFactory : WebApplicationFactory<Program>
     /// <summary>The pages load from the database asynchronously: on a busy 2-core machine bunit's 1 s wait is too short.</summary>
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void WaitLonger() => Bunit.BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
+
+    /// <summary>Reads through a context of its own, so a page's context (same scope) keeps what it tracks.</summary>
+    public async Task<T> ReadAsync<T>(Func<LedPlayerDbContext, Task<T>> read)
+    {
+        using var scope = Services.CreateScope();
+        return await read(scope.ServiceProvider.GetRequiredService<LedPlayerDbContext>());
+    }
+
+    /// <summary>An outside server of the test's own: an HTTP listener started on a free port of 127.0.0.1.</summary>
+    public static HttpListener ListenOnLoopback(out int port)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        return listener;
+    }
 
     /// <summary>A SignalR client on <c>/hubs/player</c> (long polling through the in-memory handler); not started.</summary>
     public HubConnection PlayerHub() =>

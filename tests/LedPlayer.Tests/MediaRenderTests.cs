@@ -83,8 +83,7 @@ public class MediaRenderTests
         Assert.Equal((MediaKind.Html, 384, 96, true), (asset.Kind, asset.WidthPx, asset.HeightPx, asset.WatermarkApplied));
         var storage = app.Services.GetRequiredService<MediaStorageService>();
         var png = await File.ReadAllBytesAsync(storage.NormalizedPath(asset.NormalizedFileName));
-        // PNG header: IHDR width and height, big-endian, at bytes 16 and 20.
-        Assert.Equal((384, 96), (BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20))));
+        Assert.Equal((384, 96), PngSize(png));
         Assert.True(File.Exists(storage.ThumbnailPath(asset.ThumbnailFileName!)));
         // The page filled the whole band: the bottom-right pixel of the browser's shot is the page's green.
         var corner = await FfmpegAsync(app, $"-v error -i \"{storage.MediaPath(asset.StoredFileName)}\" -vf crop=1:1:383:95,format=rgb24 -f rawvideo -");
@@ -101,8 +100,12 @@ public class MediaRenderTests
         await db.SaveChangesAsync();
     }
 
+    /// <summary>PNG header: IHDR width and height, big-endian, at bytes 16 and 20.</summary>
+    internal static (int, int) PngSize(byte[] png) =>
+        (BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20)));
+
     /// <summary>Runs the configured ffmpeg; returns what it wrote to stdout.</summary>
-    private static async Task<byte[]> FfmpegAsync(LedPlayerFactory app, string args)
+    internal static async Task<byte[]> FfmpegAsync(LedPlayerFactory app, string args)
     {
         var exe = app.Services.GetRequiredService<IOptions<FfmpegOptions>>().Value.FfmpegPath;
         using var p = Process.Start(new ProcessStartInfo(exe, args) { RedirectStandardOutput = true, RedirectStandardError = true })!;

@@ -101,7 +101,7 @@ public class PlayerReportDeviceFontTests : IDisposable
     public async Task HelloAnswersWhatAControllerFirstAsks()
     {
         await SeedAsync();
-        var displays = await ReadAsync(db => db.PerimeterConfigs.CountAsync());
+        var displays = await _app.ReadAsync(db => db.PerimeterConfigs.CountAsync());
         var http = _app.CreateClient();
 
         var hello = await LedPlayMeterClient.HelloAsync(http, http.BaseAddress!.ToString());
@@ -135,18 +135,4 @@ public class PlayerReportDeviceFontTests : IDisposable
     private static string[] LogRows(IRenderedComponent<PlaybackReport> page) =>
         page.FindAll("#playback-report table")[1].QuerySelectorAll("tbody tr")
             .Select(r => r.Children[2].TextContent.Trim() + " " + r.Children[3].TextContent.Trim()).ToArray();
-
-    private async Task<T> ReadAsync<T>(Func<LedPlayerDbContext, Task<T>> read)
-    {
-        using var scope = _app.Services.CreateScope();
-        return await read(scope.ServiceProvider.GetRequiredService<LedPlayerDbContext>());
-    }
-
-    private static BunitContext Context(IServiceScope scope)
-    {
-        var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
-        return ctx;
-    }
 }

@@ -38,7 +38,7 @@ public class PlaylistTests(LedPlayerFactory app) : IClassFixture<LedPlayerFactor
         page.FindAll("label").Single(l => l.TextContent.Trim() == "Hold until taken off air").QuerySelector("input")!.Change(true);
         Button(page, "Save").Click();
 
-        var saved = await ReadAsync(d => d.Playlists.Include(p => p.Items).ThenInclude(i => i.Scene).SingleAsync(p => p.Id == playlist.Id));
+        var saved = await app.ReadAsync(d => d.Playlists.Include(p => p.Items).ThenInclude(i => i.Scene).SingleAsync(p => p.Id == playlist.Id));
         Assert.Equal(["Sponsors", "Outro", "Intro"], saved.Items.OrderBy(i => i.Order).Select(i => i.Scene!.Name));
         Assert.True(saved.IsQuickAction && saved.HoldUntilTaken && !saved.IsShortcut);
 
@@ -53,15 +53,8 @@ public class PlaylistTests(LedPlayerFactory app) : IClassFixture<LedPlayerFactor
         page.FindAll("button[title='Add to the end of the list']")[1].Click();
         await player.WaitForAsync($"PlaylistChanged {playlist.Id}");
 
-        Assert.Equal(["Sponsors", "Outro", "Intro", "Outro"], await ReadAsync(d => d.PlaylistItems
+        Assert.Equal(["Sponsors", "Outro", "Intro", "Outro"], await app.ReadAsync(d => d.PlaylistItems
             .Where(i => i.PlaylistId == playlist.Id).OrderBy(i => i.Order).Select(i => i.Scene.Name).ToListAsync()));
-    }
-
-    /// <summary>Reads through a context of its own: the page's (same scope) must keep tracking its playlist.</summary>
-    private async Task<T> ReadAsync<T>(Func<LedPlayerDbContext, Task<T>> read)
-    {
-        using var scope = app.Services.CreateScope();
-        return await read(scope.ServiceProvider.GetRequiredService<LedPlayerDbContext>());
     }
 
     private static AngleSharp.Dom.IElement Up(IRenderedComponent<Playlists> page, int row)

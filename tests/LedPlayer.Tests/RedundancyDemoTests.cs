@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Bunit;
 using LedPlayer.Domain;
 using LedPlayer.Infrastructure.Data;
@@ -72,13 +70,7 @@ public class RedundancyDemoTests
                 await scope.ServiceProvider.GetRequiredService<BackupService>().CreateBackupZipAsync(file);
             zip = await File.ReadAllBytesAsync(file);
         }
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
+        using var listener = LedPlayerFactory.ListenOnLoopback(out var port);
         var served = Task.Run(async () =>
         {
             var c = await listener.GetContextAsync();

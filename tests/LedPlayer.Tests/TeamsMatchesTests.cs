@@ -40,8 +40,8 @@ public class TeamsMatchesTests(LedPlayerFactory app) : IClassFixture<LedPlayerFa
                 InputFileContent.CreateFromBinary([1, 2, 3], "Away_United.png"), InputFileContent.CreateFromText("x", "readme.txt"));
             page.WaitForAssertion(() => Assert.Contains("Badges: 1 teams added, 0 updated, 1 failed.", page.Markup));
         }
-        Assert.Equal(new[] { "Away United", "Besiktas" }, await Read(db => db.Teams.OrderBy(t => t.Name).Select(t => t.Name).ToListAsync()));
-        var player = await Read(db => db.TeamPlayers.Include(p => p.Team).SingleAsync());
+        Assert.Equal(new[] { "Away United", "Besiktas" }, await app.ReadAsync(db => db.Teams.OrderBy(t => t.Name).Select(t => t.Name).ToListAsync()));
+        var player = await app.ReadAsync(db => db.TeamPlayers.Include(p => p.Team).SingleAsync());
         Assert.Equal(("Besiktas", "Ricardo Quaresma", 10), (player.Team!.Name, player.Name, player.Number));
     }
 
@@ -69,16 +69,10 @@ public class TeamsMatchesTests(LedPlayerFactory app) : IClassFixture<LedPlayerFa
             page.FindAll("button").Single(b => b.TextContent.Contains("Build rotation")).Click();
             page.WaitForAssertion(() => Assert.Contains("Rebuild rotation", page.Markup));
         }
-        var match = await Read(db => db.MatchEvents.SingleAsync());
-        var clips = await Read(db => db.PlaylistItems.Where(i => i.PlaylistId == match.PlaylistId)
+        var match = await app.ReadAsync(db => db.MatchEvents.SingleAsync());
+        var clips = await app.ReadAsync(db => db.PlaylistItems.Where(i => i.PlaylistId == match.PlaylistId)
             .OrderBy(i => i.Order).Select(i => i.Scene!.SourceMediaAssetId).ToListAsync());
         Assert.Equal(2, clips.Count);
         Assert.Equal(2, clips.Distinct().Count());
-    }
-
-    private async Task<T> Read<T>(Func<LedPlayerDbContext, Task<T>> q)
-    {
-        using var scope = app.Services.CreateScope();
-        return await q(scope.ServiceProvider.GetRequiredService<LedPlayerDbContext>());
     }
 }
