@@ -84,7 +84,7 @@ public partial class License : ComponentBase, IDisposable
         await RefreshState();
     }
 
-    private static string? BuildQr(string text)
+    internal static string? BuildQr(string text)
     {
         try
         {

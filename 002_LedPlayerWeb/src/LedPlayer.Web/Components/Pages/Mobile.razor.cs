@@ -5,7 +5,6 @@ using LedPlayer.Web.Components.Shared;
 using LedPlayer.Web.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.EntityFrameworkCore;
-using QRCoder;
 
 namespace LedPlayer.Web.Components.Pages;
 
@@ -125,22 +124,7 @@ public partial class Mobile : ComponentBase, IDisposable
         codeExpires = expires;
         codeUsed = false;
         codeExpiredShown = false;
-        qrDataUri = BuildQr(PairingPayload(serverUrl, c));
-    }
-
-    private static string? BuildQr(string text)
-    {
-        try
-        {
-            using var gen = new QRCodeGenerator();
-            using var data = gen.CreateQrCode(text, QRCodeGenerator.ECCLevel.M);
-            var png = new PngByteQRCode(data).GetGraphic(6);
-            return "data:image/png;base64," + Convert.ToBase64String(png);
-        }
-        catch
-        {
-            return null;
-        }
+        qrDataUri = License.BuildQr(PairingPayload(serverUrl, c));
     }
 
     private async Task Revoke(PairedDevice d)
