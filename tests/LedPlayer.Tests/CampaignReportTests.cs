@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using static LedPlayer.Tests.FieldTemplateTests;
 
 namespace LedPlayer.Tests;
 
@@ -53,9 +54,7 @@ public class CampaignReportTests : IAsyncLifetime
     public void CampaignsAndProofPagesShowTheDelivery()
     {
         using var scope = _app.Services.CreateScope();
-        using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        using var ctx = Context(scope);
 
         var campaigns = ctx.Render<Campaigns>();
         campaigns.WaitForAssertion(() => Assert.Contains("2 / 10", campaigns.Markup));

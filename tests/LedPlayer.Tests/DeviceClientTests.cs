@@ -20,9 +20,7 @@ public class DeviceClientTests
 
         using var app = new LedPlayerFactory();
         using var scope = app.Services.CreateScope();
-        using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        using var ctx = Context(scope);
         var page = ctx.Render<Devices>();
         page.Find("input[placeholder='e.g. Main stand processor']").Change("Main stand");   // vendor: Aoto, the default
         page.Find("input[placeholder='192.168.1.2']").Change("127.0.0.1");

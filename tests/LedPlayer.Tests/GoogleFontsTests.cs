@@ -24,10 +24,8 @@ public class GoogleFontsTests
             TestServices = s => s.AddHttpClient(nameof(GoogleFontsService)).ConfigurePrimaryHttpMessageHandler(() => handler)
         };
         using (var scope = app.Services.CreateScope())
-        using (var ctx = new BunitContext())
+        using (var ctx = Context(scope))
         {
-            ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-            ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
             var page = ctx.Render<Fonts>();
             page.WaitForAssertion(() => Assert.DoesNotContain("No font matches", page.Markup));   // the catalog has loaded
             await Button(page, "Refresh catalog").ClickAsync(new());

@@ -6,6 +6,7 @@ using LedPlayer.Infrastructure.Services;
 using LedPlayer.Web.Components.Pages;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using static LedPlayer.Tests.FieldTemplateTests;
 
 namespace LedPlayer.Tests;
 
@@ -28,9 +29,7 @@ public class LicenseTests
         var guard = new MemoryGuard();
         using var app = App(guard);
         using var scope = app.Services.CreateScope();
-        using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        using var ctx = Context(scope);
         var fp = app.Services.GetRequiredService<IMachineFingerprintService>().GetFingerprint();
 
         var page = ctx.Render<License>();

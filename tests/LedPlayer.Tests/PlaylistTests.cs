@@ -26,9 +26,7 @@ public class PlaylistTests(LedPlayerFactory app) : IClassFixture<LedPlayerFactor
         db.AddRange(field, outro, sponsors, playlist);
         await db.SaveChangesAsync();
 
-        using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        using var ctx = Context(scope);
         var page = ctx.Render<Playlists>(p => p.Add(x => x.Id, playlist.Id));
         page.FindAll("button[title='Add to the end of the list']")[2].Click();   // Sponsors (the dock is by name)
         page.FindAll("button[title='Add to the end of the list']")[1].Click();   // Outro

@@ -6,6 +6,7 @@ using LedPlayer.Web.Components.Pages;
 using LedPlayer.Web.Components.Shared;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using static LedPlayer.Tests.FieldTemplateTests;
 
 namespace LedPlayer.Tests;
 
@@ -57,9 +58,7 @@ public class PricingHelpTests(LedPlayerFactory app) : IClassFixture<LedPlayerFac
     public void HelpFollowsTheLanguageSwitch(string lang, string text)
     {
         using var scope = app.Services.CreateScope();
-        using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        using var ctx = Context(scope);
         var switcher = ctx.Render<LangSelector>();
         var help = ctx.Render<Help>();
 

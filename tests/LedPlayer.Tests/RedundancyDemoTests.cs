@@ -84,10 +84,8 @@ public class RedundancyDemoTests
         using var app = new LedPlayerFactory { TestServices = s => s.AddSingleton<IAppRestarter>(restarter) };
         using (var running = app.WithWebHostBuilder(b => b.UseSetting("Demo:BackupUrl", $"http://127.0.0.1:{port}/ledplayer-demo.zip")))
         using (var scope = running.Services.CreateScope())
-        using (var ctx = new BunitContext())
+        using (var ctx = Context(scope))
         {
-            ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-            ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
             var home = ctx.Render<Home>();
             Button(home, "Load demo content").Click();
             Button(home, "Confirm").Click();
@@ -125,9 +123,7 @@ public class RedundancyDemoTests
     private static void OnRedundancyPage(LedPlayerFactory app, string role, Action<IRenderedComponent<RedundancyPage>> fill)
     {
         using var scope = app.Services.CreateScope();
-        using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        using var ctx = Context(scope);
         var page = ctx.Render<RedundancyPage>();
         page.Find(role).Change(true);
         Button(page, "Confirm").Click();

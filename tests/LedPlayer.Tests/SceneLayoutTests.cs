@@ -31,9 +31,7 @@ public class SceneLayoutTests(LedPlayerFactory app) : IClassFixture<LedPlayerFac
         db.AddRange(field, Clip("wide.mp4", 384, 1), Clip("logo.png", 192, 2), scene);
         await db.SaveChangesAsync();
 
-        using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        using var ctx = Context(scope);
         var page = ctx.Render<Scenes>(p => p.Add(x => x.Id, scene.Id));
         page.FindAll("button[title='Add at the next free cabinet']")[0].Click();   // wide.mp4 (newest first)
         page.FindAll("button[title='Add at the next free cabinet']")[1].Click();   // logo.png

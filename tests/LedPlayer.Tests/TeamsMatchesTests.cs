@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using static LedPlayer.Tests.FieldTemplateTests;
 
 namespace LedPlayer.Tests;
 
@@ -19,10 +20,8 @@ public class TeamsMatchesTests(LedPlayerFactory app) : IClassFixture<LedPlayerFa
     public async Task TeamAndSquadAreEnteredOnTheTeamsPage()
     {
         using (var scope = app.Services.CreateScope())
-        using (var ctx = new BunitContext())
+        using (var ctx = Context(scope))   // loose JS: InputFile
         {
-            ctx.JSInterop.Mode = JSRuntimeMode.Loose;   // InputFile
-            ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
             var page = ctx.Render<Teams>();
             page.FindAll("button").Single(b => b.TextContent.Contains("New team")).Click();
             page.Find("input[dir=auto]").Change("Besiktas");
