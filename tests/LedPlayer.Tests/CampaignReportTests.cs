@@ -34,7 +34,8 @@ public class CampaignReportTests : IAsyncLifetime
             var field = new PerimeterConfig { Name = "Field", Segments = { new Segment { CabinetCount = 10, Label = "Front" } } };
             var clip = new MediaAsset { OriginalFileName = "clip, A.mp4", Kind = MediaKind.Video, WidthPx = 384, HeightPx = 96 };
             var campaign = new Campaign { Name = "Summer Cup", QuotaKind = QuotaKind.Plays, QuotaTarget = 10, Media = { clip } };
-            var sc = new Scene { Name = "Sponsor", DurationSeconds = 10, Items = { new SceneItem { MediaAsset = clip, Repetitions = 5 } } };
+            var sc = new Scene { Name = "Sponsor", DurationSeconds = 10, Items = { new SceneItem { MediaAsset = clip, Repetitions = 5 },
+                new SceneItem { MediaAsset = new MediaAsset { OriginalFileName = "logo.png", Kind = MediaKind.Image }, Order = 1 } } };
             var pl = new Playlist { Name = "Match", Items = { new PlaylistItem { Scene = sc } } };
             db.AddRange(field, new Advertiser { Name = "Acme", Campaigns = { campaign } }, pl);
             await db.SaveChangesAsync();
@@ -84,6 +85,14 @@ public class CampaignReportTests : IAsyncLifetime
         var sponsors = await _http.GetStringAsync($"/api/report/sponsors?range=today&format=csv&media={_clip}");
         Assert.Contains("Total displays,2", sponsors);
         Assert.Equal(2, sponsors.Split('\n').Count(l => l.Contains("\"clip, A.mp4\",5,Sponsor,Match,Video,10")));
+        using (var scope = _app.Services.CreateScope())
+        using (var ctx = Context(scope))
+        {
+            var page = ctx.Render<Report>();
+            page.WaitForAssertion(() => Assert.Contains("Total plays: 4", page.Find("#sponsor-report").TextContent));
+            page.Find("select").Change(_clip.ToString());   // the header counts the filtered clip's plays, as its export does
+            Assert.Contains("Total plays: 2", page.Find("#sponsor-report").TextContent);
+        }
         Assert.Contains("Total displays,0", await _http.GetStringAsync("/api/report/sponsors?format=csv&from=2001-01-01T00:00:00Z&to=2001-01-02T00:00:00Z"));
 
         var stats = await _http.GetStringAsync("/api/stats/export.csv?range=today");
