@@ -13,6 +13,7 @@ namespace LedPlayer.Web.Components.Pages;
 public class PlaybackReport : ComponentBase, IDisposable
 {
     private DateTime? fromLocal, toLocal;   // rapor aralığı (yerel)
+    private DateTime? reportFromLocal, reportToLocal;   // yüklenen raporun aralığı (yerel)
     private SponsorReport? report;
     private bool loading;
 
@@ -349,10 +350,12 @@ public class PlaybackReport : ComponentBase, IDisposable
         var today = DateTime.Now;
         fromLocal = today.Date;
         toLocal = today;
+        loading = true;
         mediaOptions = await Db.MediaAssets.AsNoTracking()
             .OrderBy(m => m.OriginalFileName)
             .Select(m => new MediaOption(m.Id, m.OriginalFileName))
             .ToListAsync();
+        loading = false;
     }
 
     private void OnCultureChanged() => InvokeAsync(StateHasChanged);
@@ -363,9 +366,12 @@ public class PlaybackReport : ComponentBase, IDisposable
 
     private async Task Load()
     {
+        if (loading) return;
         loading = true; StateHasChanged();
+        var from = fromLocal; var to = toLocal;
         // Özel aralık: yerel girdiyi UTC'ye çevirip hesapla.
-        report = await SponsorReportBuilder.BuildAsync(Db, "custom", ToUtc(fromLocal), ToUtc(toLocal));
+        report = await SponsorReportBuilder.BuildAsync(Db, "custom", ToUtc(from), ToUtc(to));
+        reportFromLocal = from; reportToLocal = to;
         loading = false; StateHasChanged();
     }
 
@@ -386,7 +392,7 @@ public class PlaybackReport : ComponentBase, IDisposable
            : selectedMediaId is int id ? report.Rows.Where(r => r.MediaId == id)
            : report.Rows;
 
-    private string RangeWindowLabel => $"{fromLocal?.ToString("dd-MM-yyyy HH:mm") ?? "…"} → {toLocal?.ToString("dd-MM-yyyy HH:mm") ?? "…"}";
+    private string RangeWindowLabel => $"{reportFromLocal?.ToString("dd-MM-yyyy HH:mm") ?? "…"} → {reportToLocal?.ToString("dd-MM-yyyy HH:mm") ?? "…"}";
     private string LocalNow => DateTimeOffset.UtcNow.ToLocalTime().ToString("dd-MM-yyyy HH:mm");
 
     // CSV/Excel/Word indirme bağlantısı — yerel tarihler UTC olarak gönderilir.
