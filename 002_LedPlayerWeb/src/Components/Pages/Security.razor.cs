@@ -143,7 +143,7 @@ namespace LedPlayer.Web.Components.Pages
                     builder.OpenElement(73, "form");
                     builder.AddAttribute(74, "method", "post");
                     builder.AddAttribute(75, "action", "/auth/security/disable-password");
-                    builder.AddAttribute(76, "onsubmit", "return confirm('" + L.T("security.disable_confirm") + "')");
+                    builder.AddAttribute(76, "onsubmit", "return confirm('" + System.Text.Encodings.Web.JavaScriptEncoder.Default.Encode(L.T("security.disable_confirm")) + "')");
                     builder.OpenElement(77, "button");
                     builder.AddAttribute(78, "class", "btn btn-warning");
                     builder.AddAttribute(79, "type", "submit");
