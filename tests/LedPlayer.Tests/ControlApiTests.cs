@@ -84,6 +84,7 @@ public class ControlApiTests : IDisposable
         Assert.Equal(ApiError.NotFound, (await client.MatchAsync(_ticker + 9999, "start")).Error);
         Assert.Equal(ApiError.BadRequest, (await client.MatchAsync(_clock, "rewind")).Error);
         Assert.Equal(ApiError.PlayerOffline, (await client.PlayAsync(_displayId + 1, _main)).Error);   // no such display: nobody plays it
+        Assert.Equal(ApiError.NotFound, (await client.StopAsync(_displayId + 1)).Error);                 // and no display stops
     }
 
     /// <summary>Seeds a display with its playlists, ticker and match clock; pairs a controller with an issued code.</summary>

@@ -111,6 +111,7 @@ public static partial class ControlApi
         PlayoutCommands cmd, CancellationToken ct)
     {
         var display = await ResolveDisplayAsync(db, req?.DisplayId, ct);
+        if (req?.DisplayId is not null && display is null) return Results.NotFound(new { error = "not_found" });
         await cmd.TakePlaylist(display, "mobil kumanda");
         await cmd.ResendActiveTickers(display, await RegionTickersAsync(db, display, ct));
         return Ok();
@@ -160,6 +161,7 @@ public static partial class ControlApi
         PlayoutCommands cmd, CancellationToken ct)
     {
         var display = await ResolveDisplayAsync(db, req?.DisplayId, ct);
+        if (req?.DisplayId is not null && display is null) return Results.NotFound(new { error = "not_found" });
         await cmd.Stop(display, "mobil kumanda");
         return Ok();
     }
