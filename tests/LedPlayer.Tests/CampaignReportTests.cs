@@ -33,7 +33,7 @@ public class CampaignReportTests : IAsyncLifetime
             var db = scope.ServiceProvider.GetRequiredService<LedPlayerDbContext>();
             var field = new PerimeterConfig { Name = "Field", Segments = { new Segment { CabinetCount = 10, Label = "Front" } } };
             var clip = new MediaAsset { OriginalFileName = "clip, A.mp4", Kind = MediaKind.Video, WidthPx = 384, HeightPx = 96 };
-            var campaign = new Campaign { Name = "Summer Cup", QuotaKind = QuotaKind.Plays, QuotaTarget = 10, Media = { clip } };
+            var campaign = new Campaign { Name = "Copa Café", QuotaKind = QuotaKind.Plays, QuotaTarget = 10, Media = { clip } };
             var sc = new Scene { Name = "Sponsor", DurationSeconds = 10, Items = { new SceneItem { MediaAsset = clip, Repetitions = 5 },
                 new SceneItem { MediaAsset = new MediaAsset { OriginalFileName = "logo.png", Kind = MediaKind.Image }, Order = 1 } } };
             var pl = new Playlist { Name = "Match", Items = { new PlaylistItem { Scene = sc } } };

@@ -183,7 +183,7 @@ public static class ReportApi
     {
         if (string.IsNullOrWhiteSpace(s)) return "campaign";
         var lower = s.Trim().ToLowerInvariant();
-        var arr = lower.Select(c => char.IsLetterOrDigit(c) ? c : '-').ToArray();
+        var arr = lower.Select(c => char.IsAsciiLetterOrDigit(c) ? c : '-').ToArray();
         var r = new string(arr).Trim('-');
         while (r.Contains("--")) r = r.Replace("--", "-");
         return string.IsNullOrEmpty(r) ? "campaign" : r;
