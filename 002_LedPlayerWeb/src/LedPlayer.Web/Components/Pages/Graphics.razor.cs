@@ -123,7 +123,7 @@ public partial class Graphics : ComponentBase
         if (selectedPlayerId > 0) { freeText = ""; }
     }
 
-    private void StartNew()
+    private async Task StartNew()
     {
         var tpl = GraphicTemplateCatalog.Default;
         draft = new GraphicPreset
@@ -140,10 +140,10 @@ public partial class Graphics : ComponentBase
         selectedPlayerId = 0;
         freeText = "";
         pageError = pageInfo = null;
-        _ = LoadSquadAsync();
+        await LoadSquadAsync();
     }
 
-    private void Edit(GraphicPreset p)
+    private async Task Edit(GraphicPreset p)
     {
         draft = p;
         var tpl = GraphicTemplateCatalog.Find(p.TemplateKey) ?? GraphicTemplateCatalog.Default;
@@ -151,7 +151,7 @@ public partial class Graphics : ComponentBase
         selectedPlayerId = 0;
         freeText = "";
         pageError = pageInfo = null;
-        _ = LoadSquadAsync();
+        await LoadSquadAsync();
     }
 
     /// <summary>Şablon değişince: yeni şablonun varsayılanları alınır; kullanıcının girdiği ve eski
