@@ -234,7 +234,7 @@ public class Matches : ComponentBase, IDisposable
             builder.OpenElement(132, "button");
             builder.AddAttribute(133, "class", "lp-btn lp-btn-primary");
             builder.AddAttribute(134, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Build(match)));
-            builder.AddAttribute(135, "disabled", building == match.Id);
+            builder.AddAttribute(135, "disabled", building is not null);
             builder.OpenElement(136, "span");
             builder.AddAttribute(137, "class", "material-symbols-outlined");
             builder.AddAttribute(138, "style", "font-size:16px");
@@ -501,7 +501,7 @@ public class Matches : ComponentBase, IDisposable
                 zones.Count == 0 ? "Maç — tanımlı kat yok" : "Maç — başlık boş");
             return;
         }
-        draft.KickoffAt = new DateTimeOffset(draftKickoff, DateTimeOffset.Now.Offset);
+        draft.KickoffAt = new DateTimeOffset(draftKickoff, TimeZoneInfo.Local.GetUtcOffset(draftKickoff));
         draft.CreatedAt = DateTimeOffset.UtcNow;
         Db.MatchEvents.Add(draft);
         await Db.SaveChangesAsync();
