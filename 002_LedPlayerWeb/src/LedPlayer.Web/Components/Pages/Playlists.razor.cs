@@ -990,6 +990,7 @@ public class Playlists : ComponentBase, IAsyncDisposable
 
     protected override async Task OnParametersSetAsync()
     {
+        if (dirty && selected?.Id != Id) Db.ChangeTracker.Clear();
         playlists = await Db.Playlists
         .Include(p => p.Items)
         .OrderBy(p => p.Name)
