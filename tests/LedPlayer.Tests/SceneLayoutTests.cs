@@ -28,7 +28,7 @@ public class SceneLayoutTests(LedPlayerFactory app) : IClassFixture<LedPlayerFac
             NormalizationCompleted = true, UploadedAt = DateTimeOffset.UtcNow.AddMinutes(-age),
         };
         var scene = new Scene { Name = "Sponsors", DurationSeconds = 10 };
-        db.AddRange(field, Clip("wide.mp4", 384, 1), Clip("logo.png", 192, 2), scene);
+        db.AddRange(field, Clip("wide.mp4", 384, 1), Clip("logo.png", 192, 2), Clip("banner.mp4", 2000, 3), scene);
         await db.SaveChangesAsync();
 
         using var ctx = Context(scope);
@@ -45,6 +45,9 @@ public class SceneLayoutTests(LedPlayerFactory app) : IClassFixture<LedPlayerFac
         Button(page, "Re-layout").Click();
         Button(page, "Confirm").Click();
         page.WaitForAssertion(() => Assert.Contains("Layout is up to date", page.Markup));
+        page.FindAll("[title='Click to add to the fill sequence']")[2].Click();   // banner.mp4: wider than either free region
+        Button(page, "Fill free space").Click();
+        page.WaitForAssertion(() => Assert.Contains("There is no free space left on the band.", page.Markup));   // and the clips stay
         Button(page, "Clone").Click();
 
         db.ChangeTracker.Clear();

@@ -1425,7 +1425,8 @@ public class Scenes : ComponentBase, IAsyncDisposable
         if (clips.Count == 0) return 0;
         if (BandWidth <= 0) return 0;
 
-        foreach (var it in selected.Items.Where(i => !i.Pinned).ToList())
+        var removed = selected.Items.Where(i => !i.Pinned).ToList();
+        foreach (var it in removed)
         {
             selected.Items.Remove(it);
             if (it.Id != 0) Db.SceneItems.Remove(it);
@@ -1470,6 +1471,11 @@ public class Scenes : ComponentBase, IAsyncDisposable
 
         if (added == 0)
         {
+            foreach (var it in removed)
+            {
+                selected.Items.Add(it);
+                if (it.Id != 0) Db.Entry(it).State = EntityState.Unchanged;
+            }
             await Persist();
             Toast(L.T("scenes.fill_band_full"));
             return 0;
@@ -1562,6 +1568,7 @@ public class Scenes : ComponentBase, IAsyncDisposable
             {
                 r++;
                 if (r < regions.Count) cursor = regions[r].Item1;
+                else cursor = Math.Max(cursor, band);
             }
             it.OffsetX = cursor;
             cursor += span;
