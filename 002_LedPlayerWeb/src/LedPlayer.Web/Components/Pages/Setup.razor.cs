@@ -85,6 +85,7 @@ public partial class Setup : ComponentBase, IDisposable
     // Aktif sekmenin şablonunu yükle (yoksa null).
     private async Task LoadConfigForActive()
     {
+        Db.ChangeTracker.Clear(); // önceki sekmenin kaydedilmemiş değişiklikleri atılır
         PerimeterConfig? loaded = IsFieldActive
             ? await Db.PerimeterConfigs.Include(c => c.Segments)
                 .Where(c => c.Kind == PerimeterKind.Field).OrderBy(c => c.Id).FirstOrDefaultAsync()
