@@ -25,6 +25,7 @@ public class Stats : ComponentBase, IDisposable
     private List<TopPlaylistRow> topPlaylists = new();
     private List<TopQARow> topQAs = new();
     private int[] hourly = new int[24];
+    private readonly SemaphoreSlim loadLock = new(1, 1);
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -360,11 +361,21 @@ public class Stats : ComponentBase, IDisposable
     {
         loading = true;
         StateHasChanged();
-        var s = await ComputeAsync(Db, range, L);
-        (totalEvents, playlistStarts, qaStarts, sceneStarts) = (s.TotalEvents, s.PlaylistStarts, s.QaStarts, s.SceneStarts);
-        (topPlaylists, topQAs, hourly) = (s.TopPlaylists, s.TopQAs, s.Hourly);
-        loading = false;
-        StateHasChanged();
+        await loadLock.WaitAsync();
+        try
+        {
+            var requested = range;
+            var s = await ComputeAsync(Db, requested, L);
+            if (requested != range) return;
+            (totalEvents, playlistStarts, qaStarts, sceneStarts) = (s.TotalEvents, s.PlaylistStarts, s.QaStarts, s.SceneStarts);
+            (topPlaylists, topQAs, hourly) = (s.TopPlaylists, s.TopQAs, s.Hourly);
+            loading = false;
+            StateHasChanged();
+        }
+        finally
+        {
+            loadLock.Release();
+        }
     }
 
     /// <summary>What the page shows for a range; the CSV export (StatsApi) writes the same figures.</summary>
