@@ -260,7 +260,7 @@ public class Teams : ComponentBase
             b.AddAttribute(160, "class", "md:col-span-6 flex gap-xs justify-end");
             b.OpenElement(161, "button");
             b.AddAttribute(162, "class", "lp-btn lp-btn-ghost");
-            b.AddAttribute(163, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { draft = null; }));
+            b.AddAttribute(163, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { if (draft is { Id: > 0 }) Db.Entry(draft).Reload(); draft = null; }));
             b.AddContent(164, L.T("btn.cancel"));
             b.CloseElement();
             b.OpenElement(166, "button");
@@ -655,7 +655,7 @@ public class Teams : ComponentBase
         var added = 0; var updated = 0; var failed = 0;
         try
         {
-            foreach (var file in e.GetMultipleFiles(64))
+            foreach (var file in e.GetMultipleFiles(e.FileCount))
             {
                 try
                 {
