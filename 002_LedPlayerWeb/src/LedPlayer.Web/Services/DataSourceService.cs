@@ -75,7 +75,7 @@ public sealed class DataSourceService
             await _db.SaveChangesAsync(ct);
             return data;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             _log.LogWarning(ex, "Veri kaynağı çekilemedi: {Name}", src.Name);
             src.LastError = ex.Message.Length > 900 ? ex.Message[..900] : ex.Message;
@@ -139,7 +139,7 @@ public sealed class DataSourceService
         // (örn GitHub'da  rows: "items"  — JSON {"items":[...]} çünkü)
         var rowsEl = !string.IsNullOrWhiteSpace(src.RowsPath)
             ? Resolve(doc.RootElement, src.RowsPath)
-            : null;
+            : doc.RootElement;
         if (rowsEl is { ValueKind: JsonValueKind.Array } arr)
         {
             foreach (var item in arr.EnumerateArray())
