@@ -172,7 +172,7 @@ public sealed class RedundancyHostedService : BackgroundService
 
                     await MaybeAutoSyncAsync(ct);
                 }
-                catch (OperationCanceledException) { throw; }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception ex)
                 {
                     _rt.LastError = ex.Message;
