@@ -548,7 +548,8 @@ static bool IsLedPlayMeterListening(int port)
             using var resp = client.GetAsync(
                 $"http://{host}:{port}/api/player/state",
                 System.Net.Http.HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult();
-            return true; // HTTP cevabı var = dinleyici LedPlayMeter
+            // Uygulamanın tüm yanıtlarına eklediği X-Robots-Tag başlığı var = dinleyici LedPlayMeter
+            return resp.Headers.Contains("X-Robots-Tag");
         }
         catch
         {
