@@ -107,20 +107,26 @@ public class PlayerHub : Hub
     /// </summary>
     public long GetServerTime() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
+    private bool IsRegisteredFor(string key, int displayId) =>
+        Context.Items.TryGetValue(key, out var v) && v is int id && id == displayId;
+
     public Task ReportState(int displayId, PlayerState? state)
     {
+        if (!IsRegisteredFor("displayId", displayId)) return Task.CompletedTask;
         _state.UpdateState(displayId, state);
         return Task.CompletedTask;
     }
 
     public Task ReportPreload(int displayId, PreloadInfo? info)
     {
+        if (!IsRegisteredFor("displayId", displayId)) return Task.CompletedTask;
         _state.UpdatePreload(displayId, info);
         return Task.CompletedTask;
     }
 
     public Task ReportPreviewState(int displayId, PlayerState? state)
     {
+        if (!IsRegisteredFor("previewDisplayId", displayId)) return Task.CompletedTask;
         _state.UpdatePreviewState(displayId, state);
         return Task.CompletedTask;
     }
@@ -156,6 +162,7 @@ public class PlayerHub : Hub
     /// </summary>
     public async Task LogEvent(int type, int? playlistId, int? sceneId, double? durationSec)
     {
+        if (!Context.Items.ContainsKey("displayId")) return;
         if (!Enum.IsDefined(typeof(PlaybackEventType), type)) return;
         try
         {
