@@ -194,6 +194,7 @@ public partial class Media : IDisposable
     private int prepPending;
     private bool prepFinished; // hazırlık tamamlandı; «hazır» şeridi gösterilir
     private bool prepPolling;
+    private readonly System.Threading.SemaphoreSlim dbLock = new(1, 1);
 
     // Önizleme modal — kart thumbnail'ine tıklayınca açılır.
     private MediaAsset? previewAsset;
@@ -206,6 +207,7 @@ public partial class Media : IDisposable
     // Eş senkronizasyonundan sonra liste tazelenir.
     private void OnContentSynced(string reason) => InvokeAsync(async () =>
     {
+        await dbLock.WaitAsync();
         try
         {
             Db.ChangeTracker.Clear();
@@ -213,6 +215,7 @@ public partial class Media : IDisposable
             StateHasChanged();
         }
         catch { /* sayfa kapanıyor olabilir */ }
+        finally { dbLock.Release(); }
     });
 
     protected override async Task OnInitializedAsync()
@@ -233,7 +236,8 @@ public partial class Media : IDisposable
 
     private async Task PollPrepAsync()
     {
-        if (prepPolling) return;
+        if (prepPolling || uploading || renormId is not null || bulkRenormRunning) return;
+        if (!await dbLock.WaitAsync(0)) return;
         prepPolling = true;
         try
         {
@@ -248,6 +252,7 @@ public partial class Media : IDisposable
         finally
         {
             prepPolling = false;
+            dbLock.Release();
         }
     }
 
@@ -293,7 +298,7 @@ public partial class Media : IDisposable
         var videoCount = videoLimit != null ? await Db.MediaAssets.CountAsync(a => a.Kind == MediaKind.Video) : 0;
         try
         {
-            foreach (var file in e.GetMultipleFiles(50))
+            foreach (var file in e.GetMultipleFiles(e.FileCount))
             {
                 if (videoLimit != null && IsVideoFile(file.Name))
                 {
@@ -410,6 +415,9 @@ public partial class Media : IDisposable
 
     private async Task Delete(MediaAsset a)
     {
+        await dbLock.WaitAsync();
+        try
+        {
         deleteError = null;
         // Sahnelerde kullanılan medya silinmez.
         var usedCount = await Db.SceneItems.CountAsync(si => si.MediaAssetId == a.Id);
@@ -453,6 +461,8 @@ public partial class Media : IDisposable
             deletingId = null;
             await Refresh();
         }
+        }
+        finally { dbLock.Release(); }
     }
 
     // Dosyanın kilidi veya izin sorunu silmeyi engellemesin — DB kaydı yine
