@@ -4,6 +4,7 @@ using Bunit;
 using LedPlayer.Infrastructure.Services;
 using LedPlayer.Web.Components.Pages;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.Mvc.Testing.Handlers;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Xunit;
@@ -26,8 +27,10 @@ public class SecurityBackupTests
             TestServices = s => s.PostConfigure<AuthOptions>(o => o.Admins = [Owner])   // no mail server: the shipped settings confirm the owner
         };
         var options = new WebApplicationFactoryClientOptions { AllowAutoRedirect = false };
-        var owner = app.CreateClient(options);
+        var owner = new HttpClient(new CookieContainerHandler { InnerHandler = app.Server.CreateHandler(c => c.Connection.RemoteIpAddress = IPAddress.Loopback) })
+        { BaseAddress = app.Server.BaseAddress };   // the owner sits at the server machine
         var anon = app.CreateClient(options);
+        Assert.Equal("/welcome?err=localonly", (await Post(anon, "/auth/setup-pass", ("email", "fan@club.example"), ("orgName", "Club"), ("password", "secret1"))).Headers.Location!.OriginalString);
         Assert.Equal("/", (await Post(owner, "/auth/setup-pass", ("email", Owner), ("orgName", "Club"), ("password", "secret1"))).Headers.Location!.OriginalString);
 
         Assert.StartsWith("/login?return=%2Fapi%2Fbackup", (await anon.GetAsync("/api/backup/download")).Headers.Location!.OriginalString);

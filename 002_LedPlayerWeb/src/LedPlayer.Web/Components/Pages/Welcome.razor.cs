@@ -20,6 +20,7 @@ public partial class Welcome : ComponentBase, IDisposable
         "email" => L.T("welcome.err_email"),
         "password" => L.T("welcome.err_password"),
         "taken" => L.T("welcome.err_taken"),
+        "localonly" => L.T("security.err_localonly"),
         _ => L.T("welcome.err_unknown"),
     };
 }

@@ -38,6 +38,7 @@ public static class AuthEndpoints
         CancellationToken ct)
     {
         if (runtime.SetupCompleted) return Results.Redirect("/");
+        if (!IsLocalRequest(ctx)) return Results.Redirect("/welcome?err=localonly");
         var form = await ctx.Request.ReadFormAsync(ct);
         string email = form["email"].ToString();
         string orgName = form["orgName"].ToString();
@@ -45,7 +46,7 @@ public static class AuthEndpoints
         string password = form["password"].ToString();
 
         var (result, user, _) = await auth.RegisterAsync(email, orgName, password, ct);
-        if (result != RegisterResult.Ok || user == null)
+        if ((result != RegisterResult.Ok && result != RegisterResult.EmailNotSent) || user == null)
         {
             var err = result switch
             {
@@ -104,7 +105,7 @@ public static class AuthEndpoints
         string password = form["password"].ToString();
 
         var (result, user, _) = await auth.RegisterAsync(email, orgName, password, ct);
-        if (result != RegisterResult.Ok || user == null)
+        if ((result != RegisterResult.Ok && result != RegisterResult.EmailNotSent) || user == null)
         {
             var err = result switch
             {
