@@ -125,7 +125,7 @@ public class BackupService
                 {
                     if (string.IsNullOrEmpty(entry.Name)) continue; // dizin girdisi
                     var rel = entry.FullName.Replace('\\', '/').TrimStart('/');
-                    if (rel.Contains("..")) continue; // path traversal koruması
+                    if (rel.Contains("..") || Path.IsPathRooted(rel)) continue; // path traversal koruması
                     var dest = Path.Combine(stageDir, rel.Replace('/', Path.DirectorySeparatorChar));
                     Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                     await using var es = entry.Open();
