@@ -115,6 +115,11 @@ public class HtmlRenderService
                 TryKill(p);
                 throw new InvalidOperationException($"Render zaman aşımına uğradı ({_opt.TimeoutSeconds} sn): {url}");
             }
+            catch (OperationCanceledException)
+            {
+                TryKill(p);
+                throw;
+            }
 
             if (!File.Exists(outputPngPath) || new FileInfo(outputPngPath).Length == 0)
             {
