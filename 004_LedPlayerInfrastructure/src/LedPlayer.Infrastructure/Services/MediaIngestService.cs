@@ -231,8 +231,9 @@ public class MediaIngestService
             // would leak an un-watermarked master image.
             normName = asset.Sha256 + "_fit" + Path.GetExtension(asset.StoredFileName);
             var normPath = _storage.NormalizedPath(normName);
+            var srcProbe = await _ffmpeg.ProbeAsync(input, ct);
             await _ffmpeg.NormalizeImageAsync(input, normPath,
-                asset.WidthPx, asset.HeightPx, addDemoWatermark: true, ct);
+                srcProbe.Width, srcProbe.Height, addDemoWatermark: true, ct);
             asset.NormalizedFileName = normName;
             await _ffmpeg.GenerateThumbnailAsync(normPath, thumbPath, 0.0, 320, ct);
         }
