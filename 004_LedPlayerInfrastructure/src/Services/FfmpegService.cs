@@ -243,7 +243,15 @@ public class FfmpegService
         try { p.PriorityClass = ProcessPriorityClass.BelowNormal; } catch { }
         var stdoutTask = p.StandardOutput.ReadToEndAsync();
         var stderrTask = p.StandardError.ReadToEndAsync();
-        await p.WaitForExitAsync(ct);
+        try
+        {
+            await p.WaitForExitAsync(ct);
+        }
+        catch (OperationCanceledException)
+        {
+            try { p.Kill(entireProcessTree: true); } catch { }
+            throw;
+        }
         string stdout = await stdoutTask;
         string stderr = await stderrTask;
         return (stdout, stderr, p.ExitCode);
