@@ -1076,6 +1076,7 @@ public class Scenes : ComponentBase, IAsyncDisposable
 
     protected override async Task OnParametersSetAsync()
     {
+        if (dirty && selected?.Id != Id) Db.ChangeTracker.Clear();
         allConfigs = await Db.PerimeterConfigs.AsNoTracking().Include(c => c.Segments)
             .OrderBy(c => c.Kind).ThenBy(c => c.Id).ToListAsync();
         if (selectedConfigId is null)
