@@ -35,6 +35,7 @@ public partial class Report : ComponentBase, IDisposable
 
     private async Task SetRange(string r)
     {
+        if (loading) return;
         range = r;
         await Load();
     }
