@@ -159,7 +159,7 @@ public static class AuthEndpoints
         };
     }
 
-    // SEC-02: true when the request comes from the server machine itself. Uses the remote
+    // True when the request comes from the server machine itself. Uses the remote
     // IP (not the Host header, which a LAN client sets freely), with Kestrel listening on
     // 0.0.0.0 — so localhost access is the only credible "I run this machine" signal.
     private static bool IsLocalRequest(HttpContext ctx)

@@ -36,7 +36,7 @@ public partial class Graphics : ComponentBase
     private Dictionary<string, string> draftParams = new();  // editlenen şablonun param değerlerinin kopyası
     private int selectedPlayerId;                        // önizleme/üretim için oyuncu (0 = yok)
     private string freeText = "";                        // oyuncu yerine serbest metin
-    private int bandWidth = 2048;                        // B1 banner boyu (LoadAsync'te çözülür)
+    private int bandWidth = 2048;                        // banner boyu (LoadAsync'te çözülür)
     private int bandHeight = 128;
     private bool busy;
     private string? pageError;
@@ -61,7 +61,7 @@ public partial class Graphics : ComponentBase
             .Where(a => a.Kind == MediaKind.Image)
             .OrderBy(a => a.OriginalFileName).ToListAsync();
 
-        // B1 banner boyutu, varsayılan ön ayarla GraphicAssetService'ten çözülür
+        // Banner boyutu, varsayılan ön ayarla GraphicAssetService'ten çözülür
         var defaultPreset = new GraphicPreset();
         (bandWidth, bandHeight) = await GraphicSvc.ResolveSizeAsync(defaultPreset);
         await LoadSquadAsync();
@@ -131,7 +131,7 @@ public partial class Graphics : ComponentBase
             Name = "",
             TemplateKey = tpl.Key,
             TeamId = teams.FirstOrDefault()?.Id,
-            // varsayılan olarak B1 banner boyu
+            // varsayılan olarak banner boyu
             WidthPx = bandWidth,
             HeightPx = bandHeight,
             FontWeight = 500

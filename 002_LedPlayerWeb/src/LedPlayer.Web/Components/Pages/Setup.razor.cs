@@ -17,7 +17,7 @@ public partial class Setup : ComponentBase, IDisposable
 {
     private LedPlayer.Web.Components.Shared.ConfirmDialog? confirm;
 
-    private List<PerimeterConfig> sections = new(); // kat şablonları (Profil B)
+    private List<PerimeterConfig> sections = new(); // kat şablonları
     private List<PerimeterConfig> allConfigs = new(); // Çıktı Haritası için tüm şablonlar
     private int? activeSectionId;                       // null = saha şablonu
     private string newSectionName = "";
@@ -70,7 +70,7 @@ public partial class Setup : ComponentBase, IDisposable
 
     public void Dispose() => L.CultureChanged -= OnCultureChanged;
 
-    // Profil B Tur 1: sekmeleri (saha + tüm kat şablonları) DB'den tazele.
+    // Sekmeleri (saha + tüm kat şablonları) DB'den tazele.
     private async Task RefreshTabs()
     {
         fieldConfigExists = await Db.PerimeterConfigs.AsNoTracking()
@@ -101,7 +101,7 @@ public partial class Setup : ComponentBase, IDisposable
         errorMessage = null;
     }
 
-    // Profil B Tur 1: sekme-seçiciden şablon değiştir.
+    // Sekme-seçiciden şablon değiştir.
     private async Task SwitchToField()
     {
         if (IsFieldActive) return;
@@ -155,7 +155,7 @@ public partial class Setup : ComponentBase, IDisposable
         else if (e.Key == "Escape") CancelNewSection();
     }
 
-    // Profil B Tur 1: yeni kat şablonu — adıyla oluşturulur ve sekmesi açılır.
+    // Yeni kat şablonu — adıyla oluşturulur ve sekmesi açılır.
     private async Task CreateNewSection()
     {
         if (string.IsNullOrWhiteSpace(newSectionName)) return;
@@ -179,7 +179,7 @@ public partial class Setup : ComponentBase, IDisposable
         await LoadConfigForActive();
     }
 
-    // Profil B Tur 1: aktif kat şablonunu sil (onaylı).
+    // Aktif kat şablonunu sil (onaylı).
     private async Task DeleteCurrentSection()
     {
         if (model is null || IsFieldActive || model.Id == 0) return;

@@ -11,7 +11,7 @@ using LedPlayer.Web.Hubs;
 namespace LedPlayer.Web.Services.Redundancy;
 
 /// <summary>
-/// <b>The heart of Phase 4 on the mirror side.</b>
+/// <b>The mirror side of redundancy.</b>
 ///
 /// The mirror renders <b>nothing</b> by itself. It opens a SignalR connection UP to the master's
 /// hidden hub and relays each command it receives into ITS OWN local PlayerHub. Because the
@@ -71,7 +71,7 @@ public sealed class MirrorConnectionManager : IAsyncDisposable
     }
 
     /// <summary>
-    /// (Re)open the mirror connections. Called again after Phase 5 imports a masterinfo —
+    /// (Re)open the mirror connections. Called again after a sync that changes the displays or the master settings —
     /// which may change the master address/secret, the scope set, or the whole identity.
     /// </summary>
     public async Task RebuildAsync(CancellationToken ct)
