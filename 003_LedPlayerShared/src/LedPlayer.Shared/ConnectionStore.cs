@@ -2,7 +2,7 @@ namespace LedPlayer.Shared;
 
 public sealed class InMemoryConnectionStore : IConnectionStore
 {
-    private StoredConnection? _c;
+    private StoredConnection? _connection;
 
     public InMemoryConnectionStore(string deviceName = "Test", string platform = "windows")
     {
@@ -13,17 +13,17 @@ public sealed class InMemoryConnectionStore : IConnectionStore
     public string DeviceName { get; }
     public string Platform { get; }
 
-    public Task<StoredConnection?> LoadAsync() => Task.FromResult(_c);
+    public Task<StoredConnection?> LoadAsync() => Task.FromResult(_connection);
 
     public Task SaveAsync(StoredConnection connection)
     {
-        _c = connection;
+        _connection = connection;
         return Task.CompletedTask;
     }
 
     public Task ClearAsync()
     {
-        _c = null;
+        _connection = null;
         return Task.CompletedTask;
     }
 }

@@ -99,16 +99,16 @@ public static class SponsorReportBuilder
             .GroupBy(r => new { r.MediaId, r.Media, r.Kind })
             .Select(g =>
             {
-                var head = g.Count();
-                var exposure = g.Sum(r => r.DurationSec);
-                var exposureWithRep = g.Sum(r => r.DurationSec * r.Repetitions);
-                var rep = g.Sum(r => r.Repetitions);
+                var plays = g.Count();
+                var totalSec = g.Sum(r => r.DurationSec);
+                var exposureSec = g.Sum(r => r.DurationSec * r.Repetitions);
+                var reps = g.Sum(r => r.Repetitions);
                 return new MediaSummaryRow(g.Key.MediaId, g.Key.Media, g.Key.Kind,
-                    head,
-                    head > 0 ? (int)Math.Round((double)rep / head) : 0,
-                    exposure,
-                    exposureWithRep,
-                    head > 0 ? exposure / head : 0);
+                    plays,
+                    plays > 0 ? (int)Math.Round((double)reps / plays) : 0,
+                    totalSec,
+                    exposureSec,
+                    plays > 0 ? totalSec / plays : 0);
             })
             .OrderByDescending(r => r.ExposureSec)
             .ThenBy(r => r.Media)

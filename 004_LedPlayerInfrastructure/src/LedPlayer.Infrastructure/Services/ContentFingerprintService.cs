@@ -53,8 +53,8 @@ public class ContentFingerprintService
     };
 
     private static readonly TimeSpan Ttl = TimeSpan.FromSeconds(10);
-    private static readonly byte[] Sep1 = { 31 };
-    private static readonly byte[] Sep2 = { 30 };
+    private static readonly byte[] CellSeparator = { 31 };
+    private static readonly byte[] RowSeparator = { 30 };
 
     public static Task<string> HashContentAsync(SqliteConnection conn, SqliteTransaction tx, CancellationToken ct = default)
         => HashTablesAsync(conn, ContentTables, ct, tx);
@@ -144,9 +144,9 @@ public class ContentFingerprintService
                             ? "\0"
                             : Convert.ToString(r.GetValue(i), CultureInfo.InvariantCulture) ?? "";
                         hash.AppendData(Encoding.UTF8.GetBytes(s));
-                        hash.AppendData(Sep1);
+                        hash.AppendData(CellSeparator);
                     }
-                    hash.AppendData(Sep2);
+                    hash.AppendData(RowSeparator);
                 }
             }
             catch (SqliteException) { /* eksik tabloları atla */ }

@@ -301,8 +301,8 @@ public partial class Home : ComponentBase, IDisposable
         if (l is null || l.Kind != PanelLockKind.Text) { return; }
         l.Text = newText;
         await Db.SaveChangesAsync();
-        var memLoc = allLocks.FirstOrDefault(x => x.Id == id);
-        if (memLoc is not null) { memLoc.Text = newText; }
+        var cachedLock = allLocks.FirstOrDefault(x => x.Id == id);
+        if (cachedLock is not null) { cachedLock.Text = newText; }
         SysLog.Info(SystemLogCategory.Playout, "log.lock_text", $"#{id} \"{l.Name}\" → \"{PlayoutCommands.Trim(newText, 60)}\"");
         await BroadcastAndFlash(id);
     }
@@ -314,8 +314,8 @@ public partial class Home : ComponentBase, IDisposable
         if (l is null) { return; }
         l.IsActive = active;
         await Db.SaveChangesAsync();
-        var memLoc = allLocks.FirstOrDefault(x => x.Id == id);
-        if (memLoc is not null) { memLoc.IsActive = active; }
+        var cachedLock = allLocks.FirstOrDefault(x => x.Id == id);
+        if (cachedLock is not null) { cachedLock.IsActive = active; }
         SysLog.Log(SystemLogCategory.Playout, active ? SystemLogLevel.Success : SystemLogLevel.Warning,
             active ? "log.lock_on" : "log.lock_off", $"#{id} \"{l.Name}\" ({l.Kind}) · kabin {l.StartCabinet}+{l.CabinetCount}");
         await BroadcastAndFlash(id);

@@ -401,12 +401,12 @@ namespace LedPlayer.Web.Components.Pages
         // Sürükle-bırak ile yeniden sıralama (HTML5 draggable) — üzerine bırakılan panelin YERİNE takılır
         private void PanelDragStart(string id) => panelDragId = id;
         private void PanelDragEnd() { panelDragId = null; panelDragOver = null; }
-        private async Task PanelDrop(string targetId)
+        private async Task PanelDrop(string targetPanelId)
         {
             var src = panelDragId; panelDragId = null; panelDragOver = null;
-            if (src is null || src == targetId) return;
+            if (src is null || src == targetPanelId) return;
             panelOrder.Remove(src);
-            var idx = panelOrder.IndexOf(targetId); if (idx < 0) idx = panelOrder.Count;
+            var idx = panelOrder.IndexOf(targetPanelId); if (idx < 0) idx = panelOrder.Count;
             panelOrder.Insert(idx, src);
             await SavePanelLayout();
         }

@@ -1120,7 +1120,7 @@ public partial class Home : ComponentBase, IDisposable
             __builder.AddMarkupContent(700, "\n                    ");
             __builder.OpenElement(701, "div");
             __builder.AddAttribute(702, "class", "lp-cp-body flex flex-col gap-xs p-sm");
-            var cfg = TickerSegments;
+            var tickerSegments = TickerSegments;
             if (regionTickers.Count == 0)
             {
                 __builder.OpenElement(703, "div");
@@ -1142,7 +1142,7 @@ public partial class Home : ComponentBase, IDisposable
                     __builder.AddMarkupContent(712, "\n                                    ");
                     __builder.OpenElement(713, "span");
                     __builder.AddAttribute(714, "class", "lp-chip lp-chip-neutral shrink-0");
-                    __builder.AddContent(715, TickerPosLabel(t, cfg));
+                    __builder.AddContent(715, TickerPosLabel(t, tickerSegments));
                     __builder.CloseElement();
                     if (t.IsActive)
                     {
@@ -1331,7 +1331,7 @@ public partial class Home : ComponentBase, IDisposable
             }
             else
             {
-                var cat = locks.FirstOrDefault(x => x.Id == lockSettingsId.Value);
+                var settingsLock = locks.FirstOrDefault(x => x.Id == lockSettingsId.Value);
                 __builder.OpenElement(817, "div");
                 __builder.AddAttribute(818, "class", "lp-cp-body p-md");
                 __builder.OpenElement(819, "div");
@@ -1350,11 +1350,11 @@ public partial class Home : ComponentBase, IDisposable
                 __builder.AddAttribute(831, "class", "lp-label");
                 __builder.AddContent(832, L.T("home.panel_settings"));
                 __builder.CloseElement();
-                if (cat is not null)
+                if (settingsLock is not null)
                 {
                     __builder.OpenElement(833, "span");
                     __builder.AddAttribute(834, "class", "text-body-sm text-primary font-semibold truncate");
-                    __builder.AddContent(835, cat.Name);
+                    __builder.AddContent(835, settingsLock.Name);
                     __builder.CloseElement();
                 }
                 __builder.CloseElement();
@@ -1371,7 +1371,7 @@ public partial class Home : ComponentBase, IDisposable
                 __builder.CloseElement();
                 __builder.CloseElement();
 
-                if (cat is not null && cat.Kind == PanelLockKind.MatchTimer)
+                if (settingsLock is not null && settingsLock.Kind == PanelLockKind.MatchTimer)
                 {
                     __builder.OpenElement(845, "div");
                     __builder.AddAttribute(846, "class", "flex items-end gap-sm flex-wrap");
@@ -1450,7 +1450,7 @@ public partial class Home : ComponentBase, IDisposable
         __builder.AddMarkupContent(895, "<span class=\"material-symbols-outlined\" style=\"font-size:16px\">subtitles</span>");
         __builder.AddContent(896, L.T("home.ticker_label"));
         __builder.CloseElement();
-        var cfg = TickerSegments;
+        var tickerSegments = TickerSegments;
         __builder.OpenElement(897, "div");
         __builder.AddAttribute(898, "class", "flex flex-col gap-sm");
         foreach (var t in regionTickers)
@@ -1476,11 +1476,11 @@ public partial class Home : ComponentBase, IDisposable
             __builder.AddAttribute(916, "value", "-1");
             __builder.AddContent(917, L.T("home.ticker_scope_all"));
             __builder.CloseElement();
-            for (var si = 0; si < cfg.Count; si++)
+            for (var si = 0; si < tickerSegments.Count; si++)
             {
                 __builder.OpenElement(918, "option");
                 __builder.AddAttribute(919, "value", si);
-                __builder.AddContent(920, SegLabel(cfg[si]));
+                __builder.AddContent(920, SegLabel(tickerSegments[si]));
                 __builder.CloseElement();
             }
             __builder.CloseElement();

@@ -580,9 +580,9 @@ public class Redundancy : ComponentBase, IDisposable
         builder.CloseElement();
     }
 
-    private void BuildCurrentProgress(RenderTreeBuilder builder, SyncProgress h)
+    private void BuildCurrentProgress(RenderTreeBuilder builder, SyncProgress progress)
     {
-        var isFull = h.Kind == SyncKind.Full;
+        var isFull = progress.Kind == SyncKind.Full;
 
         builder.OpenElement(354, "div");
         builder.AddAttribute(355, "class", "mt-3 p-3 rounded");
@@ -596,23 +596,23 @@ public class Redundancy : ComponentBase, IDisposable
         builder.CloseElement();
         builder.OpenElement(363, "span");
         builder.AddAttribute(364, "class", "text-muted");
-        builder.AddContent(365, h.Auto ? L.T("red.trigger_auto") : L.T("red.trigger_manual"));
+        builder.AddContent(365, progress.Auto ? L.T("red.trigger_auto") : L.T("red.trigger_manual"));
         builder.CloseElement();
         builder.OpenElement(367, "span");
         builder.AddAttribute(368, "class", "ms-auto font-monospace text-muted");
-        builder.AddContent(369, Elapsed(h));
+        builder.AddContent(369, Elapsed(progress));
         builder.CloseElement();
         builder.CloseElement();
 
         builder.OpenElement(371, "div");
         builder.AddAttribute(372, "class", "fw-bold mt-2");
-        builder.AddContent(373, L.T(h.Stage));
-        if (!string.IsNullOrEmpty(h.StageDetail))
+        builder.AddContent(373, L.T(progress.Stage));
+        if (!string.IsNullOrEmpty(progress.StageDetail))
         {
             builder.OpenElement(374, "span");
             builder.AddAttribute(375, "class", "fw-normal text-muted");
             builder.AddMarkupContent(376, " · ");
-            builder.AddContent(377, h.StageDetail);
+            builder.AddContent(377, progress.StageDetail);
             builder.CloseElement();
         }
         builder.CloseElement();
@@ -623,8 +623,8 @@ public class Redundancy : ComponentBase, IDisposable
         builder.AddAttribute(382, "role", "progressbar");
         builder.AddAttribute(383, "aria-valuemin", "0");
         builder.AddAttribute(384, "aria-valuemax", "100");
-        builder.AddAttribute(385, "aria-valuenow", Math.Max(0, h.Percent));
-        if (h.Percent < 0)
+        builder.AddAttribute(385, "aria-valuenow", Math.Max(0, progress.Percent));
+        if (progress.Percent < 0)
         {
             builder.AddMarkupContent(386, "<div class=\"progress-bar progress-bar-striped progress-bar-animated bg-warning\" style=\"width:100%\"></div>");
         }
@@ -632,7 +632,7 @@ public class Redundancy : ComponentBase, IDisposable
         {
             builder.OpenElement(387, "div");
             builder.AddAttribute(388, "class", "progress-bar progress-bar-striped progress-bar-animated " + (isFull ? "bg-warning" : "bg-info"));
-            builder.AddAttribute(389, "style", "width:" + Math.Clamp(h.Percent, 1, 100) + "%");
+            builder.AddAttribute(389, "style", "width:" + Math.Clamp(progress.Percent, 1, 100) + "%");
             builder.CloseElement();
         }
         builder.CloseElement();
@@ -640,44 +640,44 @@ public class Redundancy : ComponentBase, IDisposable
         builder.OpenElement(391, "div");
         builder.AddAttribute(392, "class", "d-flex justify-content-between small text-muted mt-1");
         builder.OpenElement(393, "span");
-        builder.AddContent(394, h.Percent < 0 ? L.T("red.pct_unknown") : $"{h.Percent}%");
+        builder.AddContent(394, progress.Percent < 0 ? L.T("red.pct_unknown") : $"{progress.Percent}%");
         builder.CloseElement();
-        if (h.FilesTotal > 0)
+        if (progress.FilesTotal > 0)
         {
             builder.OpenElement(395, "span");
-            builder.AddContent(396, h.FilesDone);
+            builder.AddContent(396, progress.FilesDone);
             builder.AddContent(397, " / ");
-            builder.AddContent(398, h.FilesTotal);
+            builder.AddContent(398, progress.FilesTotal);
             builder.AddContent(399, " ");
             builder.AddContent(400, L.T("red.files_word"));
             builder.CloseElement();
         }
-        if (h.BytesTotal > 0L && isFull)
+        if (progress.BytesTotal > 0L && isFull)
         {
             builder.OpenElement(401, "span");
             builder.AddAttribute(402, "class", "font-monospace");
-            builder.AddContent(403, RedundancySyncService.FormatBytes(h.BytesDone));
+            builder.AddContent(403, RedundancySyncService.FormatBytes(progress.BytesDone));
             builder.AddContent(404, " / ");
-            builder.AddContent(405, RedundancySyncService.FormatBytes(h.BytesTotal));
+            builder.AddContent(405, RedundancySyncService.FormatBytes(progress.BytesTotal));
             builder.CloseElement();
         }
         builder.CloseElement();
 
-        builder.AddContent(407, RenderSteps(h, true));
+        builder.AddContent(407, RenderSteps(progress, true));
         builder.CloseElement();
     }
 
-    private void BuildLastResult(RenderTreeBuilder builder, SyncProgress t)
+    private void BuildLastResult(RenderTreeBuilder builder, SyncProgress last)
     {
-        var isFull = t.Kind == SyncKind.Full;
+        var isFull = last.Kind == SyncKind.Full;
 
         builder.OpenElement(408, "div");
         builder.AddAttribute(409, "class", "mt-3 small");
 
         builder.OpenElement(410, "span");
-        builder.AddAttribute(411, "class", "material-symbols-outlined align-middle " + (t.Failed ? "text-danger" : t.Cancelled ? "text-warning" : "text-success"));
+        builder.AddAttribute(411, "class", "material-symbols-outlined align-middle " + (last.Failed ? "text-danger" : last.Cancelled ? "text-warning" : "text-success"));
         builder.AddAttribute(412, "style", "font-size:1.1em");
-        builder.AddContent(413, t.Failed ? "error" : t.Cancelled ? "block" : "check_circle");
+        builder.AddContent(413, last.Failed ? "error" : last.Cancelled ? "block" : "check_circle");
         builder.CloseElement();
         builder.AddMarkupContent(414, " ");
 
@@ -688,28 +688,28 @@ public class Redundancy : ComponentBase, IDisposable
         builder.AddMarkupContent(418, " ");
 
         builder.OpenElement(419, "span");
-        builder.AddAttribute(420, "class", t.Failed ? "text-danger" : "");
-        builder.AddContent(421, L.T(t.ResultKey ?? "red.sync_ok"));
+        builder.AddAttribute(420, "class", last.Failed ? "text-danger" : "");
+        builder.AddContent(421, L.T(last.ResultKey ?? "red.sync_ok"));
         builder.CloseElement();
 
-        if (!string.IsNullOrEmpty(t.ResultDetail))
+        if (!string.IsNullOrEmpty(last.ResultDetail))
         {
             builder.OpenElement(422, "span");
             builder.AddAttribute(423, "class", "text-muted");
             builder.AddMarkupContent(424, " · ");
-            builder.AddContent(425, t.ResultDetail);
+            builder.AddContent(425, last.ResultDetail);
             builder.CloseElement();
         }
 
         builder.OpenElement(426, "span");
         builder.AddAttribute(427, "class", "text-muted");
         builder.AddMarkupContent(428, " · ");
-        builder.AddContent(429, t.FinishedUtc is { } finished ? Ago(finished) : "");
+        builder.AddContent(429, last.FinishedUtc is { } finished ? Ago(finished) : "");
         builder.AddMarkupContent(430, " · ");
-        builder.AddContent(431, Elapsed(t));
+        builder.AddContent(431, Elapsed(last));
         builder.CloseElement();
 
-        builder.AddContent(433, RenderSteps(t, t.Failed));
+        builder.AddContent(433, RenderSteps(last, last.Failed));
         builder.CloseElement();
     }
 

@@ -1278,7 +1278,7 @@ public class Scenes : ComponentBase, IAsyncDisposable
             selected.Items.Remove(v);
             if (v.Id != 0) Db.SceneItems.Remove(v);   // id'siz (henüz işlenmemiş) ise yalnız çıkar — EF aynı nesneyle exception atmasın
         }
-        var yeniden = 0; foreach (var it in selected.Items.OrderBy(it => it.Order)) it.Order = yeniden++;
+        var order = 0; foreach (var it in selected.Items.OrderBy(it => it.Order)) it.Order = order++;
         RebuildLayout();                              // ← boşluklara yayar
         await Persist();
         selIds.Clear();                               // seçim bitti

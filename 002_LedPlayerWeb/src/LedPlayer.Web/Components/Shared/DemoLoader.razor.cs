@@ -182,7 +182,7 @@ public class DemoLoader : ComponentBase, IDisposable
         });
         try
         {
-            var (ok, _, after, restarting) = await Demo.RestoreDemoAsync(progress, _cts.Token);
+            var (ok, _, restoreError, restarting) = await Demo.RestoreDemoAsync(progress, _cts.Token);
             if (ok)
             {
                 message = restarting
@@ -197,7 +197,7 @@ public class DemoLoader : ComponentBase, IDisposable
             }
             else
             {
-                message = string.Format(L.T("demo.error"), after);
+                message = string.Format(L.T("demo.error"), restoreError);
                 error = true;
             }
         }

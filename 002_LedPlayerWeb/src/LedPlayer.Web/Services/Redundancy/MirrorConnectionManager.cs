@@ -171,7 +171,7 @@ public sealed class MirrorConnectionManager : IAsyncDisposable
         conn.On("Stop", () => Relay(scope, "Stop", Array.Empty<object>()));
 
         conn.On<int, string, int, int, bool>("ShowTicker",
-            (tid, msg, dir, speed, clockwise) => Relay(scope, "ShowTicker", new object[] { tid, msg, dir, speed, clockwise }));
+            (tickerId, text, speed, segmentIndex, pauseUnder) => Relay(scope, "ShowTicker", new object[] { tickerId, text, speed, segmentIndex, pauseUnder }));
         conn.On<int>("HideTicker", tid => Relay(scope, "HideTicker", new object[] { tid }));
         conn.On("HideAllTickers", () => Relay(scope, "HideAllTickers", Array.Empty<object>()));
 
