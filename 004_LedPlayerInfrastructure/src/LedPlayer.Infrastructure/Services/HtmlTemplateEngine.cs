@@ -109,12 +109,11 @@ public static class HtmlTemplateEngine
 
     private static IReadOnlyDictionary<string, string> WithIndex(IReadOnlyDictionary<string, string> row, int index, int total)
     {
-        var d = new Dictionary<string, string>(row, StringComparer.OrdinalIgnoreCase)
+        return new Dictionary<string, string>(row, StringComparer.OrdinalIgnoreCase)
         {
             ["_i"] = index.ToString(), // 1'den başlayan satır sıra no
             ["_n"] = total.ToString()
         };
-        return d;
     }
 
     private static void AppendEscaped(StringBuilder sb, string s)

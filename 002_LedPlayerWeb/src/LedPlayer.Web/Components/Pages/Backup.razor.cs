@@ -272,10 +272,9 @@ public class Backup : ComponentBase, IDisposable
     private async Task RefreshContentEmpty()
     {
         // No user content → demo data is safe to load without first backing up.
-        bool empty = !await Db.MediaAssets.AsNoTracking().AnyAsync()
+        contentEmpty = !await Db.MediaAssets.AsNoTracking().AnyAsync()
                   && !await Db.Scenes.AsNoTracking().AnyAsync()
                   && !await Db.Playlists.AsNoTracking().AnyAsync(p => !p.IsQuickAction);
-        contentEmpty = empty;
     }
 
     // Called by the demo buttons after a successful load.

@@ -786,7 +786,7 @@ public partial class Home : ComponentBase, IDisposable
                 __builder.OpenElement(481, "iframe");
                 __builder.AddAttribute(482, "class", "absolute inset-0 w-full h-full border-0");
                 __builder.AddAttribute(483, "style", "background:#000;pointer-events:none");
-                __builder.AddAttribute(484, "src", (string)$"/player?preview={PreviewCabinets}&status=false&display={pv}");
+                __builder.AddAttribute(484, "src", $"/player?preview={PreviewCabinets}&status=false&display={pv}");
                 __builder.AddAttribute(485, "allow", "autoplay");
                 __builder.AddAttribute(486, "tabindex", "-1");
                 __builder.AddAttribute(487, "aria-hidden", "true");

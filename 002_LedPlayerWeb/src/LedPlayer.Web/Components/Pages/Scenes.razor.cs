@@ -1119,8 +1119,7 @@ public class Scenes : ComponentBase, IAsyncDisposable
     {
         if (!string.IsNullOrWhiteSpace(railQuery))
             return scenes.Where(s => s.Name.Contains(railQuery.Trim(), StringComparison.OrdinalIgnoreCase));
-        IEnumerable<Scene> resultRail = scenes;
-        return resultRail;
+        return scenes;
     }
 
     private List<SceneItem> OrderedItems() => selected?.Items.OrderBy(i => i.Order).ToList() ?? new();

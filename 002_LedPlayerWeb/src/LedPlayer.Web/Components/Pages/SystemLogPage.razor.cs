@@ -426,8 +426,7 @@ public class SystemLogPage : ComponentBase, IDisposable
             loading = rows.Count == 0;
             var q = SystemLogApi.BuildQuery(Db, catFilter, levelFilter, search, ToUtcIso(fromLocal), ToUtcIso(toLocal));
             var take = Math.Clamp(limit, 50, 5000);
-            var list = await q.OrderByDescending(l => l.At).ThenByDescending(l => l.Id).Take(take + 1).ToListAsync();
-            rows = list;
+            rows = await q.OrderByDescending(l => l.At).ThenByDescending(l => l.Id).Take(take + 1).ToListAsync();
             truncated = rows.Count > take;
             if (truncated) rows.RemoveAt(rows.Count - 1);
             msg = null;

@@ -500,11 +500,10 @@ public sealed class RedundancyHostedService : BackgroundService
             lastSyncMs = _rt.LastSyncUtc?.ToUnixTimeMilliseconds(),
         });
 
-        var uri = url;
         var ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var sig = RedundancyCrypto.Sign(_rt.Secret, RedundancyCrypto.CanonicalHttp(ts, "POST", "/api/redundancy/heartbeat", body));
 
-        using var req = new HttpRequestMessage(HttpMethod.Post, uri) { Content = new ByteArrayContent(body) };
+        using var req = new HttpRequestMessage(HttpMethod.Post, url) { Content = new ByteArrayContent(body) };
         req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
         req.Headers.Add("X-LP-Timestamp", ts.ToString());
         req.Headers.Add("X-LP-Signature", sig);
