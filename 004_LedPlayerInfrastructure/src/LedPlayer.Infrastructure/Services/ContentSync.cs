@@ -25,8 +25,8 @@ public static class ContentSync
     public const string DirNormalized = "normalized";
     public const string DirThumbnails = "thumbnails";
 
-    /// <summary>MediaAssetKind.LiveStream — medya dosyası yok, almayız.</summary>
-    private const int KindLiveStream = 3;
+    /// <summary>MediaKind.LiveStream — medya dosyası yok, almayız.</summary>
+    private const int KindLiveStream = (int)Domain.MediaKind.LiveStream;
 
     // ── Dump ──────────────────────────────────────────────────────────
 

@@ -355,7 +355,7 @@ public class Backup : ComponentBase, IDisposable
             var responseText = await response.Content.ReadAsStringAsync();
             if (response.IsSuccessStatusCode)
             {
-                // restarting:true  → engine is about to exit; the Supervisor restarts it.
+                // restarting:true  → engine is about to exit; AppRestarter starts it again.
                 // restarting:false → engine stayed up.
                 restoreRestarting = false;
                 try

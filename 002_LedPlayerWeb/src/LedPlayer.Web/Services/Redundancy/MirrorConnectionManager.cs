@@ -17,7 +17,7 @@ namespace LedPlayer.Web.Services.Redundancy;
 /// hidden hub and relays each command it receives into ITS OWN local PlayerHub. Because the
 /// clients already listen there, they cannot tell the difference.
 ///
-/// One connection per scope (one for the access planes, one per display) — so a
+/// One connection per scope (one for all players, scope 0, and one per display) — so a
 /// display-2-specific command is never relayed to a display-1 client.
 /// </summary>
 public sealed class MirrorConnectionManager : IAsyncDisposable
@@ -34,7 +34,7 @@ public sealed class MirrorConnectionManager : IAsyncDisposable
     // (returns true); returns false only when not even a pull could provide it.
     private readonly Func<int, CancellationToken, Task<bool>>? _ensurePlaylist;
     // The mirror's content copy went stale — the master re-keyed a playlist/scene/media
-    // (IndividualChanged), so the child files here were deleted and every player was told
+    // (PlaylistChanged / SceneChanged / MediaRefreshed), so the child files here were deleted and every player was told
     // to reload. The mirror must re-pull too, otherwise the reload lands on a playlist it
     // cannot find and the displays behind it go dark.
     private readonly Action<string, bool>?                     _onContentChanged;
