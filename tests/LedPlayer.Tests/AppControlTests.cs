@@ -1,14 +1,16 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using LedPlayer.Infrastructure.Data;
 using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Xunit;
 
 namespace LedPlayer.Tests;
 
-/// <summary>/api/app: ping answers anyone; shutdown only from this machine.</summary>
+/// <summary>/api/app: ping answers anyone; shutdown only from this machine. The start migrates an older database.</summary>
 public class AppControlTests
 {
     [Fact]
@@ -27,6 +29,16 @@ public class AppControlTests
 
         Assert.Equal(StatusCodes.Status200OK, (await Shutdown(app, IPAddress.IPv6Loopback)).Response.StatusCode);
         await Task.Delay(Timeout.Infinite, stopping).ContinueWith(_ => { }).WaitAsync(TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
+    public async Task ADatabaseFromBeforeTheAppConfigsTableStartsAndGetsIt()
+    {
+        using var older = new LedPlayerFactory();
+        using (var scope = older.Services.CreateScope())
+            scope.ServiceProvider.GetRequiredService<LedPlayerDbContext>().Database.ExecuteSqlRaw("DROP TABLE AppConfigs");
+        using var app = new LedPlayerFactory { Settings = { ["ConnectionStrings:Default"] = "Data Source=" + Path.Combine(older.DataDir, "ledplayer.db") } };
+        Assert.False(await app.ReadAsync(db => db.AppConfigs.AnyAsync(c => c.MirrorOverride)));
     }
 
     private static Task<HttpContext> Shutdown(LedPlayerFactory app, IPAddress? from) =>

@@ -60,9 +60,6 @@ public static class SchemaMigrator
         EnsureColumn(db, "SceneItems", "StretchWidthPx", "INTEGER NOT NULL DEFAULT 0");
         EnsureColumn(db, "SceneItems", "Pinned", "INTEGER NOT NULL DEFAULT 0");
 
-        // Espejado universal del overlay (botón T y comandos de control remoto).
-        EnsureColumn(db, "AppConfigs", "MirrorOverride", "INTEGER NOT NULL DEFAULT 0");
-
         // Normalización al cargar + auto-compose.
         EnsureColumn(db, "MediaAssets", "AutoFitToPanel", "INTEGER NOT NULL DEFAULT 1");
         EnsureColumn(db, "MediaAssets", "NormalizedSha256", "TEXT NULL");
@@ -174,6 +171,8 @@ public static class SchemaMigrator
         EnsureColumn(db, "AppConfigs", "LastMasterLicensedUtc", "TEXT NULL");
         EnsureColumn(db, "AppConfigs", "LastSyncUtc", "TEXT NULL");
         EnsureColumn(db, "AppConfigs", "LastSyncFingerprint", "TEXT NULL");
+        // Espejado universal del overlay (botón T y comandos de control remoto).
+        EnsureColumn(db, "AppConfigs", "MirrorOverride", "INTEGER NOT NULL DEFAULT 0");
 
         // Publicidad + métricas de reproducción (v0.1.10+). Son tablas nuevas que arrancan vacías — no
         // requieren migración de datos. Los índices cubren las consultas del panel de métricas.
